@@ -1,0 +1,4 @@
+namespace RENLAREL.Base
+{
+    public enum ClassKind { Chapter, Block, Category, NotApplicable };
+}

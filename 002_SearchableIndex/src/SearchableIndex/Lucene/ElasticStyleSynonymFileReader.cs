@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using Lucene.Net.Analysis.Synonym;
+using System.Linq;
+using Lucene.Net.Util;
+
+namespace SearchableIndex.Lucene
+{
+    public static class ElasticStyleSynonymFileReader
+    {
+        private const char delim = '♔';
+
+
+        public static SynonymMap GetLuceneSynonymMap(string[] lines, bool expand, bool includeOrig=false)
+        {
+            SynonymMap ret;
+            SynonymMap.Builder builder = new SynonymMap.Builder(/* dedup */ true);
+
+            if(lines == null)
+                throw new ArgumentNullException("lines");
+            foreach (string row in lines)
+            {
+                string newline = row.Replace(" ", "");
+
+                if (!newline.Contains("=>"))
+                {
+                    var colps = newline.Split(',');
+                    if (colps.Length < 2)
+                        continue;
+
+                    newline = newline + delim + colps[0];
+                }
+                else
+                    newline = newline.Replace("=>", delim.ToString());
+                foreach (var ret2 in GetExpanded(newline, expand))
+                {
+                    builder.Add(ret2.input, ret2.output, includeOrig);
+                }
+            }
+            ret = builder.Build();
+            return ret;
+        }
+
+        private static (CharsRef input, CharsRef output) ConvertToCharRefs(IEnumerable<string> inputs, IEnumerable<string> outputs)
+        {
+            CharsRef input = SynonymMap.Builder.Join(inputs.ToArray(), new CharsRef(500));
+            CharsRef output = SynonymMap.Builder.Join(outputs.ToArray(), new CharsRef(500));
+            return (input, output);
+
+        }
+
+        private static IEnumerable<(CharsRef input, CharsRef output)> GetExpanded(string newline, bool expanded)
+        {
+            var cols = newline.Split(delim);
+            if (cols.Length != 2)
+            {
+            }
+            else
+            {
+                string[] orgInputs = cols[0].Split(',');
+                string[] orgOutputs = cols[1].Split(',');
+
+
+                if (!expanded)
+                {
+                    foreach (var one in orgInputs)
+                    {
+                        var arr = new string[] { one };
+                        yield return ConvertToCharRefs(arr, orgOutputs);
+                    }
+                }
+                else
+                {
+                    //expanded
+                    var merged = orgInputs.Union(orgOutputs);
+                    foreach (var one in merged)
+                    {
+                        var arr = new string[] { one };
+                        yield return ConvertToCharRefs(arr, merged);
+                    }
+                }
+            }
+        }
+    }
+}
