@@ -57,7 +57,7 @@ namespace UtilityClasses
 
                       if (fileName.EndsWith(".zip"))
                       {
-                          ZipFile.ExtractToDirectory(localFile, localCacheFolder);
+                          ZipFile.ExtractToDirectory(localFile, localCacheFolder, overwriteFiles: true);
 
                       }
                       return GetWebFileResult.Success;

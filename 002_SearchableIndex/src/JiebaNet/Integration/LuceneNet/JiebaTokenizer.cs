@@ -5,6 +5,7 @@ using JiebaNet.Segmenter;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.TokenAttributes;
 using Lucene.Net.Analysis.Util;
+using Token = JiebaNet.Segmenter.Token;
 
 namespace JiebaNet.Integration.LuceneNet
 {

@@ -1,0 +1,9 @@
+namespace SearchableIndex.Lucene
+{
+    public enum TokenizerEnum
+    {
+        NoHyphenPatternTokenizer,
+        StandardTokenizer,
+        JiebaTokenizer,
+    }
+}

@@ -1,0 +1,114 @@
+using System.IO.Compression;
+using ProtoBuf;
+using SearchableIndex.Lucene;
+using Tests.Helpers;
+using UtilityClasses;
+
+namespace Tests.SearchableIndex
+{
+    public class AnalyzerTests
+    {
+        private static string[] Tokens(TokensWithinText tokens) => tokens.TokensList.Select(t => t.Token).ToArray();
+
+        [Theory]
+        [InlineData("en", "The renal tumours of the kidney", "kidnei,tumour,kidnei")]
+        [InlineData("es", "Tumor del riñón en los rayos-x", "neoplasi,rinon,ray,x")]
+        [InlineData("fr", "Tumeur de l'hôpital du rein", "neoplasm,hopital,rein")]
+        [InlineData("ar", "ورم في الكلية", "ورم,كل")]
+        [InlineData("zh", "肾脏的肿瘤 和 x光", "肾,新生物,x,光")]
+        public void AnalyzesTextOfEachLanguageFromLocalConfFolder(string lang, string text, string expected)
+        {
+            var repo = new AnalyzerResourcesRepository(TestFolders.Conf, null, lang);
+
+            var tokens = repo.TokenizeWithTokenLocations(text, "icdanalyzer");
+
+            Assert.Equal(expected.Split(','), Tokens(tokens));
+            Assert.Equal(expected.Split(',').ToHashSet(), repo.Tokenize(text, "icdanalyzer"));
+            // every token points at a word of the input
+            Assert.All(tokens.TokensList, t => Assert.DoesNotContain(' ', text.Substring(t.Start, t.Length).Trim()));
+        }
+
+        [Fact]
+        public void TokenizerOfTheNamedAnalyzerDecidesHowHyphensSplit()
+        {
+            var repo = new AnalyzerResourcesRepository(TestFolders.Conf, null, "en");
+
+            Assert.Equal(new[] { "x-ray", "kidney" }, Tokens(repo.TokenizeWithTokenLocations("x-ray of kidney", null)));
+            Assert.Equal(new[] { "x", "rai", "kidnei" }, Tokens(repo.TokenizeWithTokenLocations("x-ray of kidney", "icdanalyzer")));
+        }
+
+        [Fact]
+        public void LoadsOverHttpIntoTheCacheAndReusesIt()
+        {
+            var served = TestFolders.NewTemp();
+            CopyFolder(Path.Combine(TestFolders.Conf, "en"), Path.Combine(served, "en"));
+            ZipFile.CreateFromDirectory(Path.Combine(AppContext.BaseDirectory, "Resources"),
+                Path.Combine(served, "en", "jiebaResources.zip"), CompressionLevel.Fastest, includeBaseDirectory: true);
+            var cache = TestFolders.NewTemp();
+            using var server = new LoopbackFileServer(served);
+
+            var first = new AnalyzerResourcesRepository(server.BaseUrl, cache, "en");
+            var written = File.GetLastWriteTimeUtc(Path.Combine(cache, "en", "stopwords.txt"));
+            var second = new AnalyzerResourcesRepository(server.BaseUrl, cache, "en");
+
+            Assert.Equal(Path.Combine(cache, "en") + "/", second.LocalConfFolder);
+            Assert.True(File.Exists(Path.Combine(cache, "en", "Resources", "dict.txt")));
+            Assert.Equal(written, File.GetLastWriteTimeUtc(Path.Combine(cache, "en", "stopwords.txt")));
+            Assert.Contains("en/prioritytokens.txt", server.Requested);
+            Assert.Equal(new[] { "kidnei" }, Tokens(second.TokenizeWithTokenLocations("renal", "icdanalyzer")));
+            Assert.Equal(HttpHelper.GetWebFileResult.DoesNotExist,
+                HttpHelper.GetWebFileToLocalFolderAsync(server.BaseUrl + "en/", cache, "missing.txt").Result);
+        }
+
+        [Fact]
+        public void SavedAndLoadedWithProtobufTokenizesAsBefore()
+        {
+            var repo = new AnalyzerResourcesRepository(TestFolders.Conf, null, "en");
+            var stream = new MemoryStream();
+            Serializer.Serialize(stream, repo);
+            stream.Position = 0;
+
+            var loaded = Serializer.Deserialize<AnalyzerResourcesRepository>(stream);
+
+            foreach (var name in new[] { "icdanalyzer", "icdanalyzer-find-broader-alternatives", "icdanalyzerWOStemmer" })
+                Assert.Equal(Tokens(repo.TokenizeWithTokenLocations("renal tumour, x-ray of pneumonia", name)),
+                    Tokens(loaded.TokenizeWithTokenLocations("renal tumour, x-ray of pneumonia", name)));
+            Assert.Equal("en", loaded.LanguageCode);
+            Assert.Equal(new[] { new[] { "due" }, new[] { "secondari" }, new[] { "caus" } }, loaded.MulticonditionConnectionsNormalized);
+        }
+
+        [Fact]
+        public void UnsupportedLanguageOrAnalyzerIsRefused()
+        {
+            var repo = new AnalyzerResourcesRepository(TestFolders.Conf, null, "en");
+            Assert.Throws<ArgumentException>(() => repo.Tokenize("kidney", "no-such-analyzer"));
+
+            var de = TestFolders.NewTemp();
+            CopyFolder(Path.Combine(TestFolders.Conf, "en"), Path.Combine(de, "de"));
+            var german = new AnalyzerResourcesRepository(de, null, "de");
+            Assert.Contains("not supported", Assert.Throws<Exception>(() => german.Tokenize("Niere", "icdanalyzer")).Message);
+        }
+
+        [Fact]
+        public void SynonymRulesMapCommaListsToTheFirstAndArrowsToTheRightSide()
+        {
+            var repo = new AnalyzerResourcesRepository(TestFolders.Conf, null, "en");
+
+            // "kidney,renal,nephric": each maps to the first one
+            Assert.Equal(new[] { "kidnei" }, Tokens(repo.TokenizeWithTokenLocations("nephric", "icdanalyzer")));
+            // "tumour,tumor => neoplasm": the left side maps to the right side
+            Assert.Equal(new[] { "neoplasm" }, Tokens(repo.TokenizeWithTokenLocations("tumor", "icdanalyzer")));
+            // expanded, a comma list gives every member; the broader map keeps the word and adds the broader one
+            Assert.Equal(new[] { "kidney", "renal", "nephric" }, Tokens(repo.TokenizeWithTokenLocations("renal", "icdanalyzerWOStemmer")));
+            Assert.Equal(new[] { "pneumonia", "infect" }, Tokens(repo.TokenizeWithTokenLocations("pneumonia", "icdanalyzer-find-broader-alternatives")));
+            Assert.Equal(new[] { "pneumonia" }, Tokens(repo.TokenizeWithTokenLocations("pneumonia", "icdanalyzer")));
+        }
+
+        private static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+        }
+    }
+}
