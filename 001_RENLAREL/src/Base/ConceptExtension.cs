@@ -1,6 +1,5 @@
 using RENLAREL.LinearizationsNS;
 using RENLAREL.PostCoordination;
-using RENLAREL.PostCoordination.LogicalDefinition;
 
 namespace RENLAREL.Base
 {

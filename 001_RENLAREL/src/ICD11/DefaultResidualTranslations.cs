@@ -1,12 +1,10 @@
 using System;
 using System.Text.Json;
 using RENLAREL.Base;
-using RENLAREL.Definitions;
 using RENLAREL.LinearizationsNS;
 using Lucene.Net.Search;
 using RENLAREL.Contributions;
 using RENLAREL.PostCoordination;
-using RENLAREL.UtilitiesNS;
 
 namespace RENLAREL.ICD11
 {

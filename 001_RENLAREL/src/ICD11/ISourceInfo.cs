@@ -1,8 +1,6 @@
 using RENLAREL.Base;
-using RENLAREL.ICD11.NewIndex.Base;
 using RENLAREL.LinearizationsNS;
 using RENLAREL.PostCoordination;
-using RENLAREL.PostCoordination.NewIndex;
 using System.Collections.Generic;
 using System.Linq;
 

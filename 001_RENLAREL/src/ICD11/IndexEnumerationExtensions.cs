@@ -2,7 +2,6 @@ using RENLAREL.Base;
 using RENLAREL.LinearizationsNS;
 using RENLAREL.NewIndex;
 using RENLAREL.PostCoordination;
-using RENLAREL.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Data;

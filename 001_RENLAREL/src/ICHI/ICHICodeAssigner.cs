@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using RENLAREL.Base;
 using RENLAREL.ICD11;
 using RENLAREL.LinearizationsNS;
-using RENLAREL.PostCoordination.LogicalDefinition;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -5,7 +5,6 @@ using RENLAREL.Base;
 using RENLAREL.Editable;
 using System.Runtime.CompilerServices;
 using RENLAREL.Contributions;
-using RENLAREL.Diff;
 using RENLAREL.PostCoordination;
 using RENLAREL.LinearizationsNS;
 using static RENLAREL.Base.Constants;

@@ -1,11 +1,6 @@
-using RENLAREL.Base.LowLevelHelpers;
 using RENLAREL.Contributions;
-using RENLAREL.Lin;
-using RENLAREL.Linearizations.ILCollections;
 using RENLAREL.LinearizationsNS;
-using RENLAREL.MediaInfo;
 using RENLAREL.PostCoordination;
-using RENLAREL.SimpleTypes;
 using ProtoBuf;
 using System;
 using System.Collections.Generic;

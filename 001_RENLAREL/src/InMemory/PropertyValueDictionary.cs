@@ -1,9 +1,7 @@
 using System.Text;
-using RENLAREL.AdministrationNS;
 using RENLAREL.Base;
 using RENLAREL.ICD11;
 using RENLAREL.LinearizationsNS;
-using RENLAREL.OrphanetNS;
 using ProtoBuf;
 
 namespace RENLAREL.InMemory;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RENLAREL.ICD11;
 using RENLAREL.Base;
-using RENLAREL.Definitions;
 using RENLAREL.LinearizationsNS;
 using RENLAREL.PostCoordination;
 

@@ -1,5 +1,4 @@
 using RENLAREL.Contributions;
-using RENLAREL.Rendering;
 
 namespace RENLAREL.LinearizationsNS
 {

@@ -3,11 +3,8 @@ using System.Collections.Concurrent;
 using System.Linq;
 using RENLAREL;
 using RENLAREL.Base;
-using RENLAREL.Export;
-using RENLAREL.Import;
 using RENLAREL.ICD11;
 using Serilog;
-using RENLAREL.AzureRepo;
 using Microsoft.Azure.Cosmos.Table;
 
 namespace RENLAREL.LinearizationsNS

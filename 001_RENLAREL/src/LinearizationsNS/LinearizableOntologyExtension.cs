@@ -1,5 +1,4 @@
 using RENLAREL.Base;
-using RENLAREL.PropertiesNS;
 using System.Linq;
 
 namespace RENLAREL.LinearizationsNS

@@ -5,7 +5,6 @@ using System.Linq;
 using RENLAREL.Base;
 using RENLAREL.ICD11;
 using Serilog;
-using RENLAREL.AzureRepo;
 using Microsoft.Azure.Cosmos.Table;
 
 namespace RENLAREL.LinearizationsNS

@@ -1,5 +1,4 @@
 using RENLAREL.Base;
-using RENLAREL.PropertiesNS;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,4 +1,3 @@
-using RENLAREL.PropertiesNS;
 using System;
 using System.Collections.Generic;
 using System.Linq;

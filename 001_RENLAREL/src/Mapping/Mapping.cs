@@ -2,7 +2,6 @@ using RENLAREL.Contributions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RENLAREL.Rendering.MutliOntology;
 using RENLAREL.PostCoordination;
 using RENLAREL.History;
 

@@ -1,4 +1,4 @@
-using ICDTextAnalyzers;
+using SearchableIndex.Lucene;
 using RENLAREL;
 using RENLAREL.Base;
 using RENLAREL.ICD11;

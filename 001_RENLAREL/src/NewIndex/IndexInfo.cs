@@ -2,13 +2,11 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using RENLAREL.ICD11;
-using RENLAREL.VersioningP;
 using RENLAREL.Base;
 using RENLAREL.LinearizationsNS;
 using RENLAREL.InMemory;
-using ICDTextAnalyzers;
+using SearchableIndex.Lucene;
 using ProtoBuf;
-using CSharpFastPFOR;
 using RENLAREL.PostCoordination;
 
 namespace RENLAREL.NewIndex

@@ -1,8 +1,6 @@
 using System.Text;
 using RENLAREL.Base;
-using RENLAREL.Extensions.LowerAdmin;
 using RENLAREL.LinearizationsNS;
-using RENLAREL.ThesaurusNS;
 using ProtoBuf;
 
 namespace RENLAREL.NewIndex;

@@ -4,7 +4,6 @@ using System.Linq;
 
 namespace RENLAREL.NewIndex {
     using Serilog;
-    using TA = ICDTextAnalyzers;
     using RENLAREL.Search;
 
     /// <summary>

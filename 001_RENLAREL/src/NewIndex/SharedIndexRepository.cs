@@ -1,5 +1,5 @@
 using Genbox.CSharpFastPFOR.Differential;
-using ICDTextAnalyzers;
+using SearchableIndex.Lucene;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Core;
 using Lucene.Net.Analysis.En;
@@ -400,8 +400,8 @@ namespace RENLAREL.NewIndex
         #endregion GetIndexNo
         #region Analyzers
         [ProtoMember(94)]
-        ICDTextAnalyzers.AnalyzerResourcesRepository _analyzers;
-        public ICDTextAnalyzers.AnalyzerResourcesRepository Analyzers
+        AnalyzerResourcesRepository _analyzers;
+        public AnalyzerResourcesRepository Analyzers
         {
             get => _analyzers;
             set => _analyzers = value;
@@ -416,7 +416,7 @@ namespace RENLAREL.NewIndex
         /// </summary>
         public async Task InitializeAsync(IndexCompositionEntity[] indicesComposition, RENLAREL.Base.Language lang, string confFolder = null, string localConfFolder = null)
         {
-            _analyzers = new ICDTextAnalyzers.AnalyzerResourcesRepository();
+            _analyzers = new AnalyzerResourcesRepository();
             await _analyzers.InitializeAsync(confFolder, localConfFolder, lang.LanguageCode);
             this._indicesCompositionBuildTime = indicesComposition;
             this._theLanguageBuildTime = lang;

@@ -1,7 +1,6 @@
 using RENLAREL.Base;
 using RENLAREL.ICD11;
 using RENLAREL.LinearizationsNS;
-using RENLAREL.OntologyException;
 using RENLAREL.Search;
 using ProtoBuf;
 using ProtoBuf.Meta;
@@ -12,8 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using ICDTextAnalyzers;
-using RENLAREL.ANNs;
+using SearchableIndex.Lucene;
 
 
 namespace RENLAREL.NewIndex
@@ -1198,10 +1196,10 @@ namespace RENLAREL.NewIndex
                 _indexInfos.Add(baseixInfo);
 
 
-                ICDTextAnalyzers.TokensWithinText tokens = Analyzers.TokenizeWithTokenLocations(label, "icdanalyzer");
+                TokensWithinText tokens = Analyzers.TokenizeWithTokenLocations(label, "icdanalyzer");
 
                 List<TokenInfoWithLocation> locationAndNormalizedTokenNos = new List<TokenInfoWithLocation>();
-                foreach (ICDTextAnalyzers.TokenWithinText tt in tokens.TokensList)
+                foreach (TokenWithinText tt in tokens.TokensList)
                 {
                     bool tExists = SharedIndexRepo.ExistsBasicTokenInfo(tt.Token);
 

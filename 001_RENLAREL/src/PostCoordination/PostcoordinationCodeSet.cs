@@ -2,7 +2,6 @@ using RENLAREL.Base;
 using RENLAREL.ICD11;
 using RENLAREL.InMemory;
 using RENLAREL.LinearizationsNS;
-using RENLAREL.LogicalDefinition;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-using static ICDTextAnalyzers.ICDTextAnalyzers;
 
 namespace RENLAREL.PostCoordination;
 
