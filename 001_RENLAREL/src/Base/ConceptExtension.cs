@@ -470,7 +470,7 @@ namespace RENLAREL.Base
                                 return false;
                             }
 
-                            if (p.GetPropertTypeEnum() == PropertyTypeEnum.String)
+                            if (p.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
                             {
                                 string v2s = v2.StringValue.TheString;
                                 bool found = false;

@@ -23,7 +23,7 @@ namespace RENLAREL.Base
         /// Builds an ID of the form "_L_" + linId + "_" + propertyId, so lin "mms" with
         /// "codingNote" gives "_L_mms_codingNote".
         /// </summary>
-        public static string GetLinearizationSpecificPropertyId(string linId, string propertyId)
+        public static string GetLinearizationSpecificPropertyId(this string linId, string propertyId)
         {
             string linearizationSpecificPropertyID = "_L_" + linId + "_" + propertyId;
             return linearizationSpecificPropertyID;

@@ -249,7 +249,7 @@ namespace RENLAREL.ClaML
                     AddParent(TheOntology.GetConcept(theString) as ClaMLClassItem);
                 }
             }
-            if (processModifiers != ProcessModifiersEnum.NoModifierExpansion)
+            if (processModifiers != ProcessModifiersEnum.DontProcess)
             {
                 var modifiers = TheClass.Elements("ModifiedBy").ToList();
 

@@ -98,13 +98,13 @@ namespace RENLAREL.ClaML
 				var tmp1 = HttpHelper.GetWebFileToLocalFolderAsync("https://claml-files.example/icd10/claml/", cacheDir, zippedFileName, null);
 				// This blocks synchronously on the download.
 				var retStat = tmp1.Result;
-				if (retStat == HttpHelper.GetWebFileResult.FileRetrieved)
+				if (retStat == HttpHelper.GetWebFileResult.Success)
 				{
 					// The returned path assumes the download leaves the unzipped file under the
 					// stripped name in cacheDir.
 					return cacheDir + "/" + strippedFileName;
 				}
-				else if (retStat == HttpHelper.GetWebFileResult.FileNotFound)
+				else if (retStat == HttpHelper.GetWebFileResult.DoesNotExist)
 				{
 					throw new RENLARELException("Couldn't find the version " + zippedFileName);
 				}

@@ -320,7 +320,6 @@ namespace RENLAREL.History
                                 JProperty prop = (JProperty)kvp;
                                 string pname = prop.Name;
 
-                                JObject jobj = PropertyValues[p];
                                 JToken val = jobj.GetValue(pname);
 
                                 if (val == null)

@@ -59,7 +59,7 @@ namespace RENLAREL.History
             d.Add(childrenName, con.Children.OrderBy(p => p.URI).Select(p => p.URI));
 
 
-            var separator = new string[] { "@" };
+            var separator = new string[] { "\r\n" };
             d.Add(ancestorsName, con.AncestorsAsText().Split(separator, StringSplitOptions.RemoveEmptyEntries));
 
 
@@ -163,7 +163,7 @@ namespace RENLAREL.History
                         }
                     }
                 }
-                else if (p.GetPropertTypeEnum() == PropertyTypeEnum.String)
+                else if (p.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
                 {
                     var pv = con.GetPropertyValue(p.PropertyID);
                     if (pv != null && pv.StringValue.TheString != "")
@@ -212,7 +212,7 @@ namespace RENLAREL.History
                             dict.Add(p.PropertyID, list);
                     }
                 }
-                else if (p.GetPropertTypeEnum() == PropertyTypeEnum.String)
+                else if (p.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
                 {
                     var vals = con.GetPropertyValues(p.PropertyID);
                     if (vals.Any())
@@ -257,7 +257,7 @@ namespace RENLAREL.History
             serializer.Serialize(jw, remainingStuff);
             var mem = new MemoryStream(Encoding.UTF8.GetBytes(sb.ToString()));
 
-            uint compressed = Crc32.Crc32Algorithm.Compute(Encoding.UTF8.GetBytes(sb.ToString()));
+            uint compressed = Force.Crc32.Crc32Algorithm.Compute(Encoding.UTF8.GetBytes(sb.ToString()));
             res.TheHash = compressed;
             return res;
         }
@@ -298,7 +298,7 @@ namespace RENLAREL.History
                 var umbrellaDictionary = umbrellaDicts[umbrella]; //entry contains files for concept that has the same beginning as concept.URI
 
 
-                var res = con.JsonSerialize();
+                var res = con.JsonSerialize(lang);
 
                 //find the latest version of the concept stored in the archive
                 FileNameInfo latest = null;
@@ -462,7 +462,7 @@ namespace RENLAREL.History
 
         public static IEnumerable<FileNameInfo> GetVersions(string historyFolder, string uri)
         {
-            var folder = historyFolder + "\\" + GetSubFolder(uri);
+            var folder = historyFolder + "/" + GetSubFolder(uri);
             var fileName = GetFileNameHeader(uri);
             var folderContent = new DirectoryInfo(folder);
             // The wildcard prefix can also match other URIs that start with the same header, so
@@ -477,14 +477,14 @@ namespace RENLAREL.History
         {
             return GetVersions(historyFolder, con.URI);
         }
-        public static string GetVersionNameBefore(string historyFolder, string uri, string version)
+        public static string GetVersionNameBefore(this string historyFolder, string uri, string version)
         {
             return GetVersionNameBefore(historyFolder, uri, GetDateFromVersionString(version));
         }
         /// <summary>
         /// Returns the newest version strictly earlier than date; throws when none exists.
         /// </summary>
-        public static string GetVersionNameBefore(string historyFolder, string uri, DateTime date)
+        public static string GetVersionNameBefore(this string historyFolder, string uri, DateTime date)
         {
             var history = GetVersions(historyFolder, uri);
             foreach (var f in history)
@@ -492,14 +492,14 @@ namespace RENLAREL.History
                     return f.Version;
             throw new PreviousVersionDoesNotExistException("No previous version exists");
         }
-        public static string GetVersionNameAtOrBefore(string historyFolder, string uri, string version)
+        public static string GetVersionNameAtOrBefore(this string historyFolder, string uri, string version)
         {
             return GetVersionNameAtOrBefore(historyFolder, uri, GetDateFromVersionString(version));
         }
         /// <summary>
         /// Like GetVersionNameBefore but also accepts a version dated exactly at date.
         /// </summary>
-        public static string GetVersionNameAtOrBefore(string historyFolder, string uri, DateTime date)
+        public static string GetVersionNameAtOrBefore(this string historyFolder, string uri, DateTime date)
         {
             var history = GetVersions(historyFolder, uri);
             foreach (var f in history)
@@ -510,7 +510,7 @@ namespace RENLAREL.History
         /// <summary>
         /// Returns null rather than throwing when the concept has no archived version.
         /// </summary>
-        public static string GetLatestVersionName(string historyFolder, string uri)
+        public static string GetLatestVersionName(this string historyFolder, string uri)
         {
             var history = GetVersions(historyFolder, uri).ToList();
             if (history.Any())
@@ -520,7 +520,7 @@ namespace RENLAREL.History
         }
         private static string GetFileNameFor(string historyFolder, string uri, string version)
         {
-            var folder = historyFolder.TrimEnd('\\').TrimEnd('/') + "\\" + GetSubFolder(uri);
+            var folder = historyFolder.TrimEnd('\\').TrimEnd('/') + "/" + GetSubFolder(uri);
             var folderContent = new DirectoryInfo(folder);
             // Pattern matches the header, any hash and the given version; the exact Id and Version
             // check below removes prefix collisions.
@@ -529,9 +529,9 @@ namespace RENLAREL.History
             var resource = contents.Where(f => f.Id == uri).Where(f => f.Version == version).FirstOrDefault();
             if (resource == null)
                 return null;
-            return historyFolder + "\\" + GetSubFolder(uri) + "\\" + resource.FullName + ".json";
+            return historyFolder + "/" + GetSubFolder(uri) + "/" + resource.FullName + ".json";
         }
-        public static string GetJsonFor(string historyFolder, string uri, string version)
+        public static string GetJsonFor(this string historyFolder, string uri, string version)
         {
             var filename = GetFileNameFor(historyFolder, uri, version);
             if (filename == null) return null;
@@ -541,7 +541,7 @@ namespace RENLAREL.History
         /// Resolves the version in effect at the given one, since an unchanged concept has no file
         /// of its own for that version.
         /// </summary>
-        public static string GetTitleFor(string historyFolder, string uri, string version)
+        public static string GetTitleFor(this string historyFolder, string uri, string version)
         {
             var latestReallyExisingVersion = GetVersionNameAtOrBefore(historyFolder, uri, version);
 

@@ -79,7 +79,7 @@ public static class IndexEnumerationExtensions
             // A block, or a concept with an unset class kind, that has a residual unspecified: its
             // non-title index terms are also attached to the residual, and all of its terms go to
             // the block itself.
-            if (inmms is not null && (inmms.TheClassKind is ClassKind.Block || inmms.TheClassKind is ClassKind.NotSet))
+            if (inmms is not null && (inmms.TheClassKind is ClassKind.Block || inmms.TheClassKind is ClassKind.NotApplicable))
             {
                 if (inmms.ResidualUnspecified is not null)
                 {
@@ -627,7 +627,7 @@ public static class IndexEnumerationExtensions
     public static HashSet<TermType> _propertiesToBeUsedInVirtualIndex = new()
     {
         TermType.Title,
-        TermType.TitleTitle,
-        TermType.TitleLongDefinition,
+        TermType.TitleOfOtherEntity,
+        TermType.FullySpecifiedName,
     };
 }

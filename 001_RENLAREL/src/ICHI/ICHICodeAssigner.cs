@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using RENLAREL.Base;
 using RENLAREL.ICD11;
 using RENLAREL.LinearizationsNS;
+using RENLAREL.PostCoordination;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -203,7 +203,7 @@ namespace RENLAREL.InMemory
 				// With exactly one existing value, Concept and Term values update the stored
 				// object in place. String values replace the whole list. More than one stored
 				// value is only logged and nothing changes.
-				case PropertyCardinalities.SingleSingle:
+				case PropertyCardinalities.Single:
 					if (_propertyValueDictionary.HasProperty(ip.PropertyID))
 					{
 						if (_propertyValueDictionary.GetPropertyValueList(ip.PropertyID).Count() == 1)
@@ -212,7 +212,7 @@ namespace RENLAREL.InMemory
 								_propertyValueDictionary.GetPropertyValueList(ip.PropertyID).First().ConceptValueId = pVal.ConceptValueId;
 							else if (ip.GetPropertTypeEnum() == PropertyTypeEnum.Term)
 								_propertyValueDictionary.GetPropertyValueList(ip.PropertyID).First().TermValue = pVal.TermValue;
-							else if (ip.GetPropertTypeEnum() == PropertyTypeEnum.String)
+							else if (ip.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
 							{
 								_propertyValueDictionary.RemoveAllPropertiesOf(ip.PropertyID);
 								_propertyValueDictionary.AddPropertyValue(pVal);

@@ -1156,7 +1156,7 @@ namespace RENLAREL.InMemory
 
         public string? GetPreferredTerm(Language lang, GetPropertyValuesDelegate? pvDelegate)
         {
-            var ret = GetPropertyValue("Title", lang, pvDelegate);
+            var ret = this.GetPropertyValue("Title", lang, pvDelegate);
             if (ret != null && ret.TermValue != null)
             {
                 return ret.TermValue.Label;
@@ -1692,7 +1692,7 @@ namespace RENLAREL.InMemory
                 }
             }
 
-            return GetLinearizationSpecificPropertyValue("CodingNote", lang)?.TermValue?.Label;
+            return this.GetLinearizationSpecificPropertyValue("CodingNote", lang)?.TermValue?.Label;
         }
 
         /// <summary>

@@ -69,7 +69,7 @@ namespace RENLAREL.InMemory
     {
       PropertyTypeEnum.Term => TermValue.Id + "/" + TheProperty.PropertyID,
       PropertyTypeEnum.Concept => (TheConceptId + "@" + ConceptValueId + "@" + TheProperty.PropertyID).GetMd5Hash(),
-      PropertyTypeEnum.String => (TheProperty.PropertyID + ":" + StringValue.TheString).GetMd5Hash(),
+      PropertyTypeEnum.SimpleString => (TheProperty.PropertyID + ":" + StringValue.TheString).GetMd5Hash(),
       _ => throw new RENLARELException("Not allowed property value type")
     };
 
@@ -98,7 +98,7 @@ namespace RENLAREL.InMemory
     {
       get => TheProperty.GetPropertTypeEnum() switch
       {
-        PropertyTypeEnum.String => StringValue,
+        PropertyTypeEnum.SimpleString => StringValue,
         PropertyTypeEnum.Term => TermValue,
         PropertyTypeEnum.Concept => _theOntology.GetConcept(ConceptValueId),
         _ => throw new RENLARELException("The property value should be in one of the types")
@@ -110,7 +110,7 @@ namespace RENLAREL.InMemory
 
         switch (TheProperty.GetPropertTypeEnum())
         {
-          case PropertyTypeEnum.String:
+          case PropertyTypeEnum.SimpleString:
             _val = (uint)_theOntology.StringHolder.PushString(((ISimpleString)value).TheString);
             break;
           case PropertyTypeEnum.Term:
@@ -125,7 +125,7 @@ namespace RENLAREL.InMemory
 
     public string TheHash => TheProperty.GetPropertTypeEnum() switch
     {
-      PropertyTypeEnum.String => StringValue.TheString.GetMd5Hash(),
+      PropertyTypeEnum.SimpleString => StringValue.TheString.GetMd5Hash(),
       PropertyTypeEnum.Term => (TermValue.TheLanguage?.ToString() + ":" + TermValue.Label).GetMd5Hash(),
       PropertyTypeEnum.Concept => ConceptValueId.GetMd5Hash(),
       _ => throw new RENLARELException("Not allowed property type:" + TheProperty.PropertyType?.ToString())
@@ -136,7 +136,7 @@ namespace RENLAREL.InMemory
       // Returns null for any property that is not of the String type.
       get=> TheProperty.GetPropertTypeEnum() switch
       { 
-        PropertyTypeEnum.String => new InMemorySimpleString(_theOntology.StringHolder.GetString((uint)_val)),
+        PropertyTypeEnum.SimpleString => new InMemorySimpleString(_theOntology.StringHolder.GetString((uint)_val)),
         _ => null
       };
       set

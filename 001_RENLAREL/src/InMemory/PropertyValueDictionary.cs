@@ -164,7 +164,7 @@ public class PropertyValueDictionary
                     deprecated = stringArray[5] == "1";
                 }
 
-                InMemoryTerm term = new InMemoryTerm(Language.GetLanguage(lang), label, id2, theOntology.StringHolder, h, alt, isTerm: true);
+                InMemoryTerm term = new InMemoryTerm(Language.GetLanguage(lang), label, id2, theOntology.StringHolder, h, alt, simplify: true);
                 term.Deprecated = deprecated;
                 pv.TermValue = term;
             }

@@ -102,7 +102,7 @@ namespace RENLAREL.InMemory
                 var label="";
                 // AncestorsDistinct is walked in reverse so that the top-most ancestor comes
                 // first.
-                foreach (var concept in this.AncestorsDistinct().Reverse())
+                foreach (PseudoLinearizationConcept concept in this.AncestorsDistinct().Reverse())
                     label += concept.Rank.ToString("00") + ".";
                     // The indentation is misleading: this line runs once after the loop, not once
                     // per ancestor.

@@ -267,7 +267,7 @@ namespace RENLAREL.InMemory
                     return Helper.GetMd5Hash(TheConceptId + "@" + ConceptValueId + "@" + TheProperty.PropertyID);
                 }
 
-                if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.StringProperty)
+                if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
                 {
                     return Helper.GetMd5Hash(TheProperty.PropertyID + ":" + StringValue.TheString);
                 }
@@ -290,7 +290,7 @@ namespace RENLAREL.InMemory
 
             get
             {
-                if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.StringProperty)
+                if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
                 {
                     return StringValue;
                 }
@@ -316,7 +316,7 @@ namespace RENLAREL.InMemory
                     throw new RENLARELException("The property value does not match property type");
                 }
 
-                if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.StringProperty)
+                if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
                 {
                     // Strings are kept as the bare string, not the ISimpleString wrapper;
                     // StringValue builds a new wrapper on every read.
@@ -348,7 +348,7 @@ namespace RENLAREL.InMemory
         {
             get
             {
-                if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.StringProperty)
+                if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
                 {
                     return Helper.GetMd5Hash(StringValue.TheString);
                 }
@@ -378,7 +378,7 @@ namespace RENLAREL.InMemory
         {
             get
             {
-                if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.StringProperty)
+                if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
                 {
                     // The cast throws if _value holds something other than a string, for instance
                     // a term left from a raw string-bypass path.

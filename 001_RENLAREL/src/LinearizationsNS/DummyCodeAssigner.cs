@@ -17,7 +17,7 @@ namespace RENLAREL.LinearizationsNS
     {
         public void GenerateAllCodes(ILinearization lin)
         {
-            foreach (var c in lin.TraversableConcepts())
+            foreach (ILinearizationConcept c in lin.TraversableConcepts())
             {
                 var newCode = GenerateCode(c);
                 c.SetCode(newCode);

@@ -966,7 +966,7 @@ namespace RENLAREL.LinearizationsNS
     /// 
     /// </summary>
     public static IEnumerable<ILinearizableConcept> TraversePseudoLinearization(this ILinearizableOntology ont,
-                                                                                string linearizationId, PseudoLinearizationTypeEnum plpType,                       
+                                                                                string linearizationId, PseudoLinearizationTypeEnum plpType = PseudoLinearizationTypeEnum.BasedOnDeclaredLinearizationParents,
                                                                                 Dictionary<ILinearizableConcept,IEnumerable<ILinearizableConcept>>? cache=null,
                                                                                 bool includeNonLinRoot=true)
     {

@@ -45,7 +45,7 @@ namespace RENLAREL.LinearizationsNS
             // previous run.
             XCodeGenerator.Instance.Reset();
 
-            foreach (var c in lin.TraversableConcepts())
+            foreach (ILinearizationConcept c in lin.TraversableConcepts())
             {
                 var newCode = GenerateCode(c);
                 c.SetCode(newCode);

@@ -24,6 +24,26 @@ namespace RENLAREL.LinearizationsNS
         }
 
 
+        /// <summary>
+        /// The descendants of a linearization concept, adopted children included, each with
+        /// whether it is reached through adoption; with includeFoundationDescendants also the
+        /// linearization concepts of its foundation descendants.
+        /// </summary>
+        public static IEnumerable<(ILinearizationConcept, bool)> LinearizationDescendants(this ILinearizationConcept con, bool includeFoundationDescendants)
+        {
+            var seen = new HashSet<ILinearizationConcept>();
+            foreach (var ti in TraverseRecursive(new LinearizationTraverseInfo(con, false, 0), false))
+                if (seen.Add(ti.TheConcept))
+                    yield return (ti.TheConcept, ti.IsAdopted);
+            if (includeFoundationDescendants)
+                foreach (var d in con.TheConcept.TraverseDescendants())
+                {
+                    var l = con.TheLinearization.GetLinearizationConcept(d.ConceptID);
+                    if (l != null && l != con && seen.Add(l))
+                        yield return (l, false);
+                }
+        }
+
         private static IEnumerable<LinearizationTraverseInfo> TraverseRecursive(LinearizationTraverseInfo ti, bool suppressDeepGroupings)
         {
             foreach (ILinearizationConcept c in ti.TheConcept.Children)

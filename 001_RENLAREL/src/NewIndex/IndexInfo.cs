@@ -135,7 +135,7 @@ namespace RENLAREL.NewIndex
         /// </summary>
         public int[] GetAncestors(SingleIndex index, SharedIndexRepository sharedRepo)
         {
-            if (TermType(sharedRepo) == RENLAREL.NewIndex.TermType.IndexTerm)
+            if (TermType(sharedRepo) == RENLAREL.NewIndex.TermType.Title)
             {
                 if (_ancestors == null)
                 {
@@ -170,7 +170,7 @@ namespace RENLAREL.NewIndex
         /// </summary>
         public bool IsTitle(SharedIndexRepository sharedRepo)
         {
-            return TermType(sharedRepo) == RENLAREL.NewIndex.TermType.IndexTerm && !(Type(sharedRepo) == PropertyValueTypeEnum.UnderShoreLine);
+            return TermType(sharedRepo) == RENLAREL.NewIndex.TermType.Title && !(Type(sharedRepo) == PropertyValueTypeEnum.UnderShoreLine);
         }
 
         virtual public PropertyValueTypeEnum Type(SharedIndexRepository sharedRepo)

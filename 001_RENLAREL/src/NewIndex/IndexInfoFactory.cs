@@ -64,7 +64,7 @@ public class IndexInfoFactory {
             if (ah.ContainsAbbreviation && !this.IsAbbreviationAStopWord(ah)) {
                 yield return InnerCreateIndexInfo(
                     label + "@ABBRV@",
-                    termType == TermType.Preferred ? TermType.Synonym : termType,
+                    termType == TermType.Title ? TermType.Synonym : termType,
                     foundationURI,
                     ancestors);
             }
@@ -96,7 +96,7 @@ public class IndexInfoFactory {
         };
         // Only preferred terms carry ancestors; other entries reach them through their title
         // entry.
-        if (termType == TermType.Preferred) {
+        if (termType == TermType.Title) {
             IR.SetAncestors(ancestors.Select(a => a.URI));
         }
         return IR;
@@ -167,7 +167,7 @@ public class IndexInfoFactory {
             if (ah.ContainsAbbreviation && !this.IsAbbreviationAStopWord(ah)) {
                 yield return InnerCreateIndexInfoLinearization(label + "@ABBRV@",
                     type,
-                    termType == TermType.Preferred ? TermType.Synonym : termType,
+                    termType == TermType.Title ? TermType.Synonym : termType,
                     termId,
                     linearizationURI,
                     foundationURI,
@@ -220,7 +220,7 @@ public class IndexInfoFactory {
         }
 
 
-        if (IRlin.TermType(SharedIndexRepository) == TermType.Preferred) {
+        if (IRlin.TermType(SharedIndexRepository) == TermType.Title) {
             IRlin.SetAncestors(ancestors.Select(a => a.URI));
             // Foundation ancestors are optional; when null, GetFoundationAncestors returns an
             // empty array.

@@ -160,7 +160,7 @@ public class IndexInfoLinearization : IndexInfo, ILinearizationSupportingIndexIn
     /// title entry.
     /// </summary>
     public int[] GetFoundationAncestors(SingleIndex index, SharedIndexRepository sharedRepo) {
-        if (TermType(sharedRepo) == TermType.Preferred) {
+        if (TermType(sharedRepo) == RENLAREL.NewIndex.TermType.Title) {
             if (_foundationAncestors == null) {
                 return [];
             } else {

@@ -30,8 +30,8 @@ namespace RENLAREL.NewIndex {
         /// through that property alter the default for every query.
         /// </summary>
         public static HashSet<TermType> DefaultPropertiesToBeSearched = new HashSet<TermType> {
-            TermType.Coding, TermType.ExactMatch, TermType.Exclusion,
-            TermType.ExclusionCodeOnly, TermType.Inclusion, TermType.KeywordSynonym
+            TermType.TitleOfOtherEntity, TermType.Title, TermType.Exclusion,
+            TermType.Exclusion, TermType.NarrowerTerm, TermType.Synonym
         };
 
         // Constructor #1 

@@ -190,7 +190,7 @@ namespace RENLAREL.NewIndex
                         // In a linearization, only groups whose residual state is LeafNode can
                         // become parents for later entities. The first entity registered under a
                         // given URI number is kept.
-                        if (lsixinfo.ResidualState(_theIndex.SharedIndexRepo) == ResidualStateEnum.LeafNode && !landingEntities.ContainsKey(lsixinfo.LinearizationUriNo(_theIndex.SharedIndexRepo)))
+                        if (lsixinfo.ResidualState(_theIndex.SharedIndexRepo) == ResidualState.Plain && !landingEntities.ContainsKey(lsixinfo.LinearizationUriNo(_theIndex.SharedIndexRepo)))
                         {
                             landingEntities.Add(lsixinfo.LinearizationUriNo(_theIndex.SharedIndexRepo), nextEntity);
                         }
@@ -324,7 +324,7 @@ namespace RENLAREL.NewIndex
                     if (psq.HighlightingEnabled)
                     {
                         // titles can be not highlithed 
-                        if (firstIndexInfoWithScoreIndexInfo.TermType(_theIndex.SharedIndexRepo) == TermType.Label)
+                        if (firstIndexInfoWithScoreIndexInfo.TermType(_theIndex.SharedIndexRepo) == TermType.Title)
                         {
                             destinationEntity.Title = firstIndexInfoWithScoreIndexInfo.GetHighlightedLabel(psq.NormalizedTokenNos, psq.WordBeingEdited, conf.HIGHLIGHT_START, conf.HIGHLIGHT_END, conf.SECONDARY_HIGHLIGHT_START, conf.SECONDARY_HIGHLIGHT_END, lang, _theIndex.SharedIndexRepo);
                         }
@@ -396,7 +396,7 @@ namespace RENLAREL.NewIndex
                     if (psq.HighlightingEnabled)
                     {
                         //titles can be not highlithed 
-                        if (firstIndexInfoWithScoreIndexInfo.TermType(_theIndex.SharedIndexRepo) == TermType.Label)
+                        if (firstIndexInfoWithScoreIndexInfo.TermType(_theIndex.SharedIndexRepo) == TermType.Title)
                         {
                             destinationEntity.Title = firstIndexInfoWithScoreIndexInfo.GetHighlightedLabel(psq.NormalizedTokenNos, psq.WordBeingEdited, conf.HIGHLIGHT_START, conf.HIGHLIGHT_END, conf.SECONDARY_HIGHLIGHT_START, conf.SECONDARY_HIGHLIGHT_END, lang, _theIndex.SharedIndexRepo);
                         }
@@ -432,7 +432,7 @@ namespace RENLAREL.NewIndex
                 }
                 // TitleIsTopScore is set when the first hit is a label. Hits below the shoreline
                 // are left out here.
-                if(firstIndexInfoWithScoreIndexInfo.TermType(_theIndex.SharedIndexRepo) == TermType.Label && firstIndexInfoWithScoreIndexInfo.Type(_theIndex.SharedIndexRepo) != PropertyValueTypeEnum.UnderShoreLine)
+                if(firstIndexInfoWithScoreIndexInfo.TermType(_theIndex.SharedIndexRepo) == TermType.Title && firstIndexInfoWithScoreIndexInfo.Type(_theIndex.SharedIndexRepo) != PropertyValueTypeEnum.UnderShoreLine)
                 {
                     destinationEntity.TitleIsTopScore = true;
                 }
@@ -460,7 +460,7 @@ namespace RENLAREL.NewIndex
                         destinationEntity.Title = vi.GetTitle(_theIndex, _theIndex.SharedIndexRepo);
                     }
                     destinationEntity.EntityType = EntityTypeEnum.PostCoordinationCombination;
-                    if (vi.StemEnityIndeexInfo(_theIndex.SharedIndexRepo).TermType(_theIndex.SharedIndexRepo) == TermType.Label)
+                    if (vi.StemEnityIndeexInfo(_theIndex.SharedIndexRepo).TermType(_theIndex.SharedIndexRepo) == TermType.Title)
                     {
                         destinationEntity.TitleIsTopScore = true;
                     }

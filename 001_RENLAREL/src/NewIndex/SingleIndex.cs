@@ -1187,7 +1187,7 @@ namespace RENLAREL.NewIndex
                     }
                 }
 
-                if (baseixInfo.TermType(SharedIndexRepo) == PropertyValueTypeEnum.Title)
+                if (baseixInfo.TermType(SharedIndexRepo) == TermType.Title)
                 {
                     // Each concept may have only one title. A second title for the same
                     // UniqueConceptId makes Dictionary.Add throw.
@@ -1412,7 +1412,7 @@ namespace RENLAREL.NewIndex
 
             foreach (IndexInfo ixInfo in _indexInfos.Where(iinfo => iinfo != null))
             {
-                if (ixInfo.TermType(SharedIndexRepo) != PropertyValueTypeEnum.Title)
+                if (ixInfo.TermType(SharedIndexRepo) != TermType.Title)
                 {
                     if (_titleIxInfos.TryGetValue(ixInfo.UniqueConceptId(SharedIndexRepo), out int nind))
                     {

@@ -108,7 +108,7 @@ namespace RENLAREL.NewIndex
         /// </summary>
         public static bool IsTitle(this IVirtualIndex vi, SharedIndexRepository sharedRepo)
         {
-            if (vi.StemEnityIndeexInfo(sharedRepo).TermType(sharedRepo) == TermTypeEnum.NonPreferredTerm && !vi.PcEntitiesListOfIndexInfos(sharedRepo).Where(pceixi => pceixi.TermType(sharedRepo) != TermTypeEnum.NonPreferredTerm).Any())
+            if (vi.StemEnityIndeexInfo(sharedRepo).TermType(sharedRepo) == TermType.Synonym && !vi.PcEntitiesListOfIndexInfos(sharedRepo).Where(pceixi => pceixi.TermType(sharedRepo) != TermType.Synonym).Any())
                 return true;
             return false;
         }
@@ -354,7 +354,7 @@ namespace RENLAREL.NewIndex
             string highlightStart, string highlightEnd, string secondaryHighlightStart, string secondaryHighlightEnd, SingleIndex theIndex, SharedIndexRepository sharedRepo, bool medicalCodingSearch)
         {
             var builder = new StringBuilder();
-            if (vi.StemEnityIndeexInfo(sharedRepo).TermType(sharedRepo) == TermTypeEnum.NonPreferredTerm)
+            if (vi.StemEnityIndeexInfo(sharedRepo).TermType(sharedRepo) == TermType.Synonym)
                 builder.Append(vi.StemEnityIndeexInfo(sharedRepo).GetHighlightedLabel(tokensNosToBeHighlighted, wordBeingEdited, highlightStart,
                     highlightEnd, secondaryHighlightStart, secondaryHighlightEnd, lang, sharedRepo));
             else if (vi.GetTitleIndexInfoNo(theIndex) >= 0)
@@ -369,7 +369,7 @@ namespace RENLAREL.NewIndex
             {
                 var pcInfoLin = theIndex.GetLinIndexInfoFromSharedIndexInfoNo(pcInfo);
 
-                if (pcInfoLin.TermType(sharedRepo) == TermTypeEnum.NonPreferredTerm)
+                if (pcInfoLin.TermType(sharedRepo) == TermType.Synonym)
                     builder.Append(
                         $" [{pcInfoLin.GetHighlightedLabel(tokensNosToBeHighlighted, wordBeingEdited, highlightStart, highlightEnd, secondaryHighlightStart, secondaryHighlightEnd, lang, sharedRepo)}]");
                 else if (pcInfoLin.TitleIndexInfoNo >= 0)

@@ -345,8 +345,8 @@ public class PostcoordinationCodeSet
                         // A definition counts only when it has no precoordinated parent or that
                         // parent is above this concept in the linearization.
                         if (parent.TheLogicalDefinition.PrecoordinatedParent == null || (parent.TheLogicalDefinition.PrecoordinatedParent != null
-                        && (parent.LinParent(TheLinearization.LinearizationID) == parent.TheLogicalDefinition.PrecoordinatedParent
-                        || parent.PseudoLinearizationAncestors(TheLinearization.LinearizationID, PseudoLinearizationTypeEnum.BasedOnFoundationParents).Contains(parent.TheLogicalDefinition.PrecoordinatedParent))))
+                        && (((ILinearizableConcept)parent).LinParent(TheLinearization.LinearizationID) == parent.TheLogicalDefinition.PrecoordinatedParent
+                        || ((ILinearizableConcept)parent).PseudoLinearizationAncestors(TheLinearization.LinearizationID, PseudoLinearizationTypeEnum.BasedOnFoundationParents).Contains(parent.TheLogicalDefinition.PrecoordinatedParent))))
                         {
                             foreach (var propertyValue in
 
@@ -377,7 +377,7 @@ public class PostcoordinationCodeSet
                             }
                         }
                     }
-                    parent = (ILogicallyDefinedConcept)parent.PseudoLinearizationParent(TheLinearization.LinearizationID, PseudoLinearizationTypeEnum.BasedOnFoundationParents);
+                    parent = (ILogicallyDefinedConcept)((ILinearizableConcept)parent).PseudoLinearizationParent(TheLinearization.LinearizationID, PseudoLinearizationTypeEnum.BasedOnFoundationParents);
                 }
             }
             else
@@ -1086,7 +1086,7 @@ public class PostcoordinationCodeSet
             var stem = (IPostcoordinatableLinearizationConcept?)TheLinearization.GetConcept(stemId);
             if (stem != null) { return stem; }
 
-            return (IPostcoordinatableLinearizationConcept)TheOntology.GetConcept(stemId).GetCodableLinearizationProjectionEntity(TheLinearization.LinearizationID, false);
+            return (IPostcoordinatableLinearizationConcept)((ILinearizableConcept)TheOntology.GetConcept(stemId)).GetCodableLinearizationProjectionEntity(TheLinearization.LinearizationID, false);
         }
     }
 

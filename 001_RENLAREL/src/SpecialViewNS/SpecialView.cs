@@ -111,7 +111,7 @@ namespace RENLAREL.SpecialViewNS
             {
                 // Residual concepts are added after this traversal is built, so residuals of
                 // residuals never appear; Add throws if a residual id is already in the view.
-                foreach (var c in this.TraversableConcepts()) //all concepts in sv are included, filter them to avoid residual of residuals
+                foreach (SpecialViewConcept c in this.TraversableConcepts()) //all concepts in sv are included, filter them to avoid residual of residuals
                 {
                     if (c.TheLinearizationConcept != null)
                     {

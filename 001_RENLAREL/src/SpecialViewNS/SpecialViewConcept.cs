@@ -118,7 +118,6 @@ namespace RENLAREL.SpecialViewNS
 
         public bool RetiredOrObsolete => TheConcept.RetiredOrObsolete;
 
-        public string TheHash { get { return TheConcept.TheHash; } }
 
         public IOntology TheOntology => this.TheSpecialView;
 

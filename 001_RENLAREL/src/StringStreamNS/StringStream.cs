@@ -154,8 +154,7 @@ namespace RENLAREL.StringStreamNS
             // afterwards is not where the string ended.
             StreamReader sr = new StreamReader(_theStream, _theEncoding);
             StringBuilder sb = new ();
-            Span<char> chs = new Span<char>();
-            chs = stackalloc char[1];
+            Span<char> chs = stackalloc char[1];
             // Offsets are byte positions, so this seek lands on a character boundary only for
             // handles returned by PushString.
             _theStream.Seek((long)val, SeekOrigin.Begin);

@@ -74,7 +74,7 @@ public class TranslationInMemoryPropertyValue : IPropertyValue
                 return (TheConceptId + "@" + ConceptValueId + "@" + TheProperty.PropertyID).GetMd5Hash();
             }
 
-            if(TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.Simple)
+            if(TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
             {
                 // Two values of the same property with the same text get the same id, so
                 // duplicates collapse to one contribution.
@@ -103,7 +103,7 @@ public class TranslationInMemoryPropertyValue : IPropertyValue
     {
         get
         {
-            if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.Simple)
+            if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
             {
                 return StringValue;
             }
@@ -124,7 +124,7 @@ public class TranslationInMemoryPropertyValue : IPropertyValue
         }
         set
         {
-            if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.Simple)
+            if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
             {
                 _stringValue = (ISimpleString)value;
             }
@@ -155,7 +155,7 @@ public class TranslationInMemoryPropertyValue : IPropertyValue
     {
         get
         {
-            if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.Simple)
+            if (TheProperty.GetPropertTypeEnum() == PropertyTypeEnum.SimpleString)
             {
                 return StringValue.TheString.GetMd5Hash();
             }

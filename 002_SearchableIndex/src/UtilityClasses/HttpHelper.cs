@@ -9,7 +9,7 @@ namespace UtilityClasses
 {
   public static class HttpHelper
   {
-      public static async Task<GetWebFileResult> GetWebFileToLocalFolderAsync(string webFolder, string localCacheFolder, string fileName, HttpClient httpClient = null)
+      public static async Task<GetWebFileResult> GetWebFileToLocalFolderAsync(string webFolder, string localCacheFolder, string fileName, HttpClient httpClient = null, string localFileName = null)
       {
           string webFile = webFolder + fileName;
           if (localCacheFolder == null)
@@ -18,7 +18,7 @@ namespace UtilityClasses
               throw new ArgumentNullException(nameof(fileName));
           if (!localCacheFolder.EndsWith("\\") && !localCacheFolder.EndsWith("/"))
               localCacheFolder = localCacheFolder + "/";
-          string localFile = localCacheFolder + fileName;
+          string localFile = localCacheFolder + (localFileName ?? fileName);
           bool myHttpClient = false;
           try
           {
