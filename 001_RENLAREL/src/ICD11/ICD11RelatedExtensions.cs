@@ -50,7 +50,7 @@ namespace RENLAREL.ICD11
         public static bool IsUnspecifiedResidualSupressed(this ILinearizableConcept con) => IsSet(con, SuppressUnspecifiedResidualProperty);
 
         private static bool IsSet(IConcept con, string propertyId) =>
-            string.Equals(con.GetPropertyValue(propertyId)?.StringValue?.TheString, "true", StringComparison.OrdinalIgnoreCase);
+            con.TheOntology.GetProperty(propertyId) != null && string.Equals(con.GetPropertyValue(propertyId)?.StringValue?.TheString, "true", StringComparison.OrdinalIgnoreCase);
 
         public static string OtherResidualTextEN(this ILinearizableConcept con) =>
             DefaultResidualTranslations.GetDefaultOtherSpecified(Language.EN, con.GetPreferredTerm(Language.EN));

@@ -362,6 +362,7 @@ namespace RENLAREL.InMemory
             // Codes are assigned last, once the hierarchy, residuals and split axes are all in
             // place. CodeAssigner has to be set before this call.
             this.CodeAssigner.GenerateAllCodes(this);
+            FillCodeToLinearizationConcept();
             Serilog.Log.Information("Setting linearization codes and generating residuals ended for:" + LinearizationID);
             // This is set only at the very end, so AllConcepts caches its list only on calls made
             // after a full initialization.
