@@ -1,6 +1,8 @@
 using RENLAREL.Base;
 using RENLAREL.InMemory;
 using RENLAREL.LinearizationsNS;
+using RENLAREL.NewIndex;
+using RENLAREL.Search;
 using Tests.Helpers;
 using Xunit.Abstractions;
 
@@ -16,8 +18,15 @@ namespace Tests.RENLAREL
         {
             var ont = SmallOntology.Build();
             var lin = SmallOntology.Linearize(ont);
-            foreach (ILinearizationConcept c in lin.TraversableConcepts())
-                _out.WriteLine($"{new string(' ', c.Depth())}{c.TheCode} [{c.TheClassKind}] {c.ConceptID} {c.GetPreferredTerm(Language.EN)} {c.URI}");
+            var repo = SmallIndex.BuildSaveAndLoad(ont, out _);
+            var index = repo.GetIndexByVersionAndLinId("2024-01", "MMS");
+            foreach (var q in new[] { "kidney pain", "renal", "kidney tu", "pneumonia", "lung infection" })
+            {
+                var r = index.Search(q, includeLikelyKeywordResult: true);
+                _out.WriteLine($"Q {q}: error={r.Error} {r.ErrorMessage} words={string.Join(",", r.Words.Select(w => w.Label))}");
+                foreach (var e in r.DestinationEntities)
+                    _out.WriteLine($"   {e.TheCode} {e.Title} {e.Score}");
+            }
         }
     }
 }
