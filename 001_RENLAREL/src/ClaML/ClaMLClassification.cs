@@ -85,6 +85,9 @@ namespace RENLAREL.ClaML
 			LoadToMemory(ClaMLXdoc, processModifiers);
 		}
 
+		/// <summary>Where a cloud_ classification file is downloaded from.</summary>
+		public static string CloudFolderUrl { get; set; } = "https://claml-files.example/icd10/claml/";
+
 		private string GetFileFromCloud(string classificationFileName, string cacheDir)
 		{
 			if (cacheDir == null)
@@ -95,7 +98,7 @@ namespace RENLAREL.ClaML
 			string strippedFileName = classificationFileName.Substring("cloud_".Length);
 
 			string zippedFileName = strippedFileName + ".zip";
-				var tmp1 = HttpHelper.GetWebFileToLocalFolderAsync("https://claml-files.example/icd10/claml/", cacheDir, zippedFileName, null);
+				var tmp1 = HttpHelper.GetWebFileToLocalFolderAsync(CloudFolderUrl, cacheDir, zippedFileName, null);
 				// This blocks synchronously on the download.
 				var retStat = tmp1.Result;
 				if (retStat == HttpHelper.GetWebFileResult.Success)

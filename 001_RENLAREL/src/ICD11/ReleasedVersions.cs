@@ -23,6 +23,9 @@ namespace RENLAREL.ICD11
 
         private static List<VersionInfo> _defaultVersionInfosList;
 
+        /// <summary>Where the versions file is downloaded from.</summary>
+        public static string VersionsFileFolderUrl { get; set; } = "https://icdcdn.who.int/customversions/";
+
         public static List<VersionInfo> DefaultVersionInfos
         {
             get { return _defaultVersionInfosList; }
@@ -161,7 +164,7 @@ namespace RENLAREL.ICD11
                     return result;
             }
             // Downloads into the shared temp file name, overwriting any cached copy.
-            var r = await HttpHelper.GetWebFileToLocalFolderAsync("https://icdcdn.who.int/customversions/", Path.GetTempPath(), fn);
+            var r = await HttpHelper.GetWebFileToLocalFolderAsync(VersionsFileFolderUrl, Path.GetTempPath(), fn);
             if (r == HttpHelper.GetWebFileResult.Success)
             {
                 // Returns null when nothing matches or the downloaded file fails to parse.
@@ -178,7 +181,7 @@ namespace RENLAREL.ICD11
             // Downloads to a unique name first so a partial download never replaces the shared
             // cached file.
             string localfn = $"versions-{VERSIONFILE_VERSION}-{guid}.txt";
-            var r = await HttpHelper.GetWebFileToLocalFolderAsync("https://icdcdn.who.int/customversions/", Path.GetTempPath(), fn, null, localfn);
+            var r = await HttpHelper.GetWebFileToLocalFolderAsync(VersionsFileFolderUrl, Path.GetTempPath(), fn, null, localfn);
             var filePath = Path.Combine(Path.GetTempPath(), localfn);
             if (r == HttpHelper.GetWebFileResult.Success)
             {
@@ -186,7 +189,7 @@ namespace RENLAREL.ICD11
                 // _defaultVersionInfosList do not take it.
                 using (_lockObject.EnterScope())
                 {
-                    versionInfos = File.ReadAllLines(filePath);
+                    versionInfos = File.ReadAllLines(filePath).Where(l => !l.StartsWith("//")).ToArray();
                     _defaultVersionInfosList = ParseReleasedVersions(versionInfos);
                     File.Copy(filePath, Path.Combine(Path.GetTempPath(), fn), true);
                 }

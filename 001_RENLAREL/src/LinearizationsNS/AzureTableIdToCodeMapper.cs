@@ -350,17 +350,16 @@ namespace RENLAREL.LinearizationsNS
             }
             string partitionKey = GetPartionKey();
             string rowKeyPrefixWithoutTick = GetRowKeyWithoutTickSuffix(lcon);
-            // This range is wider than the one in GetCodeForAsync, because the upper bound is
-            // prefix + "z" and it has no "_" separator. Take(1) still returns the lowest row key,
-            // which is the latest row for this concept when no longer id shares the prefix.
+            // The same range as in GetCodeForAsync: the "_" separator keeps out a longer id that
+            // shares the prefix. Take(1) returns the lowest row key, the latest row.
             TableQuery<IdToCodeMapEntity> getLatestQuery = new TableQuery<IdToCodeMapEntity>().Where(
                 TableQuery.CombineFilters(
                     TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, partitionKey), "and",
                     TableQuery.CombineFilters(
-                        TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.GreaterThan, rowKeyPrefixWithoutTick)
+                        TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.GreaterThan, rowKeyPrefixWithoutTick + "_")
                         , "and"
                         , TableQuery.GenerateFilterCondition(
-                            "RowKey", QueryComparisons.LessThan, rowKeyPrefixWithoutTick + "z")))).Take(1); //Because it is sorted descending, we select only the topmost one.
+                            "RowKey", QueryComparisons.LessThan, rowKeyPrefixWithoutTick + "_9")))).Take(1); //Because it is sorted descending, we select only the topmost one.
 
             IdToCodeMapEntity entity = new IdToCodeMapEntity
             {
@@ -755,7 +754,7 @@ namespace RENLAREL.LinearizationsNS
                 HashSet<string> unreleasedCodesFromDb = await ReadUsedCodesAsync().ConfigureAwait(false);
                 // The X-code generator is reset with every code used or released, so new X
                 // suggestions avoid all of them.
-                IEnumerable<string> used = unreleasedCodesFromDb.Union(_releasedCodes);
+                IEnumerable<string> used = unreleasedCodesFromDb.Union(await GetReleasedCodesAsync().ConfigureAwait(false));
                 XCodeGenerator.Instance.Reset(used);
             }
             foreach (ILinearizationConcept lc in _theLinearization.TraversableConcepts().Cast<ILinearizationConcept>())

@@ -479,6 +479,7 @@ public class PostcoordinationCodeSet
         CreateSimplified();
         return _simplifiedPCCS;
     }
+    [JsonInclude]
     public string stemId;
 
 
