@@ -2,6 +2,7 @@ using RENLAREL.Base;
 using RENLAREL.ICD11;
 using RENLAREL.InMemory;
 using RENLAREL.LinearizationsNS;
+using RENLAREL.PostCoordination;
 
 namespace Tests.Helpers
 {
@@ -24,18 +25,43 @@ namespace Tests.Helpers
                 ont.AddProperty(new InMemoryProperty(p, p, typeof(InMemorySimpleString), PropertyCardinalities.Single));
             var root = Add(ont, Root, null, "ICD-11 MMS", false);
             ont.AddRootConcept(root);
-            Chapter(Add(ont, Id(100), Root, "Diseases of the kidney", false));
+            NoResiduals(Add(ont, Id(100), Root, "Diseases of the kidney", false));
             Add(ont, Id(110), Id(100), "Kidney disorders", true);
             Add(ont, Id(111), Id(110), "Kidney pain", false, "renal pain", "nephralgia");
             Add(ont, Id(112), Id(110), "Kidney tumour", false);
             Add(ont, Id(1121), Id(112), "Malignant kidney tumour", false, "kidney cancer");
             Add(ont, Id(1122), Id(112), "Benign kidney tumour", false);
-            Chapter(Add(ont, Id(200), Root, "Diseases of the lung", false));
+            NoResiduals(Add(ont, Id(200), Root, "Diseases of the lung", false));
             Add(ont, Id(211), Id(200), "Pneumonia", false, "lung infection");
             return ont;
         }
 
-        private static void Chapter(InMemoryConcept c)
+        public static readonly PostcoordinationAxis Severity = new PostcoordinationAxis("http://who.int/icd#hasSeverity", PostcoordinationMultiValueTypeEnum.NotAllowed, true);
+
+        /// <summary>
+        /// Adds the extension chapter X with a severity block (mild, severe), the severity axis with
+        /// its scale and availability on "Kidney pain" (the stem), and "Severe kidney pain", a
+        /// category below the stem defined as the stem with severity "severe".
+        /// </summary>
+        public static void AddPostcoordination(InMemoryOntology ont)
+        {
+            NoResiduals(Add(ont, ICD11RelatedExtensions.ICDXChapterId, Root, "Extension codes", false));
+            NoResiduals(Add(ont, Id(900), ICD11RelatedExtensions.ICDXChapterId, "Severity", true));
+            Add(ont, Id(901), Id(900), "Mild", false);
+            var severe = Add(ont, Id(902), Id(900), "Severe", false);
+            ont.PostcoordinationAxes.Add(Severity);
+            var stem = (InMemoryConcept)ont.GetConcept(Id(111));
+            stem.SetPostcoordinationScale(Severity, new PostcoordinationScale(ont, new (string, string)[] { (Id(900), null) }, Severity));
+            stem.SetPostCoordinationAvailability(Severity, true);
+            var defined = Add(ont, Id(1112), Id(111), "Severe kidney pain", false);
+            defined.TheLogicalDefinition = new LogicalDefinition
+            {
+                PrecoordinatedParent = stem,
+                PropertyValuePairs = { new PropertyValuePair { Property = Severity, Value = severe } },
+            };
+        }
+
+        private static void NoResiduals(InMemoryConcept c)
         {
             c.SetProperty(new InMemoryPropertyValue(ICD11RelatedExtensions.SuppressOtherResidualProperty, (InMemoryOntology)c.TheOntology, "true"));
             c.SetProperty(new InMemoryPropertyValue(ICD11RelatedExtensions.SuppressUnspecifiedResidualProperty, (InMemoryOntology)c.TheOntology, "true"));
