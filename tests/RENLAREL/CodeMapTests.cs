@@ -56,6 +56,22 @@ namespace Tests.RENLAREL
         }
 
         [Fact]
+        public async Task ACodeGivenUpIsFreeAgainEvenWhenALongerIdSharesThePrefix()
+        {
+            var ont = SmallOntology.Build();
+            var lin = SmallOntology.Linearize(ont);
+            var mapper = new AzureTableIdToCodeMapper(Azurite.Endpoint, Azurite.Account, Azurite.Key, lin);
+            await mapper.InitializeAsync(false);
+            var tumour = lin.GetLinearizationConcept(Id(112)); // …/1121 starts with the same digits
+
+            Assert.True((await mapper.AddOrUpdateCodeAsync(tumour, "1A05")).success);
+            Assert.True((await mapper.AddOrUpdateCodeAsync(tumour, "1A06")).success);
+
+            Assert.True((await mapper.AddOrUpdateCodeAsync(lin.GetLinearizationConcept(Id(211)), "1A05")).success);
+            Assert.False((await mapper.AddOrUpdateCodeAsync(lin.GetLinearizationConcept(Id(211)), "1A06")).success);
+        }
+
+        [Fact]
         public async Task IchiInterventionCodesComeFromTargetActionAndMeans()
         {
             var ont = new InMemoryOntology("ICHI test", "ichitest", "1");

@@ -49,6 +49,8 @@ namespace Tests.SearchableIndex
 
             var first = new AnalyzerResourcesRepository(server.BaseUrl, cache, "en");
             var written = File.GetLastWriteTimeUtc(Path.Combine(cache, "en", "stopwords.txt"));
+            // a newer zip on the server is fetched again and extracted over the cached files
+            File.SetLastWriteTimeUtc(Path.Combine(served, "en", "jiebaResources.zip"), DateTime.UtcNow.AddMinutes(5));
             var second = new AnalyzerResourcesRepository(server.BaseUrl, cache, "en");
 
             Assert.Equal(Path.Combine(cache, "en") + "/", second.LocalConfFolder);
