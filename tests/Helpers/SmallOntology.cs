@@ -61,7 +61,7 @@ namespace Tests.Helpers
             };
         }
 
-        private static void NoResiduals(InMemoryConcept c)
+        public static void NoResiduals(InMemoryConcept c)
         {
             c.SetProperty(new InMemoryPropertyValue(ICD11RelatedExtensions.SuppressOtherResidualProperty, (InMemoryOntology)c.TheOntology, "true"));
             c.SetProperty(new InMemoryPropertyValue(ICD11RelatedExtensions.SuppressUnspecifiedResidualProperty, (InMemoryOntology)c.TheOntology, "true"));

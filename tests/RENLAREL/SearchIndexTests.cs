@@ -107,6 +107,26 @@ namespace Tests.RENLAREL
         }
 
         [Fact]
+        public void TraditionalMedicineSynonymsAreIndexedByEachPiece()
+        {
+            var ont = SmallOntology.Build();
+            SmallOntology.NoResiduals(SmallOntology.Add(ont, ICD11RelatedExtensions.ICTMChapterId, SmallOntology.Root, "Traditional medicine conditions", false));
+            SmallOntology.Add(ont, Id(700), ICD11RelatedExtensions.ICTMChapterId, "Kidney yang deficiency pattern", false, "Kidney yang deficiency (shen yang xu)");
+            SmallOntology.Add(ont, Id(701), Id(100), "Kidney cyst", false, "Kidney cyst (renal)");
+            SmallOntology.Linearize(ont);
+            var foundation = SmallIndex.BuildSaveAndLoad(ont, out _).GetIndexByVersionAndLinId("2024-01", "foundation");
+
+            var transliteration = foundation.Search("shen yang xu ", removeTitleFromSearchResult: false).DestinationEntities.Single();
+            var cyst = foundation.Search("cyst renal ", removeTitleFromSearchResult: false).DestinationEntities.Single();
+            string Plain(string label) => System.Text.RegularExpressions.Regex.Replace(label, "<[^>]*>", "");
+
+            Assert.Equal(Id(700), transliteration.Id);
+            Assert.Equal(new[] { "shen yang xu" }, transliteration.MatchingPVs.Select(pv => Plain(pv.Label)));
+            // outside the traditional medicine chapter the parenthesis stays part of the synonym
+            Assert.Contains("Kidney cyst (renal)", cyst.MatchingPVs.Select(pv => Plain(pv.Label)));
+        }
+
+        [Fact]
         public async Task EnumeratesIndexEntriesWithPostcoordinationCombinations()
         {
             var ont = SmallOntology.Build();
