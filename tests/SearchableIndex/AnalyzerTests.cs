@@ -100,6 +100,8 @@ namespace Tests.SearchableIndex
             Assert.Equal(new[] { "kidnei" }, Tokens(repo.TokenizeWithTokenLocations("nephric", "icdanalyzer")));
             // "tumour,tumor => neoplasm": the left side maps to the right side
             Assert.Equal(new[] { "neoplasm" }, Tokens(repo.TokenizeWithTokenLocations("tumor", "icdanalyzer")));
+            // the hyphen map runs before words are split: "xray" becomes "x-ray", then "x" and "ray"
+            Assert.Equal(new[] { "x", "rai" }, Tokens(repo.TokenizeWithTokenLocations("xray", "icdanalyzer")));
             // expanded, a comma list gives every member; the broader map keeps the word and adds the broader one
             Assert.Equal(new[] { "kidney", "renal", "nephric" }, Tokens(repo.TokenizeWithTokenLocations("renal", "icdanalyzerWOStemmer")));
             Assert.Equal(new[] { "pneumonia", "infect" }, Tokens(repo.TokenizeWithTokenLocations("pneumonia", "icdanalyzer-find-broader-alternatives")));
