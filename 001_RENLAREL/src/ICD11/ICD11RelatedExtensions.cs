@@ -70,8 +70,8 @@ namespace RENLAREL.ICD11
             if (con.ResidualUnspecified != null)
                 return Tuple.Create(TerminalCodeTypeEnum.UnspecifiedResdual, con.ResidualUnspecified);
             var nos = con.Children.Cast<ILinearizationConcept>().FirstOrDefault(c =>
-                (c.GetPreferredTerm(Language.EN) ?? "").EndsWith(", unspecified", StringComparison.OrdinalIgnoreCase)
-                || (c.GetPreferredTerm(Language.EN) ?? "").EndsWith(" NOS"));
+                c.GetPreferredTerm(Language.EN) is string title
+                && (title.EndsWith(", unspecified", StringComparison.OrdinalIgnoreCase) || title.EndsWith(" NOS")));
             if (nos != null)
                 return Tuple.Create(TerminalCodeTypeEnum.ContainsNOSorUnspecified, nos);
             return Tuple.Create(TerminalCodeTypeEnum.Self, con);
