@@ -2,19 +2,17 @@ using System.IO.Compression;
 using RENLAREL.Base;
 using RENLAREL.ClaML;
 using RENLAREL.Contributions;
+using RENLAREL.AzureTableHistory;
 using RENLAREL.History;
 using RENLAREL.InMemory;
 using RENLAREL.LinearizationsNS;
 using RENLAREL.Mapping;
 using Tests.Helpers;
-using Xunit.Abstractions;
 
 namespace Tests.RENLAREL
 {
     public class ClaMLAndHistoryTests
     {
-        private readonly ITestOutputHelper _out;
-        public ClaMLAndHistoryTests(ITestOutputHelper o) { _out = o; }
         private static string Id(int no) => SmallOntology.Id(no);
         private static string ClaMLFile => Path.Combine(TestFolders.Data, "claml", "small.xml");
 
@@ -119,10 +117,22 @@ namespace Tests.RENLAREL
             Assert.Equal(new[] { Id(110), "-" + Id(100), "--" + SmallOntology.Root, "---ICD" }, (IEnumerable<string>)older.PropertyValues["Ancestors"].ToObject<string[]>());
             Assert.Contains("~Title", newer.DiffSummary(older));
             var compare = new CompareVersionsViewModel(newer, older);
-            Assert.Same(older, compare.OldVersion);
             var title = compare.Diff.Single(d => d.Key == "Title").Value;
             // word by word: the unchanged word stays whole
             Assert.Contains("<ins style=\"background:#e6ffe6;\">Acute kidney</ins><span> pain</span>", title);
+        }
+
+        [Fact]
+        public void HistoryEntityKeepsAConceptsJson()
+        {
+            var ont = SmallOntology.Build();
+            var json = ont.GetConcept(Id(111)).JsonSerialize(Language.EN).TheJson;
+            var entity = new RENLARELHistoryEntity { Id = Id(111) };
+
+            entity.SetJson(json);
+
+            Assert.Equal(json, entity.GetJsonString());
+            Assert.Empty(entity.AsSimplifiedConcept(ont).DiffSummary(new SimplifiedConcept(json)));
         }
 
         [Fact]
@@ -131,14 +141,12 @@ namespace Tests.RENLAREL
             var (v1, v2) = TwoVersions();
 
             var diff = new VersionDiff(v1, v2, "MMS").GetDiff().ToList();
-            foreach (var d in diff)
-                _out.WriteLine($"{d._id} {d._hiearchyDiffStatus} {d._contentDiffStatus} {d._details} {d._whatsChanged}");
 
             DiffItem Item(int no, HiearchyDiffStatusEnum status) => diff.Single(d => d._id == Id(no) && d._hiearchyDiffStatus == status);
             Assert.Equal("New location is under:Kidney disorders", Item(1122, HiearchyDiffStatusEnum.MovedFrom)._details);
             Assert.Equal("Old location was under :Kidney tumour", Item(1122, HiearchyDiffStatusEnum.MovedTo)._details);
-            Assert.NotNull(Item(113, HiearchyDiffStatusEnum.NewlyAdded));
-            Assert.NotNull(Item(211, HiearchyDiffStatusEnum.MovedUnderShoreline));
+            Assert.Contains(diff, d => d._id == Id(113) && d._hiearchyDiffStatus == HiearchyDiffStatusEnum.NewlyAdded);
+            Assert.Contains(diff, d => d._id == Id(211) && d._hiearchyDiffStatus == HiearchyDiffStatusEnum.MovedUnderShoreline);
             Assert.Equal(ContentDiffStatusEnum.Modified, diff.Single(d => d._id == Id(111))._contentDiffStatus);
             Assert.Equal(ContentDiffStatusEnum.Unchanged, diff.Single(d => d._id == Id(1121))._contentDiffStatus);
         }

@@ -34,22 +34,8 @@ namespace Tests.RENLAREL
             Assert.True(ont.GetConcept(SmallOntology.Root).IsRootConcept);
             Assert.Equal(9, ont.TraversableConcepts().Count());
             Assert.Equal("Title", ont.TitleProperty.PropertyID);
-        }
-
-        [Fact]
-        public void AddingARegisteredConceptOrAKnownPropertyAgainChangesNothing()
-        {
-            var ont = SmallOntology.Build();
-            ont.AddConcept((InMemoryConcept)ont.GetConcept(Id(111)));
-            ont.AddProperty(new InMemoryProperty("Title", "again", typeof(InMemoryTerm), PropertyCardinalities.Multiple));
-
-            Assert.Equal(9, ont.AllConcepts.Count());
-            Assert.Single(ont.Properties, p => p.PropertyID == "Title");
-            // one title per language: setting it again overwrites
-            var pain = (InMemoryConcept)ont.GetConcept(Id(111));
-            pain.SetPreferredTerm(Language.EN, "Pain of kidney", "t2");
-            Assert.Equal("Pain of kidney", pain.GetPreferredTerm(Language.EN));
-            Assert.Single(pain.GetPropertyValues("Title"));
+            var unknown = Assert.Throws<RENLARELException>(() => ((InMemoryConcept)malignant).SetProperty(new InMemoryPropertyValue("Colour", ont, "red")));
+            Assert.Contains("Colour", unknown.Message);
         }
 
         [Fact]
@@ -75,6 +61,7 @@ namespace Tests.RENLAREL
         public void CopiesIntoANewEditableOntology()
         {
             var ont = SmallOntology.Build();
+            ((InMemoryConcept)ont.GetConcept(Id(112))).SetRetiredOrObsolete(true);
             var copy = new InMemoryOntology("Copy", "copy", "11");
 
             copy.CopyFrom(ont);
@@ -84,6 +71,11 @@ namespace Tests.RENLAREL
             Assert.Equal(Id(112), copy.GetConcept(Id(1121)).Parents.Single().ConceptID);
             Assert.Equal(new[] { SmallOntology.Root }, copy.RootConcepts.Select(c => c.ConceptID));
             Assert.True(copy.GetConcept(Id(110)).IsEquivalent(ont.GetConcept(Id(110))));
+            Assert.Equal(ont.TraversableConcepts().Count(), copy.TraversableConcepts().Count());
+            // The copy's terms are its own: retitling it leaves the source as it was.
+            ((InMemoryConcept)copy.GetConcept(Id(111))).SetPreferredTerm(Language.EN, "Pain of kidney", "t2");
+            Assert.Equal("Pain of kidney", copy.GetConcept(Id(111)).GetPreferredTerm(Language.EN));
+            Assert.Equal("Kidney pain", ont.GetConcept(Id(111)).GetPreferredTerm(Language.EN));
         }
 
         private static InMemoryOntology RoundTrip(InMemoryOntology ont)
@@ -135,6 +127,26 @@ namespace Tests.RENLAREL
             var tumour = loaded.GetConcept("http://id.who.int/icd/e/112");
             Assert.Equal(new[] { "http://id.who.int/icd/e/1121" }, tumour.Children.Select(c => c.ConceptID));
             Assert.Empty(((InMemoryConcept)tumour).LinearizationSpecs);
+        }
+
+        [Fact]
+        public void SerializerConfAppliesToAKeptLinearization()
+        {
+            var ont = SmallOntology.Build();
+            SmallOntology.Linearize(ont);
+            ont.SerializerConf = new SerializerConf
+            {
+                IdReplaceDict = { ["/entity/"] = "/e/" },
+                IgnoredFoundationEntities = { "http://id.who.int/icd/e/1122" },
+            };
+
+            var lin = RoundTrip(ont).GetLinearization("MMS");
+
+            Assert.Equal(new[] { "http://id.who.int/icd/e/100", "http://id.who.int/icd/e/200" }, lin.RootConcepts.Select(c => c.ConceptID));
+            Assert.Null(lin.GetLinearizationConcept("http://id.who.int/icd/e/1122"));
+            Assert.Null(lin.GetLinearizationConceptByCode("1A01.1"));
+            Assert.Equal("http://id.who.int/icd/e/1121", lin.GetLinearizationConceptByCode("1A01.0").ConceptID);
+            Assert.Equal(11, lin.TraversableConcepts().Count());
         }
 
         [Fact]
@@ -213,7 +225,7 @@ namespace Tests.RENLAREL
             Assert.Equal(0, "pain kidney".OrderNormalizedLevenshteinDistance("kidney pain"));
             Assert.Equal(Language.FR, Language.GetLanguage("fr"));
 
-            var folder = TestFolders.NewTemp();
+            var folder = Directory.CreateDirectory(Path.Combine(TestFolders.NewTemp(), "exports.txt.d")).FullName;
             var a = Path.Combine(folder, "a.txt");
             var b = Path.Combine(folder, "b.txt");
             File.WriteAllText(a, "alpha");

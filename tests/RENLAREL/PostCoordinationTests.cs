@@ -38,6 +38,10 @@ namespace Tests.RENLAREL
             var fromFoundationUri = PostcoordinationCodeSet.CreateFromFoundationUri(_lin, pccs.GetTheFoundationURIString()).PCCS;
             Assert.Equal(pccs.GetTheCodeString(), fromLinUri.GetTheCodeString());
             Assert.Equal(pccs.GetTheCodeString(), fromFoundationUri.GetTheCodeString());
+            // Residuals take their parent's axes, less, for the unspecified one, the axis its siblings split on.
+            Assert.Equal("1A00.Y&" + _mild, PostcoordinationCodeSet.CreateFromCode(_lin, "1A00.Y&" + _mild).PCCS.GetTheCodeString());
+            Assert.Equal(new[] { SmallOntology.Severity }, ((IPostcoordinatableLinearizationConcept)_lin.GetLinearizationConceptByCode("1A00.Y")).GetAllowedAxes());
+            Assert.Empty(((IPostcoordinatableLinearizationConcept)_lin.GetLinearizationConceptByCode("1A00.Z")).GetAllowedAxes());
         }
 
         [Fact]
@@ -54,6 +58,7 @@ namespace Tests.RENLAREL
             Assert.False(flexible.Error);
             Assert.Equal(new[] { "other" }, flexible.PCCS.AxisToValueIds.Keys);
             Assert.Equal("2A00&" + _mild, flexible.PCCS.GetTheCodeString());
+            Assert.Equal("2A00/1A00.Z/1A01.Z", PostcoordinationCodeSet.CreateFromCode(_lin, "2A00/1A00/1A01", flexibleMode: true).PCCS.GetTheCodeString());
         }
 
         [Fact]

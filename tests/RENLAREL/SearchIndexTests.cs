@@ -144,7 +144,7 @@ namespace Tests.RENLAREL
 
             Assert.Contains(entries, e => e.UniqueConceptId(repo) == "1121|1121|0" && ((IndexInfo)e).GetLabel(repo) == "kidney cancer");
             var combinations = entries.OfType<IVirtualIndex>().Select(v => v.GetLabel(repo)).ToList();
-            Assert.Equal(new[] { "Pneumonia[Mild]", "Pneumonia[Severe]" }, combinations);
+            Assert.Equal(new[] { "Pneumonia[Mild]", "Pneumonia[Severe]", "Other specified kidney pain[Mild]" }, combinations);
             Assert.All(entries.OfType<IVirtualIndex>(), v => Assert.Equal(PropertyValueTypeEnum.PostCoordinationCombination, ((IIndexInfo)v).Type(repo)));
         }
     }

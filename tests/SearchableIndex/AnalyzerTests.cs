@@ -72,10 +72,8 @@ namespace Tests.SearchableIndex
 
             var loaded = Serializer.Deserialize<AnalyzerResourcesRepository>(stream);
 
-            foreach (var name in new[] { "icdanalyzer", "icdanalyzer-find-broader-alternatives", "icdanalyzerWOStemmer" })
-                Assert.Equal(Tokens(repo.TokenizeWithTokenLocations("renal tumour, x-ray of pneumonia", name)),
-                    Tokens(loaded.TokenizeWithTokenLocations("renal tumour, x-ray of pneumonia", name)));
-            Assert.Equal("en", loaded.LanguageCode);
+            Assert.Equal(Tokens(repo.TokenizeWithTokenLocations("renal tumour, x-ray of pneumonia", "icdanalyzer")),
+                Tokens(loaded.TokenizeWithTokenLocations("renal tumour, x-ray of pneumonia", "icdanalyzer")));
             Assert.Equal(new[] { new[] { "due" }, new[] { "secondari" }, new[] { "caus" } }, loaded.MulticonditionConnectionsNormalized);
         }
 

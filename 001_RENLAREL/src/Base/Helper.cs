@@ -224,9 +224,8 @@ namespace RENLAREL.Base
         public static void SingleFileZip(string fileName)
         {
             FileInfo fileToBeZipped = new FileInfo(fileName);
-            // Replaces every occurrence of the extension text in the path, not only the ending,
-            // and a file with no extension has "" here.
-            string zipFileName = fileName.Replace(fileToBeZipped.Extension, ".zip");
+            // Only the ending is replaced; a file with no extension gets ".zip" added.
+            string zipFileName = Path.ChangeExtension(fileName, ".zip");
             // ZipArchiveMode.Create needs a fresh file, so any existing archive is removed first.
             if (System.IO.File.Exists(zipFileName))
             {

@@ -2,6 +2,7 @@ using RENLAREL.Base;
 
 using System;
 using RENLAREL.LinearizationsNS;
+using RENLAREL.InMemory;
 
 namespace RENLAREL.Editable
 {
@@ -147,7 +148,11 @@ namespace RENLAREL.Editable
                     }
                     else if (prop2.GetPropertTypeEnum() == PropertyTypeEnum.Term)
                     {
-	                    pvValue = pv2.TermValue;
+	                    // The copy gets a term of its own, so that editing it leaves con2 as it is.
+	                    var term2 = pv2.TermValue;
+	                    pvValue = Activator.CreateInstance(((IEditableOntology)con1.TheOntology).TermType, term2.TheLanguage, term2.PureLabel,
+		                    term2.Id, ((InMemoryOntology)con1.TheOntology).StringHolder, term2.AlternativeLabel, term2.ReferencedEntityId, false);
+	                    ((ITerm)pvValue).Deprecated = term2.Deprecated;
                     }
                     else
                     {
@@ -162,6 +167,7 @@ namespace RENLAREL.Editable
 
 				}
 			}
+			con1.SetRetiredOrObsolete(con2.RetiredOrObsolete);
 
 			var linCon1 = con1 as ILinearizableConcept;
 			if (linCon1 != null)

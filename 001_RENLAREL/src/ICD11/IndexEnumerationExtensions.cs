@@ -76,9 +76,9 @@ public static class IndexEnumerationExtensions
         {
             var inmms = lin.GetLinearizationConcept(pe.ConceptID);
 
-            // A block, or a concept with an unset class kind, that has a residual unspecified: its
-            // non-title index terms are also attached to the residual, and all of its terms go to
-            // the block itself.
+            // A block, or a concept whose class kind is NotApplicable, that has a residual
+            // unspecified: its non-title index terms are also attached to the residual, and all of
+            // its terms go to the block itself.
             if (inmms is not null && (inmms.TheClassKind is ClassKind.Block || inmms.TheClassKind is ClassKind.NotApplicable))
             {
                 if (inmms.ResidualUnspecified is not null)
@@ -251,8 +251,7 @@ public static class IndexEnumerationExtensions
             // are added here. The parent's foundation concept serves as the source entity.
             if (concept.IsResidualOther || concept.IsResidualUnspecified)
             {
-                // Only the title is used. A residual without a title value in this language would
-                // fail here.
+                // Only the title is used.
                 var titleterm = concept.GetPropertyValue("Title", lang).TermValue;
                 var ixs = indexInfoFactory.CreateIndexInfoLinearization(titleterm.Label, PropertyValueTypeEnum.Real, TermType.Title, titleterm.Id, concept.URI, concept.Parent.TheConcept.URI, concept.TraverseAncestors().Cast<ILinearizationConcept>(), concept.TheCode.StartsWith("X"), concept.TheCode.StartsWith("q"), true, true, concept.Parent.TheConcept.TraverseAncestors());
                 foreach (var i in ixs)

@@ -72,6 +72,11 @@ namespace RENLAREL.InMemory
 						_childrenIds[i] = _childrenIds[i].Replace(key, _theOntology.SerializerConf.IdReplaceDict[key]);
 					for (int i = 0; i < _parentIds.Count(); i++)
 						_parentIds[i] = _parentIds[i].Replace(key, _theOntology.SerializerConf.IdReplaceDict[key]);
+					foreach (var ls in _linearizationSpecs)
+					{
+						ls.LinearizationParentID = ls.LinearizationParentID?.Replace(key, _theOntology.SerializerConf.IdReplaceDict[key]);
+						ls.DeclaredLinearizationParentID = ls.DeclaredLinearizationParentID?.Replace(key, _theOntology.SerializerConf.IdReplaceDict[key]);
+					}
 				}
 			}
 			if (_theOntology.SerializerConf != null && _theOntology.SerializerConf.IgnoredFoundationEntities.Any())
@@ -195,7 +200,7 @@ namespace RENLAREL.InMemory
 			IProperty ip = pVal.TheProperty;
 
 			if (!TheOntology.Properties.Contains(ip))
-				throw new RENLARELException("Property :" + ip.PropertyID + " does not exist in the Ontology");
+				throw new RENLARELException("Property :" + ((InMemoryPropertyValue)pVal).ThePropertyName + " does not exist in the Ontology");
 			// Cardinality decides whether a value replaces an existing one or is appended. Unknown
 			// cardinalities are appended, like Multiple.
 			switch (ip.PropertyCardinality)

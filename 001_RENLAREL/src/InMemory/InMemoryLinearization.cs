@@ -150,8 +150,12 @@ namespace RENLAREL.InMemory
         void OnSerializing()
         {
             // The dictionary is the live store, and only this list is serialized, so it is
-            // refreshed from the dictionary just before saving.
-            this._allConcepts = _linearizationConcepts.Select(c => c.Value).ToList();
+            // refreshed from the dictionary just before saving. Ids are rewritten and ignored
+            // entities left out as the ontology does for its concepts.
+            var onto = (InMemoryOntology)TheOntology;
+            var ignored = onto.SerializerConf?.IgnoredFoundationEntities ?? new List<string>();
+            this._allConcepts = _linearizationConcepts.Where(c => !ignored.Contains(onto.ReplaceIds(c.Key))).Select(c => c.Value).ToList();
+            this._rootConceptIds = _rootConceptIds?.Select(onto.ReplaceIds).Where(id => !ignored.Contains(id)).ToList();
             // A serializer configuration may override the minor version that gets saved. The
             // cached URI part is cleared so that it is rebuilt with the new version.
             if (((InMemoryOntology)TheOntology).SerializerConf != null)

@@ -1338,6 +1338,7 @@ namespace RENLAREL.InMemory
 
                     residualOther.SetPreferredTerm(Language.EN, TheConcept.OtherResidualTextEN(), residualOther.ConceptID
                         + "/Title");
+                    SetResidualTitles(residualOther, DefaultResidualTranslations.GetDefaultOtherSpecified);
                     _childrenIds.Add(residualOther.ConceptID);
                 }
 
@@ -1364,6 +1365,7 @@ namespace RENLAREL.InMemory
 
                     residualUS.SetPreferredTerm(Language.EN, TheConcept.UnspecifiedResidualTextEN(), residualUS.ConceptID
                         + "/Title");
+                    SetResidualTitles(residualUS, DefaultResidualTranslations.GetDefaultUnspecified);
                     _childrenIds.Add(residualUS.ConceptID);
                 }
 
@@ -1371,6 +1373,21 @@ namespace RENLAREL.InMemory
                 residualLin._isResidualUnspecified = true;
                 _residualUnspecified = residualLin;
                 _residualUnspecified._parentId = ConceptID;
+            }
+        }
+
+        /// <summary>
+        /// Titles a generated residual in each language other than English in which its parent
+        /// has a title, from the default translation templates.
+        /// </summary>
+        private void SetResidualTitles(InMemoryConcept residual, Func<Language, string, string> template)
+        {
+            foreach (var lang in Language.Languages.Where(l => !l.Equals(Language.EN)))
+            {
+                if (TheConcept.GetPreferredTerm(lang) is string title)
+                {
+                    residual.SetPreferredTerm(lang, template(lang, title), residual.ConceptID + "/Title");
+                }
             }
         }
 

@@ -580,11 +580,15 @@ namespace RENLAREL.LinearizationsNS
         }
 
         /// <summary>
-        /// Unknown linearization ids still get a suffix, "_***", so the code never collides with an
-        /// MMS code.
+        /// The suffix table is keyed by the linearizations' old ids, which LinearizationConfiguration
+        /// gives for each id. Unknown linearization ids still get a suffix, "_***", so the code never
+        /// collides with an MMS code.
         /// </summary>
-        private string DerivedLinearizationSuffix(ILinearization theLinearization) =>
-            _linIdToCodeSuffix.ContainsKey(theLinearization.LinearizationID) ? "_" + _linIdToCodeSuffix[theLinearization.LinearizationID] : "_***";
+        private string DerivedLinearizationSuffix(ILinearization theLinearization)
+        {
+            var oldId = LinearizationConfiguration.GetLinInfoByLinId(theLinearization.LinearizationID)?.OldId ?? theLinearization.LinearizationID;
+            return _linIdToCodeSuffix.ContainsKey(oldId) ? "_" + _linIdToCodeSuffix[oldId] : "_***";
+        }
 
         /// <summary>
         /// Pool codes carry no ordering constraints. Each call uses up one number even if the

@@ -187,7 +187,7 @@ namespace RENLAREL.NewIndex
                     ILinearizationSupportingIndexInfo lsixinfo = group.First().IndexInfo as ILinearizationSupportingIndexInfo;
                     if (lsixinfo is not null)
                     {
-                        // In a linearization, only groups whose residual state is LeafNode can
+                        // In a linearization, only groups whose residual state is Plain can
                         // become parents for later entities. The first entity registered under a
                         // given URI number is kept.
                         if (lsixinfo.ResidualState(_theIndex.SharedIndexRepo) == ResidualState.Plain && !landingEntities.ContainsKey(lsixinfo.LinearizationUriNo(_theIndex.SharedIndexRepo)))

@@ -11,19 +11,18 @@ namespace RENLAREL.PostCoordination
     public class PostcoordinationAxis
     {
         /// <summary>The axis that flexible mode files a value under when no axis of the stem takes it.</summary>
-        public static readonly PostcoordinationAxis OtherPostcoordinationAxis = new PostcoordinationAxis("http://who.int/icd#other");
+        public static readonly PostcoordinationAxis OtherPostcoordinationAxis = new PostcoordinationAxis("http://who.int/icd#other")
+        {
+            AllowMultipleValues = PostcoordinationMultiValueTypeEnum.AllowAlways
+        };
 
         public PostcoordinationAxis()
         {
         }
 
-        public PostcoordinationAxis(string axisName, PostcoordinationMultiValueTypeEnum allowMultipleValues = PostcoordinationMultiValueTypeEnum.NotSet,
-            bool isXChapterPCAxis = false, IEnumerable<string> hierarchyRootIds = null)
+        public PostcoordinationAxis(string axisName)
         {
             AxisName = axisName;
-            AllowMultipleValues = allowMultipleValues;
-            IsXChapterPCAxis = isXChapterPCAxis;
-            HierarchyRootIds = new List<string>(hierarchyRootIds ?? new string[0]);
         }
 
         [ProtoMember(1)]
