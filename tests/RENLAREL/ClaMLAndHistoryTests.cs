@@ -120,6 +120,12 @@ namespace Tests.RENLAREL
             var title = compare.Diff.Single(d => d.Key == "Title").Value;
             // word by word: the unchanged word stays whole
             Assert.Contains("<ins style=\"background:#e6ffe6;\">Acute kidney</ins><span> pain</span>", title);
+
+            // A history in another language holds that language's titles.
+            ((InMemoryConcept)v2.GetConcept(Id(211))).SetPreferredTerm(Language.FR, "Pneumonie", Id(211) + "#titre");
+            var french = TestFolders.NewTemp();
+            v2.JsonSerialize(french, Language.FR);
+            Assert.Equal("Pneumonie", french.GetTitleFor(v2.GetConcept(Id(211)).URI, "2025-01-01-00-00"));
         }
 
         [Fact]

@@ -58,10 +58,12 @@ namespace Tests.RENLAREL
         [Fact]
         public async Task ACodeGivenUpIsFreeAgainEvenWhenALongerIdSharesThePrefix()
         {
-            var ont = SmallOntology.Build("codemapgivenup");
+            // A table new to this run: the mapper is made before the table exists.
+            var ont = SmallOntology.Build("codemapgivenup" + DateTime.UtcNow.Ticks);
             var lin = SmallOntology.Linearize(ont);
             var mapper = new AzureTableIdToCodeMapper(Azurite.Endpoint, Azurite.Account, Azurite.Key, lin);
             await mapper.InitializeAsync(false);
+            Assert.Empty(await mapper.GetCategoriesWithoutReleasedCodesAsync()); // every category has its code in the table
             var tumour = lin.GetLinearizationConcept(Id(112)); // …/1121 starts with the same digits
 
             Assert.True((await mapper.AddOrUpdateCodeAsync(tumour, "1A05")).success);

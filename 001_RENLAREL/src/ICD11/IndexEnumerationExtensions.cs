@@ -204,7 +204,7 @@ public static class IndexEnumerationExtensions
                 {
                     var pccs = PostcoordinationCodeSet.CreateFromFoundationUri(lin, lde.ConceptID);
                     var pccsContent = pccs.PCCS;
-                    var tcs = pccsContent?.GetTheCodeString(true);
+                    var tcs = pccsContent.GetTheCodeString(true);
                     string linUri;
                     var indexEntityType = PropertyValueTypeEnum.UnderShoreLine;
 
@@ -212,7 +212,7 @@ public static class IndexEnumerationExtensions
                     // entity type only when the code has "&" or "/" joins, or a "." in ICF.
                     // Otherwise it is indexed under the code and URI of its codable linearization
                     // entity.
-                    if((pccsContent?.ContainsLogicalDefinition == true && ((tcs.Contains("&") || tcs.Contains("/") || (lin.LinearizationID == "ICF" && tcs.Contains("."))))))
+                    if((pccsContent.ContainsLogicalDefinition && ((tcs.Contains("&") || tcs.Contains("/") || (lin.LinearizationID == "ICF" && tcs.Contains("."))))))
                     {
                         tcs = pccsContent.GetTheCodeString(true);
                         linUri = pccsContent.GetTheURIString(true);

@@ -138,14 +138,14 @@ namespace RENLAREL.NewIndex
             HashSet<int> result = new HashSet<int>();
             (int pStart, int length) = PrefixedTokenNos(prefix);
             // For example, "guul-e" contains one hyphen, so the first two normalized tokens of
-            // each match are collected (fewer when a part normalizes to nothing, e.g. a stop word).
+            // each match are collected.
             int numberOfHypens = prefix.Where(c => c == '-').Count()+1;
             for (int i = pStart; i < (pStart + length); i++)
             {
                 int[] normalizedTokenNos = SharedIndexRepo.NormalizedOfNotNormalizedTokens[i];
                 if (normalizedTokenNos.Any())
                 {
-                    for (int j = 0; j < numberOfHypens && j < normalizedTokenNos.Length; j++)
+                    for (int j = 0; j < numberOfHypens; j++)
                     {
                         result.Add(normalizedTokenNos[j]);
                     }
