@@ -29,6 +29,12 @@ namespace Tests.SearchableIndex
         }
 
         [Fact]
+        public void ChineseEmptyTextGivesNoTokens()
+        {
+            Assert.Empty(new AnalyzerResourcesRepository(TestFolders.Conf, null, "zh").Tokenize("", "icdanalyzer"));
+        }
+
+        [Fact]
         public void TokenizerOfTheNamedAnalyzerDecidesHowHyphensSplit()
         {
             var repo = new AnalyzerResourcesRepository(TestFolders.Conf, null, "en");
@@ -51,8 +57,16 @@ namespace Tests.SearchableIndex
             var written = File.GetLastWriteTimeUtc(Path.Combine(cache, "en", "stopwords.txt"));
             // a newer zip on the server is fetched again and extracted over the cached files
             File.SetLastWriteTimeUtc(Path.Combine(served, "en", "jiebaResources.zip"), DateTime.UtcNow.AddMinutes(5));
-            var second = new AnalyzerResourcesRepository(server.BaseUrl, cache, "en");
+            // Made as a UI thread makes it: work posted back to that thread never runs while it waits.
+            AnalyzerResourcesRepository second = null;
+            var ui = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WaitingThreadContext());
+                second = new AnalyzerResourcesRepository(server.BaseUrl, cache, "en");
+            }) { IsBackground = true };
+            ui.Start();
 
+            Assert.True(ui.Join(TimeSpan.FromSeconds(30)));
             Assert.Equal(Path.Combine(cache, "en") + "/", second.LocalConfFolder);
             Assert.True(File.Exists(Path.Combine(cache, "en", "Resources", "dict.txt")));
             Assert.Equal(written, File.GetLastWriteTimeUtc(Path.Combine(cache, "en", "stopwords.txt")));
@@ -104,6 +118,16 @@ namespace Tests.SearchableIndex
             Assert.Equal(new[] { "kidney", "renal", "nephric" }, Tokens(repo.TokenizeWithTokenLocations("renal", "icdanalyzerWOStemmer")));
             Assert.Equal(new[] { "pneumonia", "infect" }, Tokens(repo.TokenizeWithTokenLocations("pneumonia", "icdanalyzer-find-broader-alternatives")));
             Assert.Equal(new[] { "pneumonia" }, Tokens(repo.TokenizeWithTokenLocations("pneumonia", "icdanalyzer")));
+            // Arabic rules are written as the normalized text that the filters see
+            var arabic = new AnalyzerResourcesRepository(TestFolders.Conf, null, "ar");
+            Assert.Equal(arabic.Tokenize("أشعة-سينية", "icdanalyzer"), arabic.Tokenize("تصوير", "icdanalyzer"));
+        }
+
+        private sealed class WaitingThreadContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+            }
         }
 
         private static void CopyFolder(string from, string to)

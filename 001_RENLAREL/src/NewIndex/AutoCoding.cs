@@ -71,7 +71,9 @@ namespace RENLAREL.NewIndex
             {
                 subtreesFilter = _defaultSubtreeFilter;
             }
-            var psq = new NewIndexProcessedSearchQuery(searchText, null, subtreesFilter, false, TheIndex);
+            // The whole text is coded, so its last word is not taken as one still being typed; the
+            // index's combination entries count where it holds them.
+            var psq = new NewIndexProcessedSearchQuery(searchText + " ", null, subtreesFilter, false, TheIndex, includePostCoordination: true);
             IEnumerable<IndexInfoWithScore> results;
             results = TheIndex.BaseSearch(psq, flexisearch: false);
             var topResult = GetTopScored(results);

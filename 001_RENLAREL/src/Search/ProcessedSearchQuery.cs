@@ -43,7 +43,11 @@ namespace RENLAREL.Search
             {
                 int lastSpace = searchStr.LastIndexOf(' ');
                 finished = lastSpace < 0 ? "" : searchStr.Substring(0, lastSpace);
-                _partialKeywords = normalizeString(searchStr.Substring(lastSpace + 1)).ToList();
+                // Where words are not parted by spaces, as in Chinese, the last piece holds several
+                // words: only the last of them is being typed.
+                var lastPiece = normalizeString(searchStr.Substring(lastSpace + 1)).ToList();
+                finished = string.Join(" ", lastPiece.SkipLast(1).Prepend(finished));
+                _partialKeywords = lastPiece.TakeLast(1).ToList();
                 _wordBeingEdited = _partialKeywords.FirstOrDefault()?.Trim('-');
             }
             else

@@ -38,7 +38,7 @@ namespace JiebaNet.Integration.LuceneNet
         {
             if (tokens == null)
             {
-                string txt = m_input.ReadToEnd();
+                string txt = m_input.ReadToEnd() ?? ""; // Lucene's reader gives null for an empty text.
                 if(_useSearchTokenizer )
                     tokens = segmenter.Tokenize(txt, TokenizerMode.Search, true).ToList();
                 else
