@@ -32,7 +32,7 @@ namespace Tests.Helpers
                 HttpListenerContext context;
                 try { context = await _listener.GetContextAsync(); }
                 catch (Exception) { return; }
-                // each request on its own, since a client may leave a body unread
+                // Each request on its own, since a client may leave a body unread.
                 _ = Task.Run(async () =>
                 {
                     try { await AnswerAsync(context); }

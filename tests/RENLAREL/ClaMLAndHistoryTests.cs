@@ -30,7 +30,7 @@ namespace Tests.RENLAREL
             Assert.Equal("Cholera vaccination", cholera.GetPropertyValues("Exclusion", Language.EN).Single().TermValue.Label);
             Assert.Equal("Asiatic cholera", claml.GetConcept("A00.0").GetPropertyValues("Inclusion", Language.EN).Single().TermValue.Label);
             Assert.Equal("I", ((ClaMLClassItem)claml.GetConcept("A00.0")).Chapter().ConceptID);
-            // the modifier expands the category into modified categories
+            // The modifier expands the category into modified categories.
             Assert.Equal(new[] { "A010", "A011" }, claml.GetConcept("A01").Children.Select(c => c.ConceptID));
             Assert.Equal("Typhoid fever : acute", claml.GetConcept("A010").GetPreferredTerm(Language.EN));
             Assert.Null(claml.GetConcept("A010").GetPreferredTerm(Language.FR));
@@ -61,7 +61,7 @@ namespace Tests.RENLAREL
             {
                 var claml = new ClaMLClassification("cloud_small.xml", "Small", "small", "10", "2024", cacheDir: TestFolders.NewTemp());
                 Assert.Equal("Typhoid fever", claml.GetConcept("A01").GetPreferredTerm(Language.EN));
-                Assert.Empty(claml.GetConcept("A01").Children); // modifiers left alone
+                Assert.Empty(claml.GetConcept("A01").Children); // Modifiers left alone.
                 var missing = Assert.Throws<RENLARELException>(() => new ClaMLClassification("cloud_other.xml", "x", "x", "10", "2024", cacheDir: TestFolders.NewTemp()));
                 Assert.Contains("Couldn't find", missing.Message);
             }
@@ -105,7 +105,7 @@ namespace Tests.RENLAREL
             Assert.Equal(new[] { "~InitialVersion" }, versions.Last().Changes);
             Assert.Contains("~Title", versions.First().Changes);
             Assert.Contains("~Synonym", versions.First().Changes);
-            Assert.Single(v2.GetConcept(Id(1121)).GetVersions(folder)); // unchanged: no second file
+            Assert.Single(v2.GetConcept(Id(1121)).GetVersions(folder)); // Unchanged: no second file.
             Assert.Equal("2024-01-01-00-00", folder.GetVersionNameAtOrBefore(pain.URI, "2024-06-01-00-00"));
             Assert.Equal("2025-01-01-00-00", folder.GetLatestVersionName(pain.URI));
             Assert.Throws<PreviousVersionDoesNotExistException>(() => folder.GetVersionNameBefore(pain.URI, "2024-01-01-00-00"));
@@ -118,7 +118,7 @@ namespace Tests.RENLAREL
             Assert.Contains("~Title", newer.DiffSummary(older));
             var compare = new CompareVersionsViewModel(newer, older);
             var title = compare.Diff.Single(d => d.Key == "Title").Value;
-            // word by word: the unchanged word stays whole
+            // Word by word: the unchanged word stays whole.
             Assert.Contains("<ins style=\"background:#e6ffe6;\">Acute kidney</ins><span> pain</span>", title);
 
             // A history in another language holds that language's titles.

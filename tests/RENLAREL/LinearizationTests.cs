@@ -28,7 +28,7 @@ namespace Tests.RENLAREL
             Assert.Equal("1A01.Z", tumour.ResidualUnspecified.TheCode);
             Assert.Equal("Kidney tumour, unspecified", tumour.ResidualUnspecified.GetPreferredTerm(Language.EN));
             Assert.Equal(DefaultResidualTranslations.GetDefaultUnspecified(Language.FR, "Tumeur du rein"), tumour.ResidualUnspecified.GetPreferredTerm(Language.FR));
-            Assert.Null(lin.GetLinearizationConcept(Id(100)).ResidualUnspecified); // suppressed for chapters
+            Assert.Null(lin.GetLinearizationConcept(Id(100)).ResidualUnspecified); // Suppressed for chapters.
             Assert.Equal(ClassKind.Block, lin.GetLinearizationConcept(Id(110)).TheClassKind);
 
             Assert.Equal(Id(1121), lin.GetLinearizationConceptByCode("1A01.0").ConceptID);
@@ -73,7 +73,7 @@ namespace Tests.RENLAREL
         public void PseudoLinearizationAndSpecialViewOverAnInitializedLinearization()
         {
             var ont = SmallOntology.Build();
-            // below the shoreline: in the foundation, not in MMS
+            // Below the shoreline: in the foundation, not in MMS.
             SmallOntology.Add(ont, Id(1111), Id(111), "Acute kidney pain", false);
             ((InMemoryConcept)ont.GetConcept(Id(1111))).AddLinearizationSpec("MMS", Id(111), Id(111), false, false, false);
             var lin = SmallOntology.Linearize(ont);

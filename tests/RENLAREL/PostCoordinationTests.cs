@@ -49,11 +49,11 @@ namespace Tests.RENLAREL
         {
             Assert.Equal("9Z99 does not exist", PostcoordinationCodeSet.CreateFromCode(_lin, "9Z99").ErrorMessage);
             Assert.True(PostcoordinationCodeSet.CreateFromCode(_lin, "1A00/" + _mild).Error);   // X value after '/'
-            Assert.True(PostcoordinationCodeSet.CreateFromCode(_lin, "1A00&2A00").Error);       // non-X value after '&'
-            Assert.True(PostcoordinationCodeSet.CreateFromCode(_lin, "1A00/2A00").Error);       // not in the stem's scale
-            Assert.True(PostcoordinationCodeSet.CreateFromCode(_lin, "2A00&" + _mild).Error);   // outside the scale
+            Assert.True(PostcoordinationCodeSet.CreateFromCode(_lin, "1A00&2A00").Error);       // Non-X value after '&'.
+            Assert.True(PostcoordinationCodeSet.CreateFromCode(_lin, "1A00/2A00").Error);       // Not in the stem's scale.
+            Assert.True(PostcoordinationCodeSet.CreateFromCode(_lin, "2A00&" + _mild).Error);   // Outside the scale.
 
-            // flexible mode files a value no axis takes under the "other" axis
+            // Flexible mode files a value no axis takes under the "other" axis.
             var flexible = PostcoordinationCodeSet.CreateFromCode(_lin, "2A00&" + _mild, flexibleMode: true);
             Assert.False(flexible.Error);
             Assert.Equal(new[] { "other" }, flexible.PCCS.AxisToValueIds.Keys);

@@ -122,7 +122,7 @@ namespace Tests.RENLAREL
 
             Assert.Equal(Id(700), transliteration.Id);
             Assert.Equal(new[] { "shen yang xu" }, transliteration.MatchingPVs.Select(pv => Plain(pv.Label)));
-            // outside the traditional medicine chapter the parenthesis stays part of the synonym
+            // Outside the traditional medicine chapter the parenthesis stays part of the synonym.
             Assert.Contains("Kidney cyst (renal)", cyst.MatchingPVs.Select(pv => Plain(pv.Label)));
         }
 
@@ -139,7 +139,7 @@ namespace Tests.RENLAREL
             var mms = SmallIndex.BuildSaveAndLoad(ont, out _, lang: Language.ZH).GetIndexByVersionAndLinId("2024-01", "MMS");
 
             Assert.Equal(new[] { "2A00" }, Codes(mms.Search("细菌性肺炎")));
-            // the last word is the one being typed, the words before it count whole
+            // The last word is the one being typed, the words before it count whole.
             Assert.All(Codes(mms.Search("肾肿瘤")), c => Assert.StartsWith("1A01", c));
         }
 

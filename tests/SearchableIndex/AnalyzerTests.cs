@@ -24,7 +24,7 @@ namespace Tests.SearchableIndex
 
             Assert.Equal(expected.Split(','), Tokens(tokens));
             Assert.Equal(expected.Split(',').ToHashSet(), repo.Tokenize(text, "icdanalyzer"));
-            // every token points at a word of the input
+            // Every token points at a word of the input.
             Assert.All(tokens.TokensList, t => Assert.DoesNotContain(' ', text.Substring(t.Start, t.Length).Trim()));
         }
 
@@ -55,7 +55,7 @@ namespace Tests.SearchableIndex
 
             var first = new AnalyzerResourcesRepository(server.BaseUrl, cache, "en");
             var written = File.GetLastWriteTimeUtc(Path.Combine(cache, "en", "stopwords.txt"));
-            // a newer zip on the server is fetched again and extracted over the cached files
+            // A newer zip on the server is fetched again and extracted over the cached files.
             File.SetLastWriteTimeUtc(Path.Combine(served, "en", "jiebaResources.zip"), DateTime.UtcNow.AddMinutes(5));
             // Made as a UI thread makes it: work posted back to that thread never runs while it waits.
             AnalyzerResourcesRepository second = null;
@@ -112,13 +112,13 @@ namespace Tests.SearchableIndex
             Assert.Equal(new[] { "kidnei" }, Tokens(repo.TokenizeWithTokenLocations("nephric", "icdanalyzer")));
             // "tumour,tumor => neoplasm": the left side maps to the right side
             Assert.Equal(new[] { "neoplasm" }, Tokens(repo.TokenizeWithTokenLocations("tumor", "icdanalyzer")));
-            // the hyphen map runs before words are split: "xray" becomes "x-ray", then "x" and "ray"
+            // The hyphen map runs before words are split: "xray" becomes "x-ray", then "x" and "ray".
             Assert.Equal(new[] { "x", "rai" }, Tokens(repo.TokenizeWithTokenLocations("xray", "icdanalyzer")));
-            // expanded, a comma list gives every member; the broader map keeps the word and adds the broader one
+            // Expanded, a comma list gives every member; the broader map keeps the word and adds the broader one.
             Assert.Equal(new[] { "kidney", "renal", "nephric" }, Tokens(repo.TokenizeWithTokenLocations("renal", "icdanalyzerWOStemmer")));
             Assert.Equal(new[] { "pneumonia", "infect" }, Tokens(repo.TokenizeWithTokenLocations("pneumonia", "icdanalyzer-find-broader-alternatives")));
             Assert.Equal(new[] { "pneumonia" }, Tokens(repo.TokenizeWithTokenLocations("pneumonia", "icdanalyzer")));
-            // Arabic rules are written as the normalized text that the filters see
+            // Arabic rules are written as the normalized text that the filters see.
             var arabic = new AnalyzerResourcesRepository(TestFolders.Conf, null, "ar");
             Assert.Equal(arabic.Tokenize("أشعة-سينية", "icdanalyzer"), arabic.Tokenize("تصوير", "icdanalyzer"));
         }
