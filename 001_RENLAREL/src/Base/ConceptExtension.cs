@@ -218,9 +218,10 @@ namespace RENLAREL.Base
                 {
                     (IConcept, int) current = queue.Dequeue();
                     // Only the first visit of a concept is kept; because the queue is FIFO, that
-                    // visit has the smallest depth. Parents are still enqueued on every visit, so
-                    // shared ancestors are expanded repeatedly, and a cycle would never end.
-                    if (!ancestorsList.Where(a => a.Item1 == current.Item1).Any())
+                    // visit has the smallest depth. Self is kept only through includeSelf. Parents
+                    // are still enqueued on every visit, so shared ancestors are expanded
+                    // repeatedly, and a cycle would never end.
+                    if (current.Item1 != con && !ancestorsList.Where(a => a.Item1 == current.Item1).Any())
                     {
                         ancestorsList.Add(current);
                     }

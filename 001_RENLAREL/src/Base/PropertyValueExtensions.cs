@@ -40,8 +40,8 @@ namespace RENLAREL.Base
                         concept = lin.TheOntology.GetConcept(pValue.ConceptValueId);
                     }
                 }
-                // Throws if the concept cannot be found in either ontology.
-                label = concept.GetPreferredTerm(lang);
+                // A concept found in neither ontology gives "".
+                label = concept == null ? "" : concept.GetPreferredTerm(lang);
             }
             else if (p.GetPropertTypeEnum() == PropertyTypeEnum.Term &&
                 pValue.TermValue.TheLanguage.LanguageCode == lang.LanguageCode)

@@ -477,9 +477,9 @@ namespace RENLAREL.ClaML
             {
                 if (ch.NodeType == System.Xml.XmlNodeType.Text)
                 {
-                    // Text pieces are joined with single spaces; since ToString is used on the
-                    // text nodes, XML special characters stay escaped in the result.
-                    result += " " + ch.ToString();
+                    // Text pieces are joined with single spaces, as the characters they stand
+                    // for.
+                    result += " " + ((XText)ch).Value;
                 }
             }
             return result.Trim();
@@ -493,7 +493,7 @@ namespace RENLAREL.ClaML
             {
                 if (ch.NodeType == System.Xml.XmlNodeType.Text)
                 {
-                    result += " " + ch.ToString();
+                    result += " " + ((XText)ch).Value;
                 }
             }
             return result.Trim();

@@ -370,7 +370,7 @@ namespace RENLAREL.History
                 }
                 else if (p == "Ancestors" || p == "LinearizationAncestors")
                 {
-                    var val = "<div class='old'><del>" + WebUtility.HtmlEncode(oldp).Replace("\n", "<br/>") + "</del></div><div class='new'><ins>" + WebUtility.HtmlEncode(newp).Replace("\n", "<br/>") + "</ins></div><div style='clear:both'";
+                    var val = "<div class='old'><del>" + WebUtility.HtmlEncode(oldp).Replace("\n", "<br/>") + "</del></div><div class='new'><ins>" + WebUtility.HtmlEncode(newp).Replace("\n", "<br/>") + "</ins></div><div style='clear:both'></div>";
                     yield return new KeyValuePair<string, string>(p, val);
                 }
                 else if (_initialProperties.Contains(p))

@@ -78,7 +78,8 @@ namespace RENLAREL.History
                 .Union(linearization2.RootConcepts.Select(r => r.ConceptID));
             foreach (var id in rootIds)
             {
-                var con = new InMemoryConcept(id, _mergedOnt);
+                // A root of one release may already be in the tree as a child in the other.
+                var con = (InMemoryConcept) _mergedOnt.GetConcept(id) ?? new InMemoryConcept(id, _mergedOnt);
                 _mergedOnt.AddRootConcept(con);
                 LoopChildren(con);
             }
@@ -217,21 +218,21 @@ namespace RENLAREL.History
 
             // An entity missing from the old view has either crossed from below the boundary, when
             // the foundation had it and it is not a window entity, or is new. A window entity is
-            // reported as unchanged.
+            // reported as unchanged; one missing from the base linearization is none.
             if (_oldVersionOnt.GetConcept(entity.URI) == null)
             {
                 ILinearization OLDVERSION_lin = _oldVersionOnt as ILinearization;
                 if (OLDVERSION_lin != null)
                 {
                     var oldConceptInFoundation = OLDVERSION_lin.TheOntology.GetConcept(entity.URI);
-                    if (oldConceptInFoundation != null && !_newVersionLin.GetLinearizationConcept(entity.URI).IsWindowEntity())
+                    if (oldConceptInFoundation != null && _newVersionLin.GetLinearizationConcept(entity.URI)?.IsWindowEntity() != true)
                     {
                         return MovedAboveShoreline(_newVersionLin.GetConcept(entity.URI));
                     }
                 }
 
 
-                if (!_newVersionLin.GetLinearizationConcept(entity.URI).IsWindowEntity())
+                if (_newVersionLin.GetLinearizationConcept(entity.URI)?.IsWindowEntity() != true)
                 {
                     return NewEntity(entity.URI);
                 }
@@ -245,14 +246,14 @@ namespace RENLAREL.History
                 if (NEWVersion_lin != null)
                 {
                     var newConceptInFoundation = NEWVersion_lin.TheOntology.GetConcept(entity.URI);
-                    if (newConceptInFoundation != null && !_oldVersionLin.GetLinearizationConcept(entity.URI).IsWindowEntity())
+                    if (newConceptInFoundation != null && _oldVersionLin.GetLinearizationConcept(entity.URI)?.IsWindowEntity() != true)
                     {
                         return MovedUnderShoreline(_oldVersionLin.GetConcept(entity.URI));
                     }
                 }
 
 
-                if (!_oldVersionLin.GetLinearizationConcept(entity.URI).IsWindowEntity())
+                if (_oldVersionLin.GetLinearizationConcept(entity.URI)?.IsWindowEntity() != true)
                 {
                     return RemovedEntity(entity.URI);
                 }

@@ -18,7 +18,7 @@ namespace RENLAREL.ICD11
         private static partial Regex LinearizationUriVersionedRegex();
         public static bool IsValidPlainLinearizationUriVersioned(string uri) => LinearizationUriVersionedRegex().IsMatch(uri);
 
-        public const string LinearizationUriVersionlessRegexString = @"http://id.who.int/icd/release/11/[a-z\\-]{3,16}/[1-9][0-9]{0,9}(/(other|unspecified))?";
+        public const string LinearizationUriVersionlessRegexString = @"http://id.who.int/icd/release/11/[a-z\-]{3,16}/[1-9][0-9]{0,9}(/(other|unspecified))?";
         [GeneratedRegex(LinearizationUriVersionlessRegexString)]
         private static partial Regex LinearizationUriVersionlessRegex();
         public static bool IsValidPlainLinearizationUriVersionless(string uri) => LinearizationUriVersionlessRegex().IsMatch(uri);

@@ -282,8 +282,8 @@ namespace RENLAREL.ICD11
             }
 
         /// <summary>
-        /// Distance counts steps through the first shared ancestor found in the depth-ordered
-        /// ancestors of con1. It is infinite when the two concepts share no ancestor.
+        /// Distance counts steps through the first shared ancestor found in the ancestors of con1,
+        /// deepest first. It is infinite when the two concepts share no ancestor.
         /// </summary>
         public static double Distance(IConcept con1, IConcept con2)
             {
@@ -292,7 +292,7 @@ namespace RENLAREL.ICD11
                 return 0;
                 }
 
-            List<IConcept> ancestorList1 = con1.TraverseAncestors().OrderBy(e => e.Depth()).ToList();
+            List<IConcept> ancestorList1 = con1.TraverseAncestors().OrderByDescending(e => e.Depth()).ToList();
             List<IConcept> ancestorList2 = con2.TraverseAncestors().ToList();
 
             if (ancestorList1.Contains(con2))

@@ -193,6 +193,7 @@ namespace RENLAREL.ICD11
                     _defaultVersionInfosList = ParseReleasedVersions(versionInfos);
                     File.Copy(filePath, Path.Combine(Path.GetTempPath(), fn), true);
                 }
+                File.Delete(filePath);
             }
         }
 

@@ -318,7 +318,7 @@ namespace RENLAREL.ICHI
                 var existingLinEnt = this._existingVersion.GetLinearizationConcept(ee.ConceptID);
                 if (existingLinEnt == null || !existingLinEnt.IsReleased)
                 {
-                    await this.GetCodeFromAzureTable(ee);
+                    await this.GetCodeFromAzureTable(ee).ConfigureAwait(false);
                 }
                 else
                 {

@@ -440,9 +440,10 @@ namespace RENLAREL.InMemory
 			if (Children.Any())
 				_childrenIds.Sort(delegate (string c1, string c2)
 				{
-					int ind1 = 999;
-					int ind2 = 998;
-					// An id found in orderedList takes its position there as its sort key.
+					int ind1 = int.MaxValue;
+					int ind2 = int.MaxValue;
+					// An id found in orderedList takes its position there as its sort key; the
+					// others come after all of them.
 					if (dict.ContainsKey(c1))
 						ind1 = dict[c1];
 					if (dict.ContainsKey(c2))

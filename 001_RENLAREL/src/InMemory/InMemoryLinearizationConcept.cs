@@ -960,11 +960,9 @@ namespace RENLAREL.InMemory
                                 })
                                 .ToList();
 
-            // Must be materialized before the Clear below, because this query is lazy and reads
-            // _childrenIds. At present it only runs after the list has been replaced, so it reads
-            // the old list object; keep that order.
+            // Materialized before the Clear below, which empties the list this query reads.
             var residulalConcepts = _childrenIds.Select(c => (InMemoryLinearizationConcept)TheLinearization.GetConcept(c))
-                .Where(c => c.IsResidualConcept() == true);
+                .Where(c => c.IsResidualConcept() == true).ToList();
             _childrenIds.Clear();
 
             _childrenIds =

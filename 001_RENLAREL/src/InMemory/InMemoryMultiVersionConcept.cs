@@ -63,10 +63,10 @@ namespace RENLAREL.InMemory
         }
 
         /// <summary>
-        /// The concept as found in the latest version of the ontology
+        /// The concept as found in the latest version of the ontology; null while no latest version is set
         /// </summary>
         /// <value>The latest concept.</value>
-        public IConcept LatestConcept => _multiVersionOntology.LatestOntology.GetConcept(_conceptId);
+        public IConcept LatestConcept => _multiVersionOntology.LatestOntology?.GetConcept(_conceptId);
 
         /// <summary>
         /// Gets the URI part after the identifier part of the resource.

@@ -39,8 +39,9 @@ namespace RENLAREL.InMemory
                 else
                 {
                     // When the aggregation point has children, the codable projection of the base
-                    // concept is tried first. A childless aggregation point is returned as is.
-                    if (_baseLinearizationAggregationPoint.Children.Any())
+                    // concept is tried first. A childless or missing aggregation point is
+                    // returned as is.
+                    if (_baseLinearizationAggregationPoint?.Children.Any() == true)
                     {
                         ILinearizationConcept baseLinConceptThatIsCodable = BaseConcept.GetCodableLinearizationProjectionEntity(_pseudoLinearization.BaseLinearization);
                         if (baseLinConceptThatIsCodable != null)

@@ -119,6 +119,7 @@ namespace RENLAREL.LinearizationsNS
                 catch (StorageException e)
                 {
                     Log.Fatal(e, "Couldn't remove the existing table " + _idToCodeMapTableName);
+                    throw;
                 }
             }
 
@@ -579,8 +580,8 @@ namespace RENLAREL.LinearizationsNS
                     return (false, "You may assign codes only to categories");
                 }
 
-                if (!Regex.Match(code, "[1-9A-HJ-NP-SV][A-HJ-NP-Z][0-9][0-9A-HJ-NP-Z](\\.[0-9A-HJ-NP-Z]([0-9A-HJ-NP-Z])?)?").Success &&
-                    !Regex.Match(code, "X[A-Z0-9]+").Success)
+                if (!Regex.Match(code, "^[1-9A-HJ-NP-SV][A-HJ-NP-Z][0-9][0-9A-HJ-NP-Z](\\.[0-9A-HJ-NP-Z]([0-9A-HJ-NP-Z]){0,2})?$").Success &&
+                    !Regex.Match(code, "^X[A-Z0-9]+$").Success)
                 {
                     return (false, code + " is not a valid code");
                 }
@@ -658,7 +659,7 @@ namespace RENLAREL.LinearizationsNS
             // zero-pads to a fixed 19 digits so string order matches numeric order. For example, a
             // tick count of 100 gives a suffix ending in ...9999999899, which sorts before the
             // suffix for 99.
-            string secondsLeft = (DateTime.MaxValue.Ticks - DateTime.Now.Ticks).ToString("d19");
+            string secondsLeft = (DateTime.MaxValue.Ticks - DateTime.UtcNow.Ticks).ToString("d19");
             return cleanId + "_" + secondsLeft;
         }
 
@@ -849,10 +850,9 @@ namespace RENLAREL.LinearizationsNS
                 string residualCode = lcon.IsResidualOther ? "Y" : "Z";
                 if (lcon.LocalDepth == 1)
                 {
-                    // First() throws if there is no category sibling, so the null check never
-                    // catches that case. The residual code reuses a sibling's 3-character stem.
-                    // For example, 1A01 gives 1A0Y.
-                    ILinearizationConcept anySibling = lcon.Siblings.Where(s => s.TheClassKind == ClassKind.Category).First();
+                    // Without a category sibling there is no suggestion. The residual code reuses
+                    // a sibling's 3-character stem. For example, 1A01 gives 1A0Y.
+                    ILinearizationConcept anySibling = lcon.Siblings.Where(s => s.TheClassKind == ClassKind.Category).FirstOrDefault();
                     if (anySibling != null && anySibling.TheCode != "" && anySibling.TheCode != _NOCODEASSIGNED)
                     {
                         suggested = anySibling.TheCode.Substring(0, 3) + residualCode;

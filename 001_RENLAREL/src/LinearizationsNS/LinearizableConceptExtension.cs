@@ -178,8 +178,8 @@ namespace RENLAREL.LinearizationsNS
       List<ILinearizableConcept> res = new(ancs);
       List<ILinearizableConcept> toBeRemoved = new();
 
-      // The outer loop compares each ancestor only with later ones, so which of two related
-      // ancestors is removed depends on the order AncestorsDistinct yields them.
+      // Each pair is compared once, in both directions, so the ancestor of the two is removed
+      // whichever order AncestorsDistinct yields them in.
       for (int i = 0; i < ancs.Count(); i++)
       {
         if (toBeRemoved.Contains(ancs[i])) continue;
@@ -189,12 +189,16 @@ namespace RENLAREL.LinearizationsNS
           {
             if (toBeRemoved.Contains(ancs[j])) continue;
             
-            // Drops any ancestor of an earlier entry, so only the nearest in-linearization
-            // ancestors survive; the res.Contains guard is redundant here since res only loses
-            // items through toBeRemoved at the end.
+            // Drops the ancestor of the two, so only the nearest in-linearization ancestors
+            // survive; the res.Contains guard is redundant here since res only loses items
+            // through toBeRemoved at the end.
             if (ancs[i].AncestorsDistinct().Contains(ancs[j]) && res.Contains(ancs[j]))
             {
               toBeRemoved.Add(ancs[j]);
+            }
+            else if (ancs[j].AncestorsDistinct().Contains(ancs[i]))
+            {
+              toBeRemoved.Add(ancs[i]);
             }
           }
       }
@@ -309,9 +313,7 @@ namespace RENLAREL.LinearizationsNS
           continue;
         }
 
-        // The recursive call drops ignoredInTreeTraversal, so the ignore list only applies to
-        // direct children.
-        foreach (ILinearizableConcept cl in ch.FirstLevelFoundationDescendantsInTheLinearization(linearizationId))
+        foreach (ILinearizableConcept cl in ch.FirstLevelFoundationDescendantsInTheLinearization(linearizationId, ignoredInTreeTraversal))
         {
           yield return cl;
         }
@@ -995,8 +997,8 @@ namespace RENLAREL.LinearizationsNS
     {
       foreach (ILinearizableConcept child in c.PseudoLinearizationChildren(linearizationId, plpType, cache))
       {
-        // This tests the parent c, not the child, so retired children are still yielded.
-        if (c.RetiredOrObsolete) continue;
+        // Retired or obsolete children are skipped together with their whole subtree.
+        if (child.RetiredOrObsolete) continue;
 
         yield return child;
         

@@ -499,8 +499,8 @@ namespace RENLAREL.LinearizationsNS
         }
 
         /// <summary>
-        /// Builds a "unspecified"-style code after the last non-residual category sibling, at
-        /// offset 33 of its run. This is used for both residual kinds. "???" means no usable
+        /// Builds a code after the last non-residual category sibling, at offset 32 of its run for
+        /// the other residual and 33 for the unspecified one, as MMS does. "???" means no usable
         /// sibling code exists.
         /// </summary>
         private string GetCodeForTopLevelResidual(ILinearizationConcept con)
@@ -526,7 +526,7 @@ namespace RENLAREL.LinearizationsNS
                 var linLevelSize = 34;
 
                 int newCode = ((oldCode + 5) / linLevelSize) * linLevelSize +
-                              linLevelSize - 1;
+                              linLevelSize - (con.IsResidualOther ? 2 : 1);
 
                 var myBaseCode = CodeAssigner3NumberToCode_D1E(newCode, con);
 
@@ -539,8 +539,8 @@ namespace RENLAREL.LinearizationsNS
         }
 
         /// <summary>
-        /// Maps the chapter through its MMS rank, so derived codes share the MMS chapter character.
-        /// "?" means the chapter is not in MMS.
+        /// Maps the chapter through its MMS rank, or to 'X' or 'V' as MMS does, so derived codes
+        /// share the MMS chapter character. "?" means the chapter is not in MMS.
         /// </summary>
         private static string GetChapterPartForDerivedLinearizationConcept(ILinearizationConcept con)
         {
@@ -553,7 +553,12 @@ namespace RENLAREL.LinearizationsNS
 
             if (parentChapterMms != null)
             {
-                parentChapterCode = Bases.Instance.Base33[parentChapterMms.Rank];
+                if (chapter.ConceptID == ICD11RelatedExtensions.XChapterId)
+                    parentChapterCode = "X";
+                else if (chapter.ConceptID == ICD11RelatedExtensions.VChapterId)
+                    parentChapterCode = "V";
+                else
+                    parentChapterCode = Bases.Instance.Base33[parentChapterMms.Rank];
             }
 
             return parentChapterCode;
@@ -806,20 +811,22 @@ namespace RENLAREL.LinearizationsNS
             int i = c % sp;
             for (int j = 0; j < 20; j++)
             {
-                if (!used[secondChar].Contains(i + j))
+                // Probing wraps at the end of the code space.
+                int n = (i + j) % sp;
+                if (!used[secondChar].Contains(n))
                 {
                     // Records the longest probe distance seen since the last reset.
                     if (j > 0 && j > _maxr)
                         _maxr = j;
 
-                    var code = CodeAssignerNumberToCodeForExtensionCodes_1EE1(i + j, length);
+                    var code = CodeAssignerNumberToCodeForExtensionCodes_1EE1(n, length);
                     // Released codes are matched with the second character and no leading 'X'.
                     if (_releasedCodes == null ||
                         !_releasedCodes.Contains(secondChar + code))
                     {
                         // The number is marked used before the clash check, so a number skipped
                         // because of an existing code is not retried.
-                        used[secondChar].Add(i + j);
+                        used[secondChar].Add(n);
 
                         if (lin != null)
                         {

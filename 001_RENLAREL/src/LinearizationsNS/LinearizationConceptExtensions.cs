@@ -158,11 +158,11 @@ namespace RENLAREL.LinearizationsNS
         }
 
         /// <summary>
-        /// A root has no such parent, so the call receives null.
+        /// A root has no such parent, so it has no siblings here.
         /// </summary>
         public static IEnumerable<ILinearizationConcept> SiblingsWhenDeepGroupingsSuppressed(this ILinearizationConcept con)
         {
-            return con.ParentWhenDeepGroupingsSuppressed().ChildrenWhenDeepGroupingsSuppressed();
+            return con.ParentWhenDeepGroupingsSuppressed()?.ChildrenWhenDeepGroupingsSuppressed() ?? [];
         }
 
         /// <summary>

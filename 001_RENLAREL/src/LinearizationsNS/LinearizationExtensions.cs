@@ -75,7 +75,7 @@ namespace RENLAREL.LinearizationsNS
                 if (
                     suppressDeepGroupings &&
                     c.TheClassKind == Base.ClassKind.Block &&
-                    c.Siblings.Where(s => s.TheClassKind == Base.ClassKind.Category).Any())
+                    c.Siblings.Where(s => !s.IsResidualOther && !s.IsResidualUnspecified && s.TheClassKind == Base.ClassKind.Category).Any())
                 {
                     newti = new LinearizationTraverseInfo(c, true, ti.TraversalDepth);
                 }

@@ -14,8 +14,8 @@ namespace RENLAREL.NewIndex
     public class AutoCoding
     {
         SingleIndex TheIndex { get; set; }
-        static string[] _defaultSubtreeFilter = null;
-        static string[] _defaultXChapterSubtreeFilter = null;
+        string[] _defaultSubtreeFilter = null;
+        string[] _defaultXChapterSubtreeFilter = null;
         static string[] _defaultSubtreeFilterForMMS = new string[] { "http://id.who.int/icd/entity/1435254666", "http://id.who.int/icd/entity/1630407678", "http://id.who.int/icd/entity/1766440644", "http://id.who.int/icd/entity/1954798891", "http://id.who.int/icd/entity/21500692", "http://id.who.int/icd/entity/334423054", "http://id.who.int/icd/entity/274880002", "http://id.who.int/icd/entity/1296093776", "http://id.who.int/icd/entity/868865918", "http://id.who.int/icd/entity/1218729044", "http://id.who.int/icd/entity/426429380", "http://id.who.int/icd/entity/197934298", "http://id.who.int/icd/entity/1256772020", "http://id.who.int/icd/entity/1639304259", "http://id.who.int/icd/entity/1473673350", "http://id.who.int/icd/entity/30659757", "http://id.who.int/icd/entity/577470983", "http://id.who.int/icd/entity/714000734", "http://id.who.int/icd/entity/1306203631", "http://id.who.int/icd/entity/223744320", "http://id.who.int/icd/entity/1843895818", "http://id.who.int/icd/entity/435227771", "http://id.who.int/icd/entity/850137482", "http://id.who.int/icd/entity/1249056269", "http://id.who.int/icd/entity/1596590595" };
         static string[] _defaultXChapterSubtreeFilterForMMS = new string[] { "http://id.who.int/icd/entity/979408586" };
         static string[] _defaultSubtreeFilterForICHI = new string[] { "http://id.who.int/icd/entity/1190112446" };
@@ -24,9 +24,8 @@ namespace RENLAREL.NewIndex
         static string[] _defaultXChapterSubtreeFilterForICF = new string[] { "http://id.who.int/icd/entity/152976210" };
         static string[] _defaultXChapterSubtreeFilterForFoundation = new string[] { "http://id.who.int/icd/entity/1320036174" };
         /// <summary>
-        /// The subtree filters are static, so each constructor call resets them for every instance;
-        /// the last index constructed decides the defaults. A linearization other than MMS, DER,
-        /// ICHI or ICF leaves whatever an earlier instance set.
+        /// Each instance takes the default subtree filters of its own index. A linearization other
+        /// than MMS, DER, ICHI or ICF has none.
         /// </summary>
         public AutoCoding(SingleIndex theIndex)
         {
@@ -142,8 +141,9 @@ namespace RENLAREL.NewIndex
         }
         /// <summary>
         /// Tries to split the query tokens into 2 up to maxNumberOfPieces groups, each matching an
-        /// Important entry on its own. The first split that works fills res and returns true;
-        /// pieces are searched in the given filter plus the extension chapter subtrees.
+        /// Important entry on its own. The first split that works fills res and returns true,
+        /// unless its stem has no post-coordination set; pieces are searched in the given filter
+        /// plus the extension chapter subtrees.
         /// </summary>
         bool MultiMatch(
             NewIndexProcessedSearchQuery psq, int maxNumberOfPieces, AutoCodingSearchResult res)
@@ -219,8 +219,9 @@ namespace RENLAREL.NewIndex
                             //end check subfilter
                             if (isGood)
                             {
+                                // A stem without a post-coordination set leaves the single hit.
                                 UpdateResultWithMultipleIndexInfoWithScore(resultIndexInfos, res);
-                                return true;
+                                return res.MatchLevel != MatchLevelEnum.NoMatch;
                             }
                         }
                     }
@@ -408,7 +409,8 @@ namespace RENLAREL.NewIndex
             // Turns the composite Foundation URI string into readable text by replacing each
             // entity URI with its label.
             var str2 = res.FoundationURI;
-            foreach (var key in dic.Keys)
+            // Longer URIs go first, so one that begins with another is replaced whole.
+            foreach (var key in dic.Keys.OrderByDescending(k => k.Length))
             {
                 str2 = str2.Replace(key, dic[key]);
             }

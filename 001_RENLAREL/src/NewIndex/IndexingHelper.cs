@@ -905,11 +905,14 @@ public static class IndexingHelper
                             sb.Append(highlightStart);
                         }
                     }
+                    // A run is closed before the first character that is not highlighted, or at
+                    // the end of the label when the last character is highlighted.
+                    else if (i > 0 && charHighlightMap[i - 1])
+                    {
+                        sb.Append(highlightEnd);
+                    }
                     sb.Append(label[i]);
-                    // A run is closed after the first character that is not highlighted, which
-                    // places highlightEnd after that character, or at the end of the label when
-                    // the last character is highlighted.
-                    if ((i > 0 && !charHighlightMap[i] && charHighlightMap[i - 1]) || (i == charHighlightMap.Length - 1 && charHighlightMap[i]))
+                    if (i == charHighlightMap.Length - 1 && charHighlightMap[i])
                     {
                         sb.Append(highlightEnd);
                     }

@@ -59,15 +59,15 @@ namespace RENLAREL.NewIndex
                     int currLength = 0;
                     foreach (var str in wordsAsSpan)
                     {
-                        _words.Add(new GuessWord() { Label = str });
-                        currLength += 1;
-                        // The loop stops once the cap is reached, and WordSuggestionsChopped is
-                        // set at that point.
+                        // The loop stops at the first word past the cap, and
+                        // WordSuggestionsChopped is set at that point.
                         if (currLength >= conf.MAX_KEYWORD_SUGGESTIONS_PER_QUERY)
                         {
                             WordSuggestionsChopped = true;
                             break;
                         }
+                        _words.Add(new GuessWord() { Label = str });
+                        currLength += 1;
                     }
                 }
                 else if (wordsAsIEnumerable != null)
@@ -76,13 +76,13 @@ namespace RENLAREL.NewIndex
                     int currLength = 0;
                     foreach (var str in wordsAsIEnumerable)
                     {
-                        _words.Add(new GuessWord() { Label = str });
-                        currLength += 1;
                         if (currLength >= conf.MAX_KEYWORD_SUGGESTIONS_PER_QUERY)
                         {
                             WordSuggestionsChopped = true;
                             break;
                         }
+                        _words.Add(new GuessWord() { Label = str });
+                        currLength += 1;
                     }
                 }
                 else
@@ -261,12 +261,12 @@ namespace RENLAREL.NewIndex
                         else if (ont is ILinearization && firstImportant.TheCode.Length < nextEntity.TheCode.Length && nextEntity.TheCode.StartsWith(firstImportant.TheCode))
                         {
                             //this is for making sure that most precise entry is placed first in search results.
-                            _destinationEntities[0] = nextEntity;
+                            _destinationEntities[_destinationEntities.IndexOf(firstImportant)] = nextEntity;
                             _destinationEntities.Add(firstImportant);
                             firstImportant.ResetImportant();
                             firstImportant = nextEntity;
-                            // The new entity is already placed in slot 0, so resetAdd stops it
-                            // from being added a second time.
+                            // The new entity is already placed in the first important entity's
+                            // slot, so resetAdd stops it from being added a second time.
                             resetAdd = true;
                         }
                         else

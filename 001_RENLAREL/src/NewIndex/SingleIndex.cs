@@ -145,7 +145,7 @@ namespace RENLAREL.NewIndex
                 int[] normalizedTokenNos = SharedIndexRepo.NormalizedOfNotNormalizedTokens[i];
                 if (normalizedTokenNos.Any())
                 {
-                    for (int j = 0; j < numberOfHypens; j++)
+                    for (int j = 0; j < numberOfHypens && j < normalizedTokenNos.Length; j++)
                     {
                         result.Add(normalizedTokenNos[j]);
                     }
@@ -306,7 +306,7 @@ namespace RENLAREL.NewIndex
                     {
                         // This branch can run when relatedKeywords is still null, and it narrows
                         // suggestions by binary search in the prefix span, which is sorted
-                        // ordinally.
+                        // with the same default string comparer.
                         relatedKeywords = relatedKeywords.Where(w => (PrefixedTokens(psq.WordBeingEdited).BinarySearch(w) >= 0));
                     }
                 }
@@ -888,7 +888,7 @@ namespace RENLAREL.NewIndex
                             else
                             {
                                 var wildcardSTs = NormalizedTokensNosOfPrefix(wildcard);
-                                remainted = searchTokenNos.Union(wildcardSTs).Except(virtComparable).ToArray();
+                                remainted = searchTokenNos.Union(wildcardSTs).Except(virtComparable).OrderBy(t => t).ToArray();
                             }
 
 

@@ -368,6 +368,9 @@ namespace RENLAREL.NewIndex
             foreach (var pcInfo in vi.PcEntitiesListOfIndexInfoNos(sharedRepo))
             {
                 var pcInfoLin = theIndex.GetLinIndexInfoFromSharedIndexInfoNo(pcInfo);
+                // Entries with no linearization info in theIndex are skipped, as for codes.
+                if (pcInfoLin == null)
+                    continue;
 
                 if (pcInfoLin.TermType(sharedRepo) == TermType.Synonym)
                     builder.Append(

@@ -134,12 +134,16 @@ public class PostcoordinationScale
 
 	public IList<ScaleEntity> GetLinearizationScaleEntities(string linearizationId)
 	{
-		if (_linScaleEntities == null)
-		{
-			_linScaleEntities = new Dictionary<string, IList<ScaleEntity>>();
-		}
+		// The cache is made once and read and written only under its lock.
+		Interlocked.CompareExchange(ref _linScaleEntities, new Dictionary<string, IList<ScaleEntity>>(), null);
 
-		if (!_linScaleEntities.TryGetValue(linearizationId, out var linEntities))
+		IList<ScaleEntity> linEntities;
+		bool cached;
+		lock (_linScaleEntities)
+		{
+			cached = _linScaleEntities.TryGetValue(linearizationId, out linEntities);
+		}
+		if (!cached)
 		{
 			// The private overload is called directly; going through the cache here would recurse,
 			// because the adopted-children decision itself reads the linearization entities.
@@ -156,7 +160,7 @@ public class PostcoordinationScale
 				linEntities = linearizationScaleEntities.ToList();
             }
             // The entity list is built outside the lock, so two threads can compute it at once;
-            // only the first result stored is kept and later calls read that one.
+            // only the first result stored is kept, and every caller returns that one.
             lock (_linScaleEntities)  // Lock the dictionary for thread-safe writing after loading _linScaleEntities.
             {
                 if (!_linScaleEntities.ContainsKey(linearizationId)) // Double-check to
@@ -164,9 +168,11 @@ public class PostcoordinationScale
                 {
                     _linScaleEntities.Add(linearizationId, linEntities);
                 }
+                else
+                {
+                    linEntities = _linScaleEntities[linearizationId];
+                }
             }
-            // A thread that lost the race returns its own list instead of the cached one; the
-            // contents match but the instances differ.
             return linEntities;
         }
         return linEntities;

@@ -58,8 +58,8 @@ public class PostcoordinationCodeSet
     }
 
     /// <summary>
-    /// Lengths 30 and 33 check the release prefix. A URI of exactly length 33, or one shorter than
-    /// 38 whose character at 33 is not '2', makes the index or Substring at 33 throw.
+    /// Lengths 30 and 33 check the release prefix; what follows the first 33 characters picks the
+    /// lookup.
     /// </summary>
     public static PostcoordinationCodeSetResult CreateFromLinUri(ILinearization lin, string linUri, bool flexibleMode = false)
     {
@@ -71,7 +71,7 @@ public class PostcoordinationCodeSet
         Func<string, IConcept?> getEntityFunction;
         // A path segment starting with '2' or "beta/" is a versioned URI; others go through the
         // versionless lookup.
-        if (linUri[33] == '2' || linUri.Substring(33, 5) == "beta/")
+        if (linUri.Substring(33).StartsWith('2') || linUri.Substring(33).StartsWith("beta/"))
         {
             getEntityFunction = c => lin.GetLinearizationConceptByLinUri(c);
         }
@@ -386,9 +386,9 @@ public class PostcoordinationCodeSet
             }
             if (resultAsLinearizationConcepts)
             {
-                // foundationBasedResult is still read here when its Error is set, where PCCS is
-                // null.
-                result.Add((T)foundationBasedResult.PCCS.CodableStem);
+                // With Error set there is no re-read set: the stem was added above.
+                if (!foundationBasedResult.Error)
+                    result.Add((T)foundationBasedResult.PCCS.CodableStem);
                 foreach (var pv in allNecessaryPropertyValuePair)
                 {
                     bool shouldBeSkipped = false;
@@ -413,12 +413,12 @@ public class PostcoordinationCodeSet
                     }
                 }
             }
-            else
+            else if (!foundationBasedResult.Error)
                 result.Add((T)foundationBasedResult.PCCS.StemFoundationEntity);
 
             // X chapter values from the re-read foundation set are added unless a definition value
             // already gave the same concept.
-            foreach (var kv in foundationBasedResult.PCCS.PCValues.Where(p => p.IsFromXChapter))
+            foreach (var kv in foundationBasedResult.PCCS?.PCValues.Where(p => p.IsFromXChapter) ?? [])
             {
                 foreach (var entity in kv.GetAllEntitiesCore<T>())
                 {
@@ -438,7 +438,7 @@ public class PostcoordinationCodeSet
 
         if (isFromFoundationSource)
         {
-            foreach (var pccs in foundationBasedResult.PCCS.PCValues.Where(p => !p.IsFromXChapter))
+            foreach (var pccs in foundationBasedResult.PCCS?.PCValues.Where(p => !p.IsFromXChapter) ?? [])
             {
                 foreach (var entity in pccs.GetAllEntitiesCore<T>())
                 {

@@ -104,6 +104,7 @@ namespace RENLAREL.SpecialViewNS
                 foreach (string td in todelete)
                 {
                     _allconceptsDict.Remove(td);
+                    _rootConcepts.RemoveAll(r => r.ConceptID == td);
                 }
             }
 

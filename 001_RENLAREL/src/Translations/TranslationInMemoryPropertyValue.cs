@@ -24,12 +24,13 @@ public class TranslationInMemoryPropertyValue : IPropertyValue
     private readonly InMemoryOntology _theOntology;
 
     /// <summary>
-    /// This constructor leaves _theOntology null, so TheProperty must already be resolved here;
-    /// prop must not be null or later lookups will fail.
+    /// This constructor takes _theOntology from a concept value and leaves it null otherwise, so
+    /// TheProperty must already be resolved here; prop must not be null or later lookups will fail.
     /// </summary>
     public TranslationInMemoryPropertyValue(IProperty prop, object value,string conceptId)
     {
         _theProperty = prop; //just to make faster next time
+        _theOntology = (value as IConcept)?.TheOntology as InMemoryOntology;
 
         // A raw string is wrapped as a simple string; any other value must already be an
         // IPropertyType matching the property's type, or the Value setter's cast throws.

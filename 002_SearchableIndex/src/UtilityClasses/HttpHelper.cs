@@ -39,7 +39,7 @@ namespace UtilityClasses
                       if (File.Exists(localFile) && contentLengthWeb != null)
                       {
                           var fi = new FileInfo(localFile);
-                          if (fi.Length == contentLengthWeb && lastUpdateWeb <= fi.LastAccessTimeUtc)
+                          if (fi.Length == contentLengthWeb && lastUpdateWeb <= fi.LastWriteTimeUtc)
                           {
                               // local file is identical with the web file.
                               // no need to download the web file

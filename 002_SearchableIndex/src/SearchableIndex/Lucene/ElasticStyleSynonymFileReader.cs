@@ -63,10 +63,12 @@ namespace SearchableIndex.Lucene
 
                 if (!expanded)
                 {
+                    // Each output is a synonym of its own, not one phrase of all outputs.
                     foreach (var one in orgInputs)
                     {
                         var arr = new string[] { one };
-                        yield return ConvertToCharRefs(arr, orgOutputs);
+                        foreach (var output in orgOutputs)
+                            yield return ConvertToCharRefs(arr, new string[] { output });
                     }
                 }
                 else
@@ -76,7 +78,8 @@ namespace SearchableIndex.Lucene
                     foreach (var one in merged)
                     {
                         var arr = new string[] { one };
-                        yield return ConvertToCharRefs(arr, merged);
+                        foreach (var output in merged)
+                            yield return ConvertToCharRefs(arr, new string[] { output });
                     }
                 }
             }
