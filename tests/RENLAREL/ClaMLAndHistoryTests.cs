@@ -74,8 +74,11 @@ namespace Tests.RENLAREL
         private static (InMemoryOntology v1, InMemoryOntology v2) TwoVersions()
         {
             var v1 = SmallOntology.Build();
+            // Foundation entities below the shoreline: one only in the old release, one only in the new.
+            SmallOntology.Add(v1, Id(1111), Id(111), "Acute kidney pain", false).AddLinearizationSpec("MMS", Id(111), Id(111), false, false, false);
             SmallOntology.Linearize(v1);
             var v2 = SmallOntology.Build();
+            SmallOntology.Add(v2, Id(1114), Id(111), "Chronic kidney pain", false).AddLinearizationSpec("MMS", Id(111), Id(111), false, false, false);
             v2.Date = new DateTime(2025, 1, 1);
             var pain = (InMemoryConcept)v2.GetConcept(Id(111));
             pain.SetPreferredTerm(Language.EN, "Acute kidney pain", Id(111) + "#title");
@@ -120,6 +123,9 @@ namespace Tests.RENLAREL
             var title = compare.Diff.Single(d => d.Key == "Title").Value;
             // Word by word: the unchanged word stays whole.
             Assert.Contains("<ins style=\"background:#e6ffe6;\">Acute kidney</ins><span> pain</span>", title);
+            var benign = v2.GetConcept(Id(1122));
+            var moved = new CompareVersionsViewModel(SimplifiedConcept.GetLatestVersion(folder, benign), new SimplifiedConcept(folder.GetJsonFor(benign.URI, "2024-01-01-00-00")));
+            Assert.EndsWith("<div style='clear:both'></div>", moved.Diff.Single(d => d.Key == "Ancestors").Value);
 
             // A history in another language holds that language's titles.
             ((InMemoryConcept)v2.GetConcept(Id(211))).SetPreferredTerm(Language.FR, "Pneumonie", Id(211) + "#titre");
@@ -155,6 +161,20 @@ namespace Tests.RENLAREL
             Assert.Contains(diff, d => d._id == Id(211) && d._hiearchyDiffStatus == HiearchyDiffStatusEnum.MovedUnderShoreline);
             Assert.Equal(ContentDiffStatusEnum.Modified, diff.Single(d => d._id == Id(111))._contentDiffStatus);
             Assert.Equal(ContentDiffStatusEnum.Unchanged, diff.Single(d => d._id == Id(1121))._contentDiffStatus);
+
+            // Over the foundation parents, entities that only one release's foundation holds.
+            var pseudo = new VersionDiff(v1, v2, "pseudo-MMS").GetDiff().ToList();
+            Assert.Contains(pseudo, d => d._id == Id(1114) && d._hiearchyDiffStatus == HiearchyDiffStatusEnum.NewlyAdded);
+            Assert.Contains(pseudo, d => d._id == Id(1111) && d._hiearchyDiffStatus == HiearchyDiffStatusEnum.Removed);
+
+            // A chapter of the old release that the new one places under another keeps its subtree.
+            var v3 = SmallOntology.Build();
+            var lung = (InMemoryConcept)v3.GetConcept(Id(200));
+            lung.RemoveParent((InMemoryConcept)v3.GetConcept(SmallOntology.Root));
+            lung.AddParent((InMemoryConcept)v3.GetConcept(Id(100)));
+            lung.AddLinearizationSpec("MMS", Id(100), Id(100), true, true, false);
+            SmallOntology.Linearize(v3);
+            Assert.Contains(new VersionDiff(v1, v3, "MMS").GetDiff(), d => d._id == Id(211));
         }
 
         private class EndPoint : IMappingEndPoint

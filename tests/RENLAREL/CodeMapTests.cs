@@ -39,6 +39,7 @@ namespace Tests.RENLAREL
 
             Assert.False((await mapper.AddOrUpdateCodeAsync(stone, "1A01")).success); // Used.
             Assert.False((await mapper.AddOrUpdateCodeAsync(stone, "1A0")).success);  // Not a code.
+            Assert.False((await mapper.AddOrUpdateCodeAsync(stone, "1AX0")).success); // Nor one with an X inside.
             Assert.False((await mapper.AddOrUpdateCodeAsync(pain, "1A07")).success);  // Released entity.
             Assert.True((await mapper.AddOrUpdateCodeAsync(stone, "1A05")).success);
             Assert.False((await mapper.AddOrUpdateCodeAsync(lin2.GetLinearizationConcept(Id(1122)), "1A05", forceUpdate: true)).success);
@@ -115,6 +116,16 @@ namespace Tests.RENLAREL
             Assert.Equal("KCC", lin.GetLinearizationConcept(Id(501)).TheCode);
             Assert.Equal("KCC.JK.AA", lin.GetLinearizationConcept(Id(504)).TheCode);
             Assert.Equal("_NOLDFORINTEVENTION", lin.GetLinearizationConcept(Id(505)).TheCode);
+
+            // Again over the version just coded, from a thread whose waiting context runs no posted work.
+            var again = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WaitingThreadContext());
+                ((ILinearizationCodeAssigner)new ICHICodeAssigner(Azurite.Endpoint, Azurite.Account, Azurite.Key, lin, lin)).GenerateAllCodes(lin);
+            }) { IsBackground = true };
+            again.Start();
+            Assert.True(again.Join(TimeSpan.FromSeconds(30)));
+            Assert.Equal("KCC.JK.AA", lin.GetLinearizationConcept(Id(504)).TheCode);
         }
 
         private static InMemoryConcept Add(InMemoryOntology ont, string id, string parent, string title)

@@ -30,6 +30,7 @@ namespace Tests.RENLAREL
             Assert.Equal(DefaultResidualTranslations.GetDefaultUnspecified(Language.FR, "Tumeur du rein"), tumour.ResidualUnspecified.GetPreferredTerm(Language.FR));
             Assert.Null(lin.GetLinearizationConcept(Id(100)).ResidualUnspecified); // Suppressed for chapters.
             Assert.Equal(ClassKind.Block, lin.GetLinearizationConcept(Id(110)).TheClassKind);
+            Assert.Empty(lin.GetLinearizationConcept(Id(100)).SiblingsWhenDeepGroupingsSuppressed()); // A chapter has no parent.
 
             Assert.Equal(Id(1121), lin.GetLinearizationConceptByCode("1A01.0").ConceptID);
             Assert.Equal(Id(112) + "/mms/unspecified", lin.GetLinearizationConceptByCode("1A01.Z").ConceptID);
@@ -42,11 +43,16 @@ namespace Tests.RENLAREL
         public void DerivedLinearizationTakesItsCodesFromTheCoreOne()
         {
             var ont = SmallOntology.Build();
+            // A block of PCL alone, holding a category that MMS puts straight under the chapter.
+            SmallOntology.Add(ont, Id(120), Id(100), "Kidney groups", true).AddLinearizationSpec("MMS", Id(100), Id(100), true, false, false);
+            var cyst = SmallOntology.Add(ont, Id(121), Id(120), "Kidney cyst", false);
+            cyst.AddLinearizationSpec("MMS", Id(100), Id(100), false, true, false);
             SmallOntology.Linearize(ont);
             foreach (InMemoryConcept c in ont.AllConcepts)
                 foreach (var spec in c.LinearizationSpecs.ToList())
-                    if (c.ConceptID != Id(1122))
+                    if (c.ConceptID != Id(1122) && c != cyst)
                         c.AddLinearizationSpec("PCL", spec.LinearizationParentID, spec.LinearizationParentID, spec.IsGrouping, true, false);
+            cyst.AddLinearizationSpec("PCL", Id(120), Id(120), false, true, false);
 
             var pcl = new InMemoryLinearization("PCL", "2024-01", ont) { CodeAssigner = new LinearizationCodeAssigner() };
             pcl.Initialize(true, false);
@@ -56,6 +62,8 @@ namespace Tests.RENLAREL
             Assert.Equal("2A00", pcl.GetLinearizationConcept(Id(211)).TheCode);
             Assert.Null(pcl.GetLinearizationConcept(Id(1122)));
             Assert.Equal("1A01.Y_PCL", pcl.GetLinearizationConcept(Id(112)).ResidualOther.TheCode);
+            var block = pcl.GetLinearizationConcept(Id(120));
+            Assert.Equal(("1A2Y_PCL", "1A2Z_PCL"), (block.ResidualOther.TheCode, block.ResidualUnspecified.TheCode));
         }
 
         [Fact]
@@ -76,6 +84,7 @@ namespace Tests.RENLAREL
             // Below the shoreline: in the foundation, not in MMS.
             SmallOntology.Add(ont, Id(1111), Id(111), "Acute kidney pain", false);
             ((InMemoryConcept)ont.GetConcept(Id(1111))).AddLinearizationSpec("MMS", Id(111), Id(111), false, false, false);
+            SmallOntology.Add(ont, Id(11111), Id(1111), "Very acute kidney pain", false).AddLinearizationSpec("MMS", Id(1111), Id(1111), false, false, false);
             var lin = SmallOntology.Linearize(ont);
             Assert.Null(lin.GetLinearizationConcept(Id(1111)));
 
@@ -91,6 +100,25 @@ namespace Tests.RENLAREL
             Assert.Contains(Id(112) + "/mms/unspecified", viewIds);
             Assert.DoesNotContain(Id(211), viewIds);
             Assert.Equal("Kidney tumour", view.GetConcept(Id(112)).GetPreferredTerm(Language.EN));
+            // Nothing below kidney pain is linearized, so a view of it has no roots either.
+            Assert.Empty(new SpecialView(lin, new SpecialViewDefinition("pain", Id(111))).RootConcepts);
+        }
+
+        [Fact]
+        public void FoundationTraversalsKeepToTheLinearization()
+        {
+            var ont = SmallOntology.Build();
+            // Under "Diseases of the kidney" and under its descendant "Kidney pain".
+            var both = SmallOntology.Add(ont, Id(1200), Id(100), "Kidney pain of either kind", false);
+            both.AddParent((InMemoryConcept)ont.GetConcept(Id(111)));
+            SmallOntology.Add(ont, Id(1111), Id(111), "Acute kidney pain", false).AddLinearizationSpec("MMS", Id(111), Id(111), false, false, false);
+            SmallOntology.Add(ont, Id(11111), Id(1111), "Very acute kidney pain", false);
+            ((InMemoryConcept)ont.GetConcept(Id(1122))).SetRetiredOrObsolete(true);
+
+            Assert.Equal(new[] { Id(111) }, ((ILinearizableConcept)both).GetFirstLevelLinearizationAncestors("MMS").Select(c => c.ConceptID));
+            // The ignored concept lies below an unlinearized child.
+            Assert.Equal(new[] { Id(1200) }, ((ILinearizableConcept)ont.GetConcept(Id(111))).FirstLevelFoundationDescendantsInTheLinearization("MMS", new[] { Id(11111) }).Select(c => c.ConceptID));
+            Assert.DoesNotContain(ont.TraversePseudoLinearization("MMS"), c => c.ConceptID == Id(1122));
         }
 
         [Fact]
@@ -140,6 +168,23 @@ namespace Tests.RENLAREL
                 ReleasedVersions.VersionsFileFolderUrl = urlBefore;
                 typeof(ReleasedVersions).GetField("_defaultVersionInfosList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, listBefore);
             }
+        }
+    }
+
+    /// <summary>Extension codes come from one shared generator, so this runs alone.</summary>
+    [CollectionDefinition(nameof(XCodeTests), DisableParallelization = true)]
+    [Collection(nameof(XCodeTests))]
+    public class XCodeTests
+    {
+        [Fact]
+        public void ProbingForAFreeExtensionCodeWrapsAtTheEndOfTheCodeSpace()
+        {
+            var generator = XCodeGenerator.Instance;
+            generator.Reset();
+
+            var codes = new[] { "x/0", "x/339", "x/679" }.Select(id => generator.GetCodePart(id, 'Q', 2)).ToList();
+
+            Assert.Equal(new[] { "00", "9Z", "01" }, codes);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Text;
 using ProtoBuf;
 using RENLAREL.Base;
 using RENLAREL.Editable;
+using RENLAREL.ICD11;
 using RENLAREL.InMemory;
 using RENLAREL.LinearizationsNS;
 using RENLAREL.StringStreamNS;
@@ -28,6 +29,9 @@ namespace Tests.RENLAREL
             Assert.Equal("Malignant kidney tumour", malignant.GetPreferredTerm(Language.EN));
             Assert.Equal(new[] { "kidney cancer" }, malignant.GetSynonyms(Language.EN));
             Assert.Equal(new[] { Id(112), Id(110), Id(100), SmallOntology.Root }, malignant.AncestorsDistinct().Select(c => c.ConceptID));
+            Assert.Equal(new[] { Id(112), Id(110), Id(100), SmallOntology.Root }, malignant.TraverseAncestorsBreadthFirst().Select(a => a.Item1.ConceptID));
+            // Steps counted from the nearest shared ancestor: a sibling, then a cousin.
+            Assert.Equal(new[] { 0.0, 1.0 }, new[] { Id(1122), Id(111) }.Select(id => IndexAndRelatedExtensions.Distance(malignant, ont.GetConcept(id))));
             Assert.Equal(4, malignant.Depth());
             Assert.Single(malignant.PathsToRoot());
             Assert.Equal(new[] { Id(1121), Id(1122) }, ont.GetConcept(Id(112)).DescendantsDistinct().Select(c => c.ConceptID));
@@ -215,6 +219,8 @@ namespace Tests.RENLAREL
             Assert.False(term.TranslationAvailable);
             Assert.Equal(Id(111) + "#title:fr", term.Id);
             Assert.Equal("Kidney pain", pain.GetPreferredTerm(Language.EN));
+            var related = new InMemoryProperty("Related", "Related", typeof(InMemoryConcept), PropertyCardinalities.Multiple);
+            Assert.Equal(Id(111), ((IConcept)new TranslationInMemoryPropertyValue(related, pain, Id(112)).Value).ConceptID);
         }
 
         [Fact]

@@ -104,6 +104,9 @@ namespace Tests.RENLAREL
             Assert.Equal(MatchLevelEnum.MatchHasAdditionalWords, shorter.MatchLevel);
             Assert.Equal(("1A00", MatchLevelEnum.FlexiMatch), (fuzzy.TheCode, fuzzy.MatchLevel));
             Assert.Equal(MatchLevelEnum.NoMatch, none.MatchLevel);
+            // A coder keeps its own index's defaults: one over the foundation, made after this one, has no filter.
+            var foundation = new AutoCoding(_fixture.Repository.GetIndexByVersionAndLinId("2024-01", "foundation")).GetBestMatch("renal pain");
+            Assert.Equal((Id(111), MatchLevelEnum.GoodMatch), (foundation.FoundationURI, foundation.MatchLevel));
         }
 
         [Fact]
@@ -140,7 +143,9 @@ namespace Tests.RENLAREL
 
             Assert.Equal(new[] { "2A00" }, Codes(mms.Search("细菌性肺炎")));
             // The last word is the one being typed, the words before it count whole.
-            Assert.All(Codes(mms.Search("肾肿瘤")), c => Assert.StartsWith("1A01", c));
+            var tumour = mms.Search("肾肿瘤");
+            Assert.All(Codes(tumour), c => Assert.StartsWith("1A01", c));
+            Assert.Equal("未特指的<em class='found'>肾</em>肿瘤", tumour.DestinationEntities.First().Title);
         }
 
         /// <summary>The post-coordination of the small ontology, with pneumonia also taking a severity.</summary>

@@ -44,6 +44,21 @@ namespace Tests.SearchableIndex
         }
 
         [Fact]
+        public void EachSynonymStandsAtTheWordItReplaces()
+        {
+            string[] Placed(AnalyzerResourcesRepository repo, string text, string analyzer)
+                => repo.TokenizeWithTokenLocations(text, analyzer).TokensList.Select(t => t.Token + "@" + t.Start).ToArray();
+            var conf = TestFolders.NewTemp();
+            CopyFolder(Path.Combine(TestFolders.Conf, "en"), Path.Combine(conf, "en"));
+            File.AppendAllLines(Path.Combine(conf, "en", "_synonyms_nohyphen.txt"), new[] { "nephralgia => kidney, ache" });
+            var repo = new AnalyzerResourcesRepository(conf, null, "en");
+
+            // An equivalence line, expanded, and a mapping line with two outputs.
+            Assert.Equal(new[] { "kidney@0", "renal@0", "nephric@0", "pain@6" }, Placed(repo, "renal pain", "icdanalyzerWOStemmer"));
+            Assert.Equal(new[] { "kidnei@0", "ach@0", "now@11" }, Placed(repo, "nephralgia now", "icdanalyzer"));
+        }
+
+        [Fact]
         public void LoadsOverHttpIntoTheCacheAndReusesIt()
         {
             var served = TestFolders.NewTemp();
@@ -57,6 +72,11 @@ namespace Tests.SearchableIndex
             var written = File.GetLastWriteTimeUtc(Path.Combine(cache, "en", "stopwords.txt"));
             // A newer zip on the server is fetched again and extracted over the cached files.
             File.SetLastWriteTimeUtc(Path.Combine(served, "en", "jiebaResources.zip"), DateTime.UtcNow.AddMinutes(5));
+            // A cached file read after the server's copy changed is fetched again, though its length is the same.
+            var connections = Path.Combine(cache, "en", "multicondition_connections.txt");
+            File.WriteAllText(Path.Combine(served, "en", "multicondition_connections.txt"), File.ReadAllText(connections).Replace("due to", "led to"));
+            File.SetLastWriteTimeUtc(connections, DateTime.UtcNow.AddHours(-1));
+            File.SetLastAccessTimeUtc(connections, DateTime.UtcNow.AddHours(1));
             // Made as a UI thread makes it: work posted back to that thread never runs while it waits.
             AnalyzerResourcesRepository second = null;
             var ui = new Thread(() =>
@@ -71,6 +91,7 @@ namespace Tests.SearchableIndex
             Assert.True(File.Exists(Path.Combine(cache, "en", "Resources", "dict.txt")));
             Assert.Equal(written, File.GetLastWriteTimeUtc(Path.Combine(cache, "en", "stopwords.txt")));
             Assert.Contains("en/prioritytokens.txt", server.Requested);
+            Assert.StartsWith("led to", File.ReadAllText(connections));
             Assert.Equal(new[] { "kidnei" }, Tokens(second.TokenizeWithTokenLocations("renal", "icdanalyzer")));
             Assert.Equal(HttpHelper.GetWebFileResult.DoesNotExist,
                 HttpHelper.GetWebFileToLocalFolderAsync(server.BaseUrl + "en/", cache, "missing.txt").Result);
@@ -121,13 +142,6 @@ namespace Tests.SearchableIndex
             // Arabic rules are written as the normalized text that the filters see.
             var arabic = new AnalyzerResourcesRepository(TestFolders.Conf, null, "ar");
             Assert.Equal(arabic.Tokenize("أشعة-سينية", "icdanalyzer"), arabic.Tokenize("تصوير", "icdanalyzer"));
-        }
-
-        private sealed class WaitingThreadContext : SynchronizationContext
-        {
-            public override void Post(SendOrPostCallback d, object state)
-            {
-            }
         }
 
         private static void CopyFolder(string from, string to)

@@ -186,15 +186,15 @@ namespace RENLAREL.InMemory
                     string id = term[0];
                     string label = term[1];
                     string lang = term[2];
-                    string refcategory = term[3];
-                    string altlabel = "";
+                    string altlabel = term[3];
+                    string refcategory = "";
                     bool deprecated = false;
-                    // A term record needs at least four sub-fields; the synonym and the deprecated
-                    // flag are optional, so shorter records still parse with an empty synonym and
-                    // not deprecated.
+                    // A term record needs at least four sub-fields, the fourth being the synonym;
+                    // the referenced category and the deprecated flag are optional, so shorter
+                    // records still parse with an empty category and not deprecated.
                     if (term.Count() >= 5)
                     {
-                        altlabel = term[4];
+                        refcategory = term[4];
                     }
                     if (term.Count() >= 6)
                     {
@@ -202,10 +202,9 @@ namespace RENLAREL.InMemory
                         // including "true", reads as false.
                         deprecated = term[5] == "1"? true:false;
                     }
-                    // The fourth sub-field is passed as the constructor's alternativeLabel and the
-                    // fifth as referencedcategory, because the parameter order is label, id,
+                    // The fields are written in the constructor's parameter order: label, id,
                     // alternativeLabel, referencedcategory.
-                    InMemoryTermSimple exactTerm = new InMemoryTermSimple(Language.GetLanguage(lang), label, id , refcategory, altlabel );
+                    InMemoryTermSimple exactTerm = new InMemoryTermSimple(Language.GetLanguage(lang), label, id , altlabel, refcategory );
                     exactTerm.Deprecated = deprecated;
                     newValue.TermValue = exactTerm;
 
