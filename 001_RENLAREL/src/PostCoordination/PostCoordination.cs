@@ -135,7 +135,10 @@ public class PostcoordinationScale
 	public IList<ScaleEntity> GetLinearizationScaleEntities(string linearizationId)
 	{
 		// The cache is made once and read and written only under its lock.
-		Interlocked.CompareExchange(ref _linScaleEntities, new Dictionary<string, IList<ScaleEntity>>(), null);
+		if (_linScaleEntities == null)
+		{
+			Interlocked.CompareExchange(ref _linScaleEntities, new Dictionary<string, IList<ScaleEntity>>(), null);
+		}
 
 		IList<ScaleEntity> linEntities;
 		bool cached;
