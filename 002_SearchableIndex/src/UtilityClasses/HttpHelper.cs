@@ -19,13 +19,13 @@ namespace UtilityClasses
           if (!localCacheFolder.EndsWith("\\") && !localCacheFolder.EndsWith("/"))
               localCacheFolder = localCacheFolder + "/";
           string localFile = localCacheFolder + (localFileName ?? fileName);
-          bool myHttpClient = false;
+          bool ownsHttpClient = false;
           try
           {
               if (httpClient == null)
               {
                   httpClient = new HttpClient();
-                  myHttpClient = true;
+                  ownsHttpClient = true;
               }
               using (var request = new HttpRequestMessage(HttpMethod.Get, webFile))
               {
@@ -76,7 +76,7 @@ namespace UtilityClasses
           }
           finally
           {
-              if (myHttpClient && httpClient != null)
+              if (ownsHttpClient && httpClient != null)
                   httpClient.Dispose();
           }
 

@@ -13,7 +13,6 @@ namespace SearchableIndex.Lucene
 
         public static SynonymMap GetLuceneSynonymMap(string[] lines, bool expand, bool includeOrig=false)
         {
-            SynonymMap ret;
             SynonymMap.Builder builder = new SynonymMap.Builder(/* dedup */ true);
 
             if(lines == null)
@@ -32,13 +31,12 @@ namespace SearchableIndex.Lucene
                 }
                 else
                     newline = newline.Replace("=>", delim.ToString());
-                foreach (var ret2 in GetExpanded(newline, expand))
+                foreach (var synonym in GetExpanded(newline, expand))
                 {
-                    builder.Add(ret2.input, ret2.output, includeOrig);
+                    builder.Add(synonym.input, synonym.output, includeOrig);
                 }
             }
-            ret = builder.Build();
-            return ret;
+            return builder.Build();
         }
 
         private static (CharsRef input, CharsRef output) ConvertToCharRefs(IEnumerable<string> inputs, IEnumerable<string> outputs)
