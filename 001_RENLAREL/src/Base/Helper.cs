@@ -133,8 +133,7 @@ namespace RENLAREL.Base
             }
             // Strips leading and trailing line breaks, and also removes every '.' anywhere in the
             // string, not just at the ends.
-            string ret = Regex.Replace(input, @"^[\r\n]+|\.|[\r\n]+$", "");
-            return ret;
+            return Regex.Replace(input, @"^[\r\n]+|\.|[\r\n]+$", "");
         }
 
         public static string ReplaceEOLN(this string input, string replacement)
@@ -217,8 +216,7 @@ namespace RENLAREL.Base
             int number2nd = dateCode.Substring(1, 1).First() - 65;
             int number3rd = dateCode.Substring(2, 1).First() - 65;
             TimeSpan ts = TimeSpan.FromDays(number3rd * 26 * 26 + number2nd * 26 + number1st);
-            DateTime date = new DateTime(2013, 1, 1) + ts;
-            return date;
+            return new DateTime(2013, 1, 1) + ts;
         }
 
         public static void SingleFileZip(string fileName)
@@ -329,8 +327,7 @@ namespace RENLAREL.Base
             // Inserts a space before each Upper+lower pair and between a lowercase and an
             // uppercase letter, so "HTMLParser" becomes "HTML Parser" and "camelCase" becomes
             // "camel Case".
-            string r = Regex.Replace(input.ToString(), "(?=\\p{Lu}\\p{Ll})|(?<=\\p{Ll})(?=\\p{Lu})", " ").Trim();
-            return r;
+            return Regex.Replace(input.ToString(), "(?=\\p{Lu}\\p{Ll})|(?<=\\p{Ll})(?=\\p{Lu})", " ").Trim();
         }
     }
 }

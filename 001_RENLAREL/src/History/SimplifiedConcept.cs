@@ -141,7 +141,7 @@ namespace RENLAREL.History
         {
             var sc = new SimplifiedConcept() { _theOntology = con.TheOntology, _historyFolder = historyFolder };
 
-            string jsonOlder = null;
+            string jsonOlder;
             if (con is ILinearizationConcept linearizationConcept)
             {
                 var foundation = linearizationConcept.TheConcept;

@@ -395,8 +395,7 @@ namespace RENLAREL.History
             var day = Convert.ToInt32(version.Substring(8, 2));
             var hr = Convert.ToInt32(version.Substring(11, 2));
             var min = Convert.ToInt32(version.Substring(14, 2));
-            var date = new DateTime(year, month, day, hr, min, 0);
-            return date;
+            return new DateTime(year, month, day, hr, min, 0);
         }
         private static readonly char[] _toBeTrimmed = new char[] { '~', '+', '-' };
         public static FileNameInfo GetFileNameInfo(string fileName)

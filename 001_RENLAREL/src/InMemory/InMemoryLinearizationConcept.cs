@@ -557,7 +557,7 @@ namespace RENLAREL.InMemory
                                 }
                                 foreach (var d in c.PseudoLinearizationDescendants(TheLinearization.LinearizationID,
                                     PseudoLinearizationTypeEnum.BasedOnFoundationParents)
-                                                .Cast<ILinearizableConcept>().Where(c =>p.HasMeAsLinParentButNotInLin((ILinearizableConcept)c) &&
+                                                .Cast<ILinearizableConcept>().Where(c =>p.HasMeAsLinParentButNotInLin(c) &&
                                                     c.PseudoLinearizationDescendants(TheLinearization.LinearizationID,
                                                     PseudoLinearizationTypeEnum.BasedOnFoundationParents)
                                                 .All(d => TheLinearization!.GetConcept(d.ConceptID) == null)))
@@ -606,7 +606,7 @@ namespace RENLAREL.InMemory
                                 foreach (var d in c
                                     .PseudoLinearizationDescendants(TheLinearization.LinearizationID,
                                                     PseudoLinearizationTypeEnum.BasedOnFoundationParents)
-                                    .Where(desc => p.HasMeAsLinParentButNotInLin((ILinearizableConcept)desc) &&
+                                    .Where(desc => p.HasMeAsLinParentButNotInLin(desc) &&
                                                     (c.GetLinearizationSpec(TheLinearization.LinearizationID).IsAuxiliaryAxisChild ||
                                                     desc.PseudoLinearizationDescendants(TheLinearization.LinearizationID,
                                                     PseudoLinearizationTypeEnum.BasedOnFoundationParents)
@@ -766,7 +766,7 @@ namespace RENLAREL.InMemory
                     yield break;
                 }
 
-                if (((InMemoryLinearization)_theLinearization).HiearchyInitialized)
+                if (_theLinearization.HiearchyInitialized)
                 {
                     var children = _childrenIds.Select(cId
                         => ((InMemoryLinearization)TheLinearization).GetLinearizationConcept(cId));

@@ -107,7 +107,7 @@ public class PropertyValueDictionary
         var conceptID = strings[1];
         var valueType = strings[2];
         var value = strings[3];
-        string? id = null;
+        string? id;
         string? stringToCompute = null;
 
         string[]? stringArray = null;

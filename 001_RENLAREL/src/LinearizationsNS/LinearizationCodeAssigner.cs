@@ -753,16 +753,14 @@ namespace RENLAREL.LinearizationsNS
         {
             (var secondChar, int length) = GetXChapterCodeInfo(con);
 
-            var code = "X" + secondChar + GetCodePart(con.ConceptID, secondChar, length);
-            return code;
+            return "X" + secondChar + GetCodePart(con.ConceptID, secondChar, length);
         }
         
         public string GetNewXChapterCode(ILinearizationConcept con)
         {
             (var secondChar, int length) = GetXChapterCodeInfo(con);
             
-            var code = "X" + secondChar + GetCodePart(con.ConceptID, secondChar, length, con.TheLinearization);
-            return code;
+            return "X" + secondChar + GetCodePart(con.ConceptID, secondChar, length, con.TheLinearization);
         }
 
         public (char secondChar, int length) GetXChapterCodeInfo(IConcept e)

@@ -116,9 +116,8 @@ namespace RENLAREL.LinearizationsNS
             else
             {
                 var wc = e.Children.Cast<ILinearizationConcept>().Where(ec => ec.IsWindowEntity());
-                foreach (var wex in wc)
+                foreach (var lex in wc)
                 {
-                    var lex = (ILinearizationConcept)wex;
                     yield return lex;
                     foreach (var cc in lex.AdoptedOrWindowDescendants(false))
                     {
@@ -126,9 +125,8 @@ namespace RENLAREL.LinearizationsNS
                     }
                 }
             }
-            foreach (var aco in e.AdoptedChildren)
+            foreach (var lex in e.AdoptedChildren)
             {
-                var lex = (ILinearizationConcept)aco;
                 yield return lex;
                 foreach (var cc in lex.AdoptedOrWindowDescendants(true))
                 {

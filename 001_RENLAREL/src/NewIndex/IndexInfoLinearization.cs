@@ -23,7 +23,7 @@ public class IndexInfoLinearization : IndexInfo, ILinearizationSupportingIndexIn
     /// Linearization entries point into the linearization table of the shared repository; the base
     /// info is reached through that entry.
     /// </summary>
-    public new SharedIndexInfoLinearization SharedLinearizationBasicIndexInfo(SharedIndexRepository sharedRepo) {
+    public SharedIndexInfoLinearization SharedLinearizationBasicIndexInfo(SharedIndexRepository sharedRepo) {
         return sharedRepo.GetSharedLinearizationIndexInfo(SharedIndexInfoNo);
     }
     internal override SharedIndexInfo SharedBasicIndexInfo(SharedIndexRepository sharedRepo) {
@@ -81,8 +81,7 @@ public class IndexInfoLinearization : IndexInfo, ILinearizationSupportingIndexIn
         } else {
             return uri;
         }
-        string retVal = uri.Substring(0, index) + uri.Substring(index + removing);
-        return retVal;
+        return uri.Substring(0, index) + uri.Substring(index + removing);
 
     }
 

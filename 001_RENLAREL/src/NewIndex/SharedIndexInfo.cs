@@ -218,13 +218,13 @@ namespace RENLAREL.NewIndex {
                    this.PcEntitiesListOfIndexInfosNo == other.PcEntitiesListOfIndexInfosNo;
         }
 
-        public int FoundationUriNo(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.FoundationUriNo((IVirtualIndex)this, sharedRepo); }
+        public int FoundationUriNo(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.FoundationUriNo(this, sharedRepo); }
 
-        public int[] GetAncestors(SingleIndex theIndex, SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.GetAncestors((IVirtualIndex)this, theIndex, sharedRepo); }
+        public int[] GetAncestors(SingleIndex theIndex, SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.GetAncestors(this, theIndex, sharedRepo); }
 
-        public RENLAREL.Base.IConcept GetFoundationAnchor(RENLAREL.Base.IOntology ont, SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.GetFoundationAnchor((IVirtualIndex)this, ont, sharedRepo); }
+        public RENLAREL.Base.IConcept GetFoundationAnchor(RENLAREL.Base.IOntology ont, SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.GetFoundationAnchor(this, ont, sharedRepo); }
 
-        public string GetFoundationURI(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.GetFoundationURI((IVirtualIndex)this, sharedRepo); }
+        public string GetFoundationURI(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.GetFoundationURI(this, sharedRepo); }
 
         /// <summary>
         /// Combines both fields so that structs equal by Equals share a hash. The multiplications
@@ -237,33 +237,33 @@ namespace RENLAREL.NewIndex {
             return hashCode;
         }
 
-        public string GetHighlightedLabel(IEnumerable<int> tokensNosToBeHighlighted, string wordBeingEdited, string highlightStart, string highlightEnd, string secondaryHighlightStart, string secondaryHighlightEnd, RENLAREL.Base.Language lang, SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.GetHighlightedLabel((IVirtualIndex)this, tokensNosToBeHighlighted, wordBeingEdited, highlightStart, highlightEnd, secondaryHighlightStart, secondaryHighlightEnd, lang, sharedRepo); }
+        public string GetHighlightedLabel(IEnumerable<int> tokensNosToBeHighlighted, string wordBeingEdited, string highlightStart, string highlightEnd, string secondaryHighlightStart, string secondaryHighlightEnd, RENLAREL.Base.Language lang, SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.GetHighlightedLabel(this, tokensNosToBeHighlighted, wordBeingEdited, highlightStart, highlightEnd, secondaryHighlightStart, secondaryHighlightEnd, lang, sharedRepo); }
 
-        public string GetLabel(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.GetLabel((IVirtualIndex)this, sharedRepo); }
+        public string GetLabel(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.GetLabel(this, sharedRepo); }
 
-        public RENLAREL.LinearizationsNS.ILinearizationConcept GetLinearizationAnchor(SingleIndex theIndex, SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.GetLinearizationAnchor((IVirtualIndex)this, theIndex, sharedRepo); }
+        public RENLAREL.LinearizationsNS.ILinearizationConcept GetLinearizationAnchor(SingleIndex theIndex, SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.GetLinearizationAnchor(this, theIndex, sharedRepo); }
 
-        public string GetLinearizationURI(string linUri, SharedIndexRepository sharedRepo, SingleIndex theIndex) { return VirtualIndexExtensions.GetLinearizationURI((IVirtualIndex)this, linUri, sharedRepo, theIndex); }
+        public string GetLinearizationURI(string linUri, SharedIndexRepository sharedRepo, SingleIndex theIndex) { return VirtualIndexExtensions.GetLinearizationURI(this, linUri, sharedRepo, theIndex); }
 
-        public bool IsTitle(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.IsTitle((IVirtualIndex)this, sharedRepo); }
+        public bool IsTitle(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.IsTitle(this, sharedRepo); }
 
-        public int LinearizationUriNo(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.LinearizationUriNo((IVirtualIndex)this, sharedRepo); }
+        public int LinearizationUriNo(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.LinearizationUriNo(this, sharedRepo); }
 
-        public IEnumerable<TokenInfoWithLocation> NormalizedTokenInfos(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.NormalizedTokenInfos((IVirtualIndex)this, sharedRepo); }
+        public IEnumerable<TokenInfoWithLocation> NormalizedTokenInfos(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.NormalizedTokenInfos(this, sharedRepo); }
 
-        public IEnumerable<int> NormalizedTokenNos(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.NormalizedTokenNos((IVirtualIndex)this, sharedRepo); }
+        public IEnumerable<int> NormalizedTokenNos(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.NormalizedTokenNos(this, sharedRepo); }
 
-        public IEnumerable<int> NotNormalizedTokenNos(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.NotNormalizedTokenNos((IVirtualIndex)this, sharedRepo); }
+        public IEnumerable<int> NotNormalizedTokenNos(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.NotNormalizedTokenNos(this, sharedRepo); }
 
-        public int NumberOfNormalizedTokens(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.NumberOfNormalizedTokens((IVirtualIndex)this, sharedRepo); }
+        public int NumberOfNormalizedTokens(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.NumberOfNormalizedTokens(this, sharedRepo); }
 
-        public int NumberOfNotNormalizedTokens(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.NumberOfNotNormalizedTokens((IVirtualIndex)this, sharedRepo); }
+        public int NumberOfNotNormalizedTokens(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.NumberOfNotNormalizedTokens(this, sharedRepo); }
 
-        public ResidualState ResidualState(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.ResidualState((IVirtualIndex)this, sharedRepo); }
+        public ResidualState ResidualState(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.ResidualState(this, sharedRepo); }
 
-        public PropertyValueTypeEnum Type(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.Type((IVirtualIndex)this, sharedRepo); }
+        public PropertyValueTypeEnum Type(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.Type(this, sharedRepo); }
 
-        public string UniqueConceptId(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.UniqueConceptId((IVirtualIndex)this, sharedRepo); }
+        public string UniqueConceptId(SharedIndexRepository sharedRepo) { return VirtualIndexExtensions.UniqueConceptId(this, sharedRepo); }
         #endregion Equals, GetHashCode, ==, !=
 
     }

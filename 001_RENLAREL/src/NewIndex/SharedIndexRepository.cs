@@ -809,7 +809,7 @@ namespace RENLAREL.NewIndex
             var retVal = new SharedGenericIndexInfoNumber() {
                 Number = (SharedGenericIndexInfoNumber.VIRTUAL_INDEXINFO_OFFSET + this._basicIndexInfoVirtualList.Count - 1)
             }; ;
-            _basicIndexInfoVirtualBuildCache.Add((indexInfo as IVirtualIndex).GetKey(this), retVal);
+            _basicIndexInfoVirtualBuildCache.Add(indexInfo.GetKey(this), retVal);
 
             return (retVal);
         }

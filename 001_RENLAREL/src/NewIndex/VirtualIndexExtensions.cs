@@ -340,8 +340,7 @@ namespace RENLAREL.NewIndex
         /// </summary>
         public static int GetTitleIndexInfoNo(this IVirtualIndex vi, SingleIndex theIndex)
         {
-            var tmp = theIndex.GetLinIndexInfoFromSharedIndexInfoNo(vi.StemEnityIndeexInfoNo).TitleIndexInfoNo;
-            return tmp;
+            return theIndex.GetLinIndexInfoFromSharedIndexInfoNo(vi.StemEnityIndeexInfoNo).TitleIndexInfoNo;
         }
 
 

@@ -69,7 +69,7 @@ public class PostcoordinationScale
         {
             // Old serialized data stored the axis object; it is turned into the axis name and
             // dropped so that PcAxis resolves it by name.
-            _axisName = (_oldPcAxis as PostcoordinationAxis)!.AxisName;
+            _axisName = _oldPcAxis!.AxisName;
             _oldPcAxis = null;
         }
     }

@@ -210,7 +210,7 @@ namespace RENLAREL.SpecialViewNS
         public string GetSpecialViewName(Language lang)
         {
             var name = RootInOntology.GetPreferredTerm(lang);
-            if (name == null && (object)lang != (object)Language.EN) name = RootInOntology.GetPreferredTerm(Language.EN);
+            if (name == null && lang != Language.EN) name = RootInOntology.GetPreferredTerm(Language.EN);
             return name;
         }
     }

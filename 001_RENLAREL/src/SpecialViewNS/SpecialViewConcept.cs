@@ -141,7 +141,7 @@ namespace RENLAREL.SpecialViewNS
         }
         public IEnumerable<IPropertyValue> GetPropertyValues(string propertyID)
         {
-            return this.GetPropertyValues(propertyID, (Language)null);
+            return this.GetPropertyValues(propertyID, null);
         }
 
         public IEnumerable<IPropertyValue> GetPropertyValues(string propertyID, Language lang)
@@ -153,7 +153,7 @@ namespace RENLAREL.SpecialViewNS
         {
            // Property values come from the linearization when there is one, so
            // linearization-specific values take priority over the ontology's.
-           if (TheLinearizationConcept != null) return ((IConcept)TheLinearizationConcept).GetPropertyValues(propertyID, lang, pvDelegate);
+           if (TheLinearizationConcept != null) return TheLinearizationConcept.GetPropertyValues(propertyID, lang, pvDelegate);
 
             return TheConcept.GetPropertyValues(propertyID, lang, pvDelegate);
         }

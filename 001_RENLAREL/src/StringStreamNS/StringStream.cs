@@ -167,8 +167,7 @@ namespace RENLAREL.StringStreamNS
                     break;
                 sb.Append(ch);
             }
-            string blah = sb.ToString();
-            return blah;
+            return sb.ToString();
         }
 
         public void Dispose()
