@@ -38,8 +38,8 @@ namespace RENLAREL.Base
             string plainPropertyId = propertyId.Substring(3);
             // Uses the last underscore, so a propertyId that itself contains '_' makes that part
             // count toward linId.
-            int firstIndex = plainPropertyId.LastIndexOf('_');
-            String linId = plainPropertyId.Substring(0, firstIndex);
+            int lastIndex = plainPropertyId.LastIndexOf('_');
+            String linId = plainPropertyId.Substring(0, lastIndex);
             return linId;
         }
         public static string GetPlainLinerizationSpecificPropertyId(String propertyId)

@@ -30,11 +30,11 @@ namespace RENLAREL.ICHI
         /// Roots of the target, action and means hierarchies; every descendant of these gets a
         /// component code before any intervention code is built.
         /// </summary>
-        private readonly string _targetRoot = "http://id.who.int/icd/entity/775570186";
-        private readonly string _actionRoot = "http://id.who.int/icd/entity/1855234240";
-        private readonly string _meansRoot = "http://id.who.int/icd/entity/1994942409";
-        private readonly string _healthIntervention = "http://id.who.int/icd/entity/289140506";
-        private readonly string _extension = "http://id.who.int/icd/entity/1153570334";
+        private readonly string _targetRoot = ICD11RelatedExtensions.ICHITargetId;
+        private readonly string _actionRoot = ICD11RelatedExtensions.ICHIActionId;
+        private readonly string _meansRoot = ICD11RelatedExtensions.ICHIMeansId;
+        private readonly string _healthIntervention = ICD11RelatedExtensions.ICHIInterventions;
+        private readonly string _extension = ICD11RelatedExtensions.ICHIXChapterId;
         public ICHICodeAssigner(string azureStorageUri, string azureStorageAccount,
             string azureStorageKey,
             ILinearization ichi, ILinearization existingVersion = null)

@@ -17,11 +17,11 @@ namespace RENLAREL.NewIndex
         string[] _defaultSubtreeFilter = null;
         string[] _defaultXChapterSubtreeFilter = null;
         static string[] _defaultSubtreeFilterForMMS = new string[] { "http://id.who.int/icd/entity/1435254666", "http://id.who.int/icd/entity/1630407678", "http://id.who.int/icd/entity/1766440644", "http://id.who.int/icd/entity/1954798891", "http://id.who.int/icd/entity/21500692", "http://id.who.int/icd/entity/334423054", "http://id.who.int/icd/entity/274880002", "http://id.who.int/icd/entity/1296093776", "http://id.who.int/icd/entity/868865918", "http://id.who.int/icd/entity/1218729044", "http://id.who.int/icd/entity/426429380", "http://id.who.int/icd/entity/197934298", "http://id.who.int/icd/entity/1256772020", "http://id.who.int/icd/entity/1639304259", "http://id.who.int/icd/entity/1473673350", "http://id.who.int/icd/entity/30659757", "http://id.who.int/icd/entity/577470983", "http://id.who.int/icd/entity/714000734", "http://id.who.int/icd/entity/1306203631", "http://id.who.int/icd/entity/223744320", "http://id.who.int/icd/entity/1843895818", "http://id.who.int/icd/entity/435227771", "http://id.who.int/icd/entity/850137482", "http://id.who.int/icd/entity/1249056269", "http://id.who.int/icd/entity/1596590595" };
-        static string[] _defaultXChapterSubtreeFilterForMMS = new string[] { "http://id.who.int/icd/entity/979408586" };
+        static string[] _defaultXChapterSubtreeFilterForMMS = new string[] { ICD11RelatedExtensions.ICDXChapterId };
         static string[] _defaultSubtreeFilterForICHI = new string[] { "http://id.who.int/icd/entity/1190112446" };
-        static string[] _defaultXChapterSubtreeFilterForICHI = new string[] { "http://id.who.int/icd/entity/1153570334" };
+        static string[] _defaultXChapterSubtreeFilterForICHI = new string[] { ICD11RelatedExtensions.ICHIXChapterId };
         static string[] _defaultSubtreeFilterForICF = new string[] { "http://id.who.int/icd/entity/619527855" };
-        static string[] _defaultXChapterSubtreeFilterForICF = new string[] { "http://id.who.int/icd/entity/152976210" };
+        static string[] _defaultXChapterSubtreeFilterForICF = new string[] { ICD11RelatedExtensions.ICFQualifiersId };
         static string[] _defaultXChapterSubtreeFilterForFoundation = new string[] { "http://id.who.int/icd/entity/1320036174" };
         /// <summary>
         /// Each instance takes the default subtree filters of its own index. A linearization other
