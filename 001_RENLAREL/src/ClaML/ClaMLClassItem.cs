@@ -412,12 +412,12 @@ namespace RENLAREL.ClaML
                             modifiedSC.Add(new XAttribute("usage", "dagger"));
                         }
 
-                        foreach (var node12 in mod.Elements("Rubric"))
+                        foreach (var rubricNode in mod.Elements("Rubric"))
                         {
-                            var attrKind = node12.Attribute("kind");
+                            var attrKind = rubricNode.Attribute("kind");
                             if (attrKind!=null && (attrKind.Value) == "preferred")
                             {
-                                var label = ((System.Xml.Linq.XText)node12.DescendantNodesAndSelf().Where
+                                var label = ((System.Xml.Linq.XText)rubricNode.DescendantNodesAndSelf().Where
                                 (n => n.NodeType == System.Xml.XmlNodeType.Text).FirstOrDefault());
                                 if (label != null)
                                 {
@@ -435,12 +435,12 @@ namespace RENLAREL.ClaML
                             // Rubric ids are removed because the copied rubrics would otherwise
                             // repeat the ids of the modifier class in every derived class; fresh
                             // ids are then generated on load.
-                            var naux = node12.Attribute("id");
+                            var naux = rubricNode.Attribute("id");
                             if (naux != null)
                             {
                                 naux.Remove();
                             }
-                            modifiedSC.Add(node12);
+                            modifiedSC.Add(rubricNode);
                         }
                         // Each new class is inserted after the previous one, so the derived
                         // classes keep the modifier order in the document.

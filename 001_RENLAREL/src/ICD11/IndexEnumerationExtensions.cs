@@ -198,9 +198,9 @@ public static class IndexEnumerationExtensions
             }
             else if (pe is ILogicallyDefinedConcept lde)
             {
-                var usch = pe.GetCodableLinearizationProjectionEntity(lin.LinearizationID);
+                var codableEntity = pe.GetCodableLinearizationProjectionEntity(lin.LinearizationID);
 
-                if(usch is not null)
+                if(codableEntity is not null)
                 {
                     var pccs = PostcoordinationCodeSet.CreateFromFoundationUri(lin, lde.ConceptID);
                     var pccsContent = pccs.PCCS;
@@ -220,8 +220,8 @@ public static class IndexEnumerationExtensions
                     }
                     else
                     {
-                        tcs = usch.TheCode;
-                        linUri = usch.URI;
+                        tcs = codableEntity.TheCode;
+                        linUri = codableEntity.URI;
                     }
 
                     if (pccsContent is not null)
@@ -233,7 +233,7 @@ public static class IndexEnumerationExtensions
                             //Type is "UnderShoreline", which do NOT imply that it is logical definition,
                             //although it surely means that it is an under-shoreLIne concept that is preferentially indexed
 
-                            var ixs = indexInfoFactory.CreateIndexInfoLinearization(d.TermValue.Label, indexEntityType, Enum.Parse<TermType>(d.TheProperty.PropertyID), d.TermValue.Id, linUri, pe.URI, usch.TraverseAncestors().Cast<ILinearizationConcept>(), tcs.StartsWith("X"), tcs.StartsWith("q"), true, true, lde.TraverseAncestors());
+                            var ixs = indexInfoFactory.CreateIndexInfoLinearization(d.TermValue.Label, indexEntityType, Enum.Parse<TermType>(d.TheProperty.PropertyID), d.TermValue.Id, linUri, pe.URI, codableEntity.TraverseAncestors().Cast<ILinearizationConcept>(), tcs.StartsWith("X"), tcs.StartsWith("q"), true, true, lde.TraverseAncestors());
                             foreach (var i in ixs)
                             {
                                 yield return i;
@@ -420,12 +420,12 @@ public static class IndexEnumerationExtensions
                                             {
                                                 var rubricsPerLevelConcrete = new List<IPropertyValue>();
 
-                                                var tee = ((ILinearizationConcept)rubC).IsResidualUnspecified ? ((ILinearizationConcept)rubC).GetAllIndexTerms(lang) : rubC.GetTerms(lang, null, null);
+                                                var rubricTerms = ((ILinearizationConcept)rubC).IsResidualUnspecified ? ((ILinearizationConcept)rubC).GetAllIndexTerms(lang) : rubC.GetTerms(lang, null, null);
 
                                                 // Rubrics are ordered by token count, so shorter
                                                 // ones are seen first and win the duplicate check
                                                 // below.
-                                                var linearTermValueSorted = tee.Select(pv => (pv, normalizer(pv.TermValue.Label))).OrderBy(p => p.Item2.Count).ToList();
+                                                var linearTermValueSorted = rubricTerms.Select(pv => (pv, normalizer(pv.TermValue.Label))).OrderBy(p => p.Item2.Count).ToList();
 
                                                 foreach (var rubric in linearTermValueSorted)
                                                 {

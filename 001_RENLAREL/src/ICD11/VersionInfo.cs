@@ -112,8 +112,8 @@ namespace RENLAREL.ICD11
             string linearizations = string.Join("-", LinearizationIds.OrderBy(l => l)).ToLower();            
             // Lists every non-prerelease version with this language in the shared list's order,
             // newest first, e.g. "(2025-01-24)(2024-01-21)".
-            string joinedsix = string.Join("", fullList.Where(vi => !vi.IsPrerelease && vi.Languages.Contains(lang)).Select(vi=>"("+vi.LongVersion+")"));
-            return "ix_" + joinedsix + "_" + "foundation-" +
+            string versions = string.Join("", fullList.Where(vi => !vi.IsPrerelease && vi.Languages.Contains(lang)).Select(vi=>"("+vi.LongVersion+")"));
+            return "ix_" + versions + "_" + "foundation-" +
                 linearizations + "_" + lang.LanguageCode + "_" + SingleIndex.SerializationFormatVersion + ".pbf.zip";
         }
 

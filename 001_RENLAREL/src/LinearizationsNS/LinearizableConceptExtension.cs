@@ -956,10 +956,10 @@ namespace RENLAREL.LinearizationsNS
 
       // Labels join ConceptIDs from the root down with "|", so one concept placed under different
       // parents gets a different label each time.
-      string lldl = con.PseudoLinearizationParent(linearizationId, plpType)!.PseudoLinearizationLocationDependentLabel(linearizationId, plpType)
+      string locationDependentLabel = con.PseudoLinearizationParent(linearizationId, plpType)!.PseudoLinearizationLocationDependentLabel(linearizationId, plpType)
                     + "|" + (con.ConceptID);
 
-      return lldl;
+      return locationDependentLabel;
     }
 
     /// <summary>

@@ -54,8 +54,7 @@ public class IndexInfoFactory {
             }
         }
 
-        IndexInfo IRs = InnerCreateIndexInfo(label, termType, foundationURI, ancestors);
-        yield return IRs;
+        yield return InnerCreateIndexInfo(label, termType, foundationURI, ancestors);
 
         // The abbreviation variant is indexed under the label with an "@ABBRV@" suffix and is
         // skipped when any abbreviation is a stop word, since it would then match common words.
@@ -152,13 +151,12 @@ public class IndexInfoFactory {
             }
         }
 
-        IndexInfoLinearization IRs = InnerCreateIndexInfoLinearization(label, type, termType, termId,
+        yield return InnerCreateIndexInfoLinearization(label, type, termType, termId,
             linearizationURI,
             foundationURI,
             ancestors, isXChapter, isQualifier, usedInMedicalCodingSearch,
             usedInBrowserStyleSearch,
             foundationAncestors);
-        yield return IRs;
 
 
 
@@ -202,30 +200,29 @@ public class IndexInfoFactory {
         } else {
             resState = ResidualState.Plain;
         }
-        var linearizationUriNumber = -1;
-        linearizationUriNumber = IndexingHelper.GetLinearizationUriNumberFromUri(linearizationURI);
+        var linearizationUriNumber = IndexingHelper.GetLinearizationUriNumberFromUri(linearizationURI);
         var ixInfoNoLin = SharedIndexRepository.GetOrAddLinearizationBasicIndexInfoIndex(foundationUriNumber,
             label, linearizationUriNumber, resState,
             isXChapter, isQualifier, termType, type,
             usedInMedicalCodingSearch,
             usedInBrowserStyleSearch,
             SharedIndexRepository);
-        IndexInfoLinearization IRlin = new IndexInfoLinearization() {
+        IndexInfoLinearization indexInfo = new IndexInfoLinearization() {
             SharedIndexInfoNo = ixInfoNoLin
         };
         // A logically defined entry keeps its full URI string because its code and stem are parsed
         // from that string, not rebuilt from the URI number.
-        if (IRlin.Type(SharedIndexRepository) == PropertyValueTypeEnum.UnderShoreLineLogicallyDefined) {
-            IRlin._linearizationUriAsString = linearizationURI;
+        if (indexInfo.Type(SharedIndexRepository) == PropertyValueTypeEnum.UnderShoreLineLogicallyDefined) {
+            indexInfo._linearizationUriAsString = linearizationURI;
         }
 
 
-        if (IRlin.TermType(SharedIndexRepository) == TermType.Title) {
-            IRlin.SetAncestors(ancestors.Select(a => a.URI));
+        if (indexInfo.TermType(SharedIndexRepository) == TermType.Title) {
+            indexInfo.SetAncestors(ancestors.Select(a => a.URI));
             // Foundation ancestors are optional; when null, GetFoundationAncestors returns an
             // empty array.
             if (foundationAncestors != null) {
-                IRlin.SetFoundationAncestors(foundationAncestors.Select(a => a.URI));
+                indexInfo.SetFoundationAncestors(foundationAncestors.Select(a => a.URI));
             }
         }
 
@@ -255,7 +252,7 @@ public class IndexInfoFactory {
         }
 
 
-        return IRlin;
+        return indexInfo;
     }
 
     /// <summary>

@@ -610,22 +610,22 @@ public static class IndexingHelper
             // The scan sets compareWith to the largest current head. It stays equal to every head
             // only if all heads are equal.
             int compareWith = arrays[0][indices[0]];
-            bool evenall = true;
+            bool allEqual = true;
             for (int i = 1; i < arrayCount; i++)
             {
                 int cur = arrays[i][indices[i]];
                 if (compareWith < cur)
                 {
-                    evenall = false;
+                    allEqual = false;
                     compareWith = cur;
                 }
                 else if (compareWith > cur)
                 {
-                    evenall = false;
+                    allEqual = false;
                 }
             }
             //compareWith of all is equal
-            if (evenall) //same
+            if (allEqual) //same
             {
                 yield return arrays[0][indices[0]];
                 for (int i = 0; i < arrayCount; i++)
@@ -676,22 +676,22 @@ public static class IndexingHelper
         while (true)
         {
             int compareWith = arrays[0][indices[0]].Number;
-            bool evenall = true;
+            bool allEqual = true;
             for (int i = 1; i < arrayCount; i++)
             {
                 SharedGenericIndexInfoNumber cur = arrays[i][indices[i]];
                 if (compareWith < cur.Number)
                 {
-                    evenall = false;
+                    allEqual = false;
                     compareWith = cur.Number;
                 }
                 else if (compareWith > cur.Number)
                 {
-                    evenall = false;
+                    allEqual = false;
                 }
             }
             //compareWith of all is equal
-            if (evenall) //same
+            if (allEqual) //same
             {
                 yield return arrays[0][indices[0]];
                 for (int i = 0; i < arrayCount; i++)
@@ -743,18 +743,18 @@ public static class IndexingHelper
         }
         while (true)
         {
-            bool evenall = true;
+            bool allEqual = true;
             for (int i = 0; i < arrayCount; i++)
             {
                 int cur = arrays[i][indices[i]];
                 if (max != cur)
                 {
-                    evenall = false;
+                    allEqual = false;
                     break;
                 }
             }
             //compareWith of all is equal
-            if (evenall) //same
+            if (allEqual) //same
             {
                 yield return arrays[0][indices[0]];
                 for (int i = 0; i < arrayCount; i++)

@@ -592,15 +592,15 @@ namespace RENLAREL.NewIndex
                 {
                     nextSimplePropertyValue.Label = evi.GetLabel(_theIndex.SharedIndexRepo);
                 }
-                string nnn = tt.ToString();
-                if (lin != null && nnn.StartsWith("_L_"))
+                string termTypeName = tt.ToString();
+                if (lin != null && termTypeName.StartsWith("_L_"))
                 {
 
                    
                     // Linearization-specific term types are named "_L_" plus the linearization id,
                     // a separator and the property. For example, "_L_MMS_Foo" with id "MMS" gives
                     // Substring(4 + 3), which is "Foo".
-                    nextSimplePropertyValue.PropertyId = nnn.Substring(4 + lin.LinearizationID.Length);
+                    nextSimplePropertyValue.PropertyId = termTypeName.Substring(4 + lin.LinearizationID.Length);
                     
 
                 }

@@ -877,18 +877,18 @@ namespace RENLAREL.NewIndex
                         if (flexiMode || !bitArray[GetLinIndexInfoFromSharedIndexInfoNo(virtIinfo.StemEnityIndeexInfoNo).TitleIndexInfoNo])
                         {
                             bool add = false;
-                            int[] remainted;
+                            int[] remaining;
                             if (wildcard == null)
                             {
                                 // The remaining tokens are the query tokens not explained by the
                                 // stem. While a word is being typed, the prefix's normalized
                                 // tokens are added as candidates too.
-                                remainted = IndexingHelper.AExceptB(searchTokenNos, virtComparable).ToArray();
+                                remaining = IndexingHelper.AExceptB(searchTokenNos, virtComparable).ToArray();
                             }
                             else
                             {
                                 var wildcardSTs = NormalizedTokensNosOfPrefix(wildcard);
-                                remainted = searchTokenNos.Union(wildcardSTs).Except(virtComparable).OrderBy(t => t).ToArray();
+                                remaining = searchTokenNos.Union(wildcardSTs).Except(virtComparable).OrderBy(t => t).ToArray();
                             }
 
 
@@ -897,7 +897,7 @@ namespace RENLAREL.NewIndex
                             {
                                 // A virtual entry is kept only when every combined part shares
                                 // some token with the remaining query tokens.
-                                if (!IndexingHelper.IntersectSortedArraysHasAnyMemeber(remainted, pcEntity.NormalizedTokenNos(SharedIndexRepo).ToArray()))
+                                if (!IndexingHelper.IntersectSortedArraysHasAnyMemeber(remaining, pcEntity.NormalizedTokenNos(SharedIndexRepo).ToArray()))
                                 {
                                     add = true;
                                     break;
@@ -1094,14 +1094,14 @@ namespace RENLAREL.NewIndex
         {
             Dictionary<string, byte> priorities = new Dictionary<string, byte>();
 
-            IEnumerable<string> ludo = Enumerable.Empty<string>();
+            IEnumerable<string> priorityLines = Enumerable.Empty<string>();
             if (File.Exists(_priorityFile))
             {
-                ludo = File.ReadAllLines(_priorityFile);
+                priorityLines = File.ReadAllLines(_priorityFile);
             }
-            foreach (string bts in ludo)
+            foreach (string line in priorityLines)
             {
-                string s = bts;
+                string s = line;
                 s = s.Trim();
                 if (s.Length == 0)
                 {
@@ -1458,11 +1458,11 @@ namespace RENLAREL.NewIndex
                 // Numbers below the offset are positions in _indexInfos and are turned back into
                 // shared numbers. Numbers at or above it are already shared virtual numbers and
                 // are wrapped as they are.
-                IEnumerable<SharedGenericIndexInfoNumber> patr = kvp.Value.Where(i => i < SharedGenericIndexInfoNumber.VIRTUAL_INDEXINFO_OFFSET).Select(i => GetIndexInfoFromNo(i).SharedIndexInfoNo);
-                IEnumerable<SharedGenericIndexInfoNumber> patr2 = kvp.Value.Where(i => i >= SharedGenericIndexInfoNumber.VIRTUAL_INDEXINFO_OFFSET).Select(i => new SharedGenericIndexInfoNumber() { Number = i });
-                patr = patr.Concat(patr2);
+                IEnumerable<SharedGenericIndexInfoNumber> indexInfoNos = kvp.Value.Where(i => i < SharedGenericIndexInfoNumber.VIRTUAL_INDEXINFO_OFFSET).Select(i => GetIndexInfoFromNo(i).SharedIndexInfoNo);
+                IEnumerable<SharedGenericIndexInfoNumber> virtualIndexInfoNos = kvp.Value.Where(i => i >= SharedGenericIndexInfoNumber.VIRTUAL_INDEXINFO_OFFSET).Select(i => new SharedGenericIndexInfoNumber() { Number = i });
+                indexInfoNos = indexInfoNos.Concat(virtualIndexInfoNos);
 
-                SharedIndexRepo.AddIndexInfosForTokenInfoBuildTime(ti, patr);
+                SharedIndexRepo.AddIndexInfosForTokenInfoBuildTime(ti, indexInfoNos);
             }
 
             var span = DateTime.Now - beg;

@@ -1486,16 +1486,16 @@ public class PostcoordinationCodeSet
         {
             foreach (var pccs in PCValues)
             {
-                bool matchedAWho = false;
+                bool matchedAny = false;
                 foreach (var others in pccs2.PCValues)
                 {
                     if (pccs.Stem.IsSupersetOf(others.Stem))
                     {
-                        matchedAWho = true;
+                        matchedAny = true;
                         break;
                     }
                 }
-                if (!matchedAWho)
+                if (!matchedAny)
                 {
                     return false;
                 }
