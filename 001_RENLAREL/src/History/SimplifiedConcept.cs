@@ -175,8 +175,8 @@ namespace RENLAREL.History
 
             if (jsonText2 != null)
             {
-                var _propertyValues2 = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(jsonText2);
-                foreach (var kvp in _propertyValues2)
+                var propertyValues2 = JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(jsonText2);
+                foreach (var kvp in propertyValues2)
                 {
                     // The first JSON argument wins on key clashes. Only keys missing from it are
                     // copied in from the second record, so the caller's argument order decides
@@ -186,11 +186,11 @@ namespace RENLAREL.History
                 }
                 // The merged date is the later of the two LastUpdateDate values, so a change to
                 // either record moves the combined entity's date forward.
-                var _modified = _propertyValues2["LastUpdateDate"];
-                if (_modified > _date)
+                var modified = propertyValues2["LastUpdateDate"];
+                if (modified > _date)
                 {
-                    _date = _modified;
-                    _propertyValues["LastUpdateDate"] = _modified;
+                    _date = modified;
+                    _propertyValues["LastUpdateDate"] = modified;
                 }
             }
         }

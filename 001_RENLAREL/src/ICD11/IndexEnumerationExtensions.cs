@@ -613,8 +613,8 @@ public static class IndexEnumerationExtensions
         // The seed is one empty sequence, so each level multiplies the results. Levels of sizes 2
         // and 3 give 6 sequences. With no levels the result is a single empty sequence, which the
         // caller skips.
-        IEnumerable<IEnumerable<T>> _startingValue = [Enumerable.Empty<T>()]; //normalize the startin value!
-        return sequences.Aggregate(_startingValue, (accumulator, sequence) =>
+        IEnumerable<IEnumerable<T>> seed = [Enumerable.Empty<T>()]; //normalize the startin value!
+        return sequences.Aggregate(seed, (accumulator, sequence) =>
             from accseq in accumulator
             from item in sequence
             select accseq.Concat([item]));

@@ -204,15 +204,15 @@ namespace RENLAREL.ICHI
                     // "unspecified". For example, a parent with only target T1 and action A2 gives
                     // "other" child T1.A2.ZY.
                     var code = (linEntityTargetParent != null ?
-                        GetCode2(linEntityTargetParent, linearizationEntity) :
+                        GetWHOFICCode(linEntityTargetParent, linearizationEntity) :
                         (linearizationEntity.IsResidualOther ? "ZY" : "ZZ"))
                         + "."
                         + (linEntityActionParent != null ?
-                        GetCode2(linEntityActionParent, linearizationEntity) :
+                        GetWHOFICCode(linEntityActionParent, linearizationEntity) :
                         (linearizationEntity.IsResidualOther ? "ZY" : "ZZ"))
                         + "."
                         + (linEntityMeansParent != null ?
-                        GetCode2(linEntityMeansParent, linearizationEntity) :
+                        GetWHOFICCode(linEntityMeansParent, linearizationEntity) :
                         (linearizationEntity.IsResidualOther ? "ZY" : "ZZ"));
                     return code;
 
@@ -270,9 +270,9 @@ namespace RENLAREL.ICHI
                             if (linEntityTargetConcept != null && linEntityMeansConcept != null
                                 && linEntityActionConcept != null)
                             {
-                                var code = GetCode2(linEntityTargetConcept) + "."
-                                    + GetCode2(linEntityActionConcept) + "."
-                                    + GetCode2(linEntityMeansConcept);
+                                var code = GetWHOFICCode(linEntityTargetConcept) + "."
+                                    + GetWHOFICCode(linEntityActionConcept) + "."
+                                    + GetWHOFICCode(linEntityMeansConcept);
 
                                 return code;
                             }
@@ -370,7 +370,7 @@ namespace RENLAREL.ICHI
         /// </summary>
         /// <param name="interventionComponentLinEntity"></param>
         /// <returns></returns>
-        private string GetCode2(ILinearizationConcept interventionComponentLinEntity, ILinearizationConcept interventionLinEntity = null)
+        private string GetWHOFICCode(ILinearizationConcept interventionComponentLinEntity, ILinearizationConcept interventionLinEntity = null)
         {
             //Some non block elements have WHOFICCodes
             if (interventionComponentLinEntity.TheClassKind == ClassKind.Category && !string.IsNullOrEmpty(interventionComponentLinEntity.TheCode))

@@ -519,13 +519,13 @@ namespace RENLAREL.LinearizationsNS
     public static double PseudoLinearizationBreadthValue(this ILinearizableConcept con, string linName,
                                                         Dictionary<ILinearizableConcept, IEnumerable<ILinearizableConcept>>? cache=null)
     {
-      BreadthInfo bi = con.PseudoLinearizationBreadthValue1(linName, cache);
+      BreadthInfo bi = con.PseudoLinearizationBreadthInfo(linName, cache);
       // Returns the midpoint of the concept's slice. Example: with 4 roots, rank 2 gives start 0.5
       // and span 0.25, so the value is 0.625; it never reaches 1.0.
       return bi.BreadthStart + (bi.BreadthSpan/2);
     }
 
-    private static BreadthInfo PseudoLinearizationBreadthValue1(this ILinearizableConcept con, string linName,
+    private static BreadthInfo PseudoLinearizationBreadthInfo(this ILinearizableConcept con, string linName,
                                                                 Dictionary<ILinearizableConcept, IEnumerable<ILinearizableConcept>>? cache)
     {
       // Rank and parent here are always foundation-parent based, whatever ordering callers use
@@ -544,7 +544,7 @@ namespace RENLAREL.LinearizationsNS
       }
 
       //Recursive call
-      BreadthInfo pBri = lp.PseudoLinearizationBreadthValue1(linName, cache);
+      BreadthInfo pBri = lp.PseudoLinearizationBreadthInfo(linName, cache);
 
       //Parent span
       double span = pBri.BreadthSpan / con.PseudoLinearizationSiblings(linName, PseudoLinearizationTypeEnum.BasedOnFoundationParents,cache).Count();

@@ -652,7 +652,7 @@ namespace RENLAREL.LinearizationsNS
         readonly Dictionary<char, HashSet<int>> used = new Dictionary<char, HashSet<int>>();
 
         private HashSet<string> _releasedCodes;
-        int _maxr = 0;
+        int _maxProbeDistance = 0;
 
         private XCodeGenerator()
         {
@@ -664,7 +664,7 @@ namespace RENLAREL.LinearizationsNS
         /// </summary>
         public void Reset()
         {
-            _maxr = 0;
+            _maxProbeDistance = 0;
             used.Clear();
         }
 
@@ -674,7 +674,7 @@ namespace RENLAREL.LinearizationsNS
         /// </summary>
         public void Reset(IEnumerable<string> usedCodes)
         {
-            _maxr = 0;
+            _maxProbeDistance = 0;
             used.Clear();
             foreach (var u in usedCodes)
             {
@@ -814,8 +814,8 @@ namespace RENLAREL.LinearizationsNS
                 if (!used[secondChar].Contains(n))
                 {
                     // Records the longest probe distance seen since the last reset.
-                    if (j > 0 && j > _maxr)
-                        _maxr = j;
+                    if (j > 0 && j > _maxProbeDistance)
+                        _maxProbeDistance = j;
 
                     var code = CodeAssignerNumberToCodeForExtensionCodes_1EE1(n, length);
                     // Released codes are matched with the second character and no leading 'X'.

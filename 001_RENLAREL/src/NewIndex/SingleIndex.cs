@@ -402,7 +402,7 @@ namespace RENLAREL.NewIndex
                     {
                         // For example, with maxScore 10 and unmatched tokens worth 2, the score is
                         // (−2 + 10) / 10 = 0.8.
-                        ret.Score = (InitialScore2(res, psq) + maxScore) / maxScore;
+                        ret.Score = (InitialScore(res, psq) + maxScore) / maxScore;
                     }
                     yield return ret;
                 }
@@ -697,14 +697,14 @@ namespace RENLAREL.NewIndex
                     // For a single token, the first list is final and is scored straight away.
                     if (onlyOneToken)
                     {
-                        return results.Select(ixinfo => new IndexInfoWithScore() { IndexInfo = ixinfo, Score = (InitialScore2(ixinfo, psq) + ScoreIncrement(ixinfo, tokenInfo, tokenInfoP.Item1)) / maxScore });
+                        return results.Select(ixinfo => new IndexInfoWithScore() { IndexInfo = ixinfo, Score = (InitialScore(ixinfo, psq) + ScoreIncrement(ixinfo, tokenInfo, tokenInfoP.Item1)) / maxScore });
                     }
 
                     foreach (var indexInfo in results)
                     {
                         if (!allIndexInfoNos.ContainsKey(indexInfo))
                         {
-                            allIndexInfoNos.Add(indexInfo, InitialScore2(indexInfo, psq) + ScoreIncrement(indexInfo, tokenInfo, tokenInfoP.Item1));
+                            allIndexInfoNos.Add(indexInfo, InitialScore(indexInfo, psq) + ScoreIncrement(indexInfo, tokenInfo, tokenInfoP.Item1));
                         }
                         else
                         {
@@ -754,7 +754,7 @@ namespace RENLAREL.NewIndex
             return (increment * priorityWeight * tokenInfo.Idf);
         }
 
-        double InitialScore2(IIndexInfo ixinfo, NewIndexProcessedSearchQuery psq)
+        double InitialScore(IIndexInfo ixinfo, NewIndexProcessedSearchQuery psq)
         {
             double res = 0d;
             // Only the entry's tokens that are missing from the query are penalized, so the result
