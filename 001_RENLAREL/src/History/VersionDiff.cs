@@ -46,7 +46,7 @@ namespace RENLAREL.History
             // name.
             if (useLinearization.ToLower().StartsWith("pseudo-"))
             {
-                var linearizationName = useLinearization.Substring(7);;
+                var linearizationName = useLinearization.Substring(7);
                 _oldVersionLin =  oldOnt.GetLinearization(linearizationName);
                 _newVersionLin =  newOnt.GetLinearization(linearizationName);
                 

@@ -808,7 +808,7 @@ namespace RENLAREL.NewIndex
             // first virtual entry is VIRTUAL_INDEXINFO_OFFSET + 0.
             var retVal = new SharedGenericIndexInfoNumber() {
                 Number = (SharedGenericIndexInfoNumber.VIRTUAL_INDEXINFO_OFFSET + this._basicIndexInfoVirtualList.Count - 1)
-            }; ;
+            };
             _basicIndexInfoVirtualBuildCache.Add(indexInfo.GetKey(this), retVal);
 
             return (retVal);
