@@ -98,9 +98,8 @@ namespace RENLAREL.ClaML
 			string strippedFileName = classificationFileName.Substring("cloud_".Length);
 
 			string zippedFileName = strippedFileName + ".zip";
-				var tmp1 = HttpHelper.GetWebFileToLocalFolderAsync(CloudFolderUrl, cacheDir, zippedFileName, null);
 				// This blocks synchronously on the download.
-				var retStat = tmp1.Result;
+				var retStat = HttpHelper.GetWebFileToLocalFolderAsync(CloudFolderUrl, cacheDir, zippedFileName, null).Result;
 				if (retStat == HttpHelper.GetWebFileResult.Success)
 				{
 					// The returned path assumes the download leaves the unzipped file under the

@@ -429,8 +429,7 @@ namespace RENLAREL.History
                 ret = (string)pv;
             else if (pv is JArray arr)
             {
-                IEnumerable<string> tmp = arr.Select(e => GetString(property, e, stringifyURIReferences));
-                ret = String.Join("\n", tmp);
+                ret = String.Join("\n", arr.Select(e => GetString(property, e, stringifyURIReferences)));
             }
             else if (pv is JValue)
                 ret = pv.Value;

@@ -229,9 +229,9 @@ public class IndexInfoFactory {
         // A term ID seen before keeps its first entry unless that entry's label ends with an
         // untranslated marker or this entry is used in medical coding search.
         if (_maptermIdToSharedIxInfoNo.ContainsKey(termId)) {
-            var temp = SharedIndexRepository.GetSharedLinearizationIndexInfo(_maptermIdToSharedIxInfoNo[termId]);
-            if (temp.Label(SharedIndexRepository).EndsWith("[possible translation]") ||
-                temp.Label(SharedIndexRepository).EndsWith("[No translation available]")) {
+            var existing = SharedIndexRepository.GetSharedLinearizationIndexInfo(_maptermIdToSharedIxInfoNo[termId]);
+            if (existing.Label(SharedIndexRepository).EndsWith("[possible translation]") ||
+                existing.Label(SharedIndexRepository).EndsWith("[No translation available]")) {
 
                 // Untranslated duplicates get a numbered key instead of overwriting: the first
                 // becomes termId + "0", then the counter rises, so "T" yields "T0", "T1", "T2";

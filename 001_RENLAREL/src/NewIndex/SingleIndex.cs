@@ -1101,8 +1101,7 @@ namespace RENLAREL.NewIndex
             }
             foreach (string line in priorityLines)
             {
-                string s = line;
-                s = s.Trim();
+                string s = line.Trim();
                 if (s.Length == 0)
                 {
                     continue;
@@ -1374,11 +1373,11 @@ namespace RENLAREL.NewIndex
                 }
 
 
-                int tempi = 0;
+                int position = 0;
                 foreach (IndexInfo ix in _indexInfos)
                 {
-                    SetMapSharedIndexInfoToIndexInfo(ix.SharedIndexInfoNo, tempi);
-                    tempi++;
+                    SetMapSharedIndexInfoToIndexInfo(ix.SharedIndexInfoNo, position);
+                    position++;
                 }
             }
 
