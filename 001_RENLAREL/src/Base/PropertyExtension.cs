@@ -25,8 +25,7 @@ namespace RENLAREL.Base
         /// </summary>
         public static string GetLinearizationSpecificPropertyId(this string linId, string propertyId)
         {
-            string linearizationSpecificPropertyID = "_L_" + linId + "_" + propertyId;
-            return linearizationSpecificPropertyID;
+            return "_L_" + linId + "_" + propertyId;
         }
         public static string GetLinIdForLinearizationSpecificProperty(String propertyId)
         {
@@ -39,8 +38,7 @@ namespace RENLAREL.Base
             // Uses the last underscore, so a propertyId that itself contains '_' makes that part
             // count toward linId.
             int lastIndex = plainPropertyId.LastIndexOf('_');
-            String linId = plainPropertyId.Substring(0, lastIndex);
-            return linId;
+            return plainPropertyId.Substring(0, lastIndex);
         }
         public static string GetPlainLinerizationSpecificPropertyId(String propertyId)
         {

@@ -469,8 +469,7 @@ namespace RENLAREL.History
             var dictContents = folderContent.GetFiles(fileName + "*").Select(fi => GetFileNameInfo(fi.Name));
             // Newest first; the GetVersionName* methods rely on this order to return the first
             // match.
-            var history = dictContents.Where(f => f.Id == uri).OrderByDescending(f => f.TheDate);
-            return history;
+            return dictContents.Where(f => f.Id == uri).OrderByDescending(f => f.TheDate);
         }
         public static IEnumerable<FileNameInfo> GetVersions(this IConcept con, string historyFolder)
         {

@@ -203,7 +203,7 @@ namespace RENLAREL.ICHI
                     // An axis the parent does not define is filled with ZY for "other" and ZZ for
                     // "unspecified". For example, a parent with only target T1 and action A2 gives
                     // "other" child T1.A2.ZY.
-                    var code = (linEntityTargetParent != null ?
+                    return (linEntityTargetParent != null ?
                         GetWHOFICCode(linEntityTargetParent, linearizationEntity) :
                         (linearizationEntity.IsResidualOther ? "ZY" : "ZZ"))
                         + "."
@@ -214,7 +214,6 @@ namespace RENLAREL.ICHI
                         + (linEntityMeansParent != null ?
                         GetWHOFICCode(linEntityMeansParent, linearizationEntity) :
                         (linearizationEntity.IsResidualOther ? "ZY" : "ZZ"));
-                    return code;
 
                 }
                 else
@@ -270,11 +269,9 @@ namespace RENLAREL.ICHI
                             if (linEntityTargetConcept != null && linEntityMeansConcept != null
                                 && linEntityActionConcept != null)
                             {
-                                var code = GetWHOFICCode(linEntityTargetConcept) + "."
+                                return GetWHOFICCode(linEntityTargetConcept) + "."
                                     + GetWHOFICCode(linEntityActionConcept) + "."
                                     + GetWHOFICCode(linEntityMeansConcept);
-
-                                return code;
                             }
                             else
                             {

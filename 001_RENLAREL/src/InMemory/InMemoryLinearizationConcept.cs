@@ -1537,9 +1537,7 @@ namespace RENLAREL.InMemory
                 return null;
             }
 
-            var pcOut = ((InMemoryConcept)conceptToUse.TheConcept).GetPostcoordinationScale(axis);
-
-            return pcOut;
+            return ((InMemoryConcept)conceptToUse.TheConcept).GetPostcoordinationScale(axis);
         }
 
         public IEnumerable<PostcoordinationScale> GetAllPostcoordinationScales()

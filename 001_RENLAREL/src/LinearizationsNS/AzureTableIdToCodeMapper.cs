@@ -665,8 +665,7 @@ namespace RENLAREL.LinearizationsNS
 
         internal static string GetRowKeyWithoutTickSuffix(ILinearizationConcept lcon)
         {
-            string cleanId = CleanId(lcon.ConceptID);
-            return cleanId;
+            return CleanId(lcon.ConceptID);
         }
 
         public async Task<IdToCodeMapEntity> GetCodeForAsync(ILinearizationConcept lcon)

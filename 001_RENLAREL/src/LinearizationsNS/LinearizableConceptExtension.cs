@@ -956,10 +956,8 @@ namespace RENLAREL.LinearizationsNS
 
       // Labels join ConceptIDs from the root down with "|", so one concept placed under different
       // parents gets a different label each time.
-      string locationDependentLabel = con.PseudoLinearizationParent(linearizationId, plpType)!.PseudoLinearizationLocationDependentLabel(linearizationId, plpType)
+      return con.PseudoLinearizationParent(linearizationId, plpType)!.PseudoLinearizationLocationDependentLabel(linearizationId, plpType)
                     + "|" + (con.ConceptID);
-
-      return locationDependentLabel;
     }
 
     /// <summary>
