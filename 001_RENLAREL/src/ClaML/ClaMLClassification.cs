@@ -156,13 +156,13 @@ namespace RENLAREL.ClaML
 		public void LoadOtherLanguageVersionFromFile(string fileName, string shortTitle=null, string longTitle=null, string cacheDir=null)
 		{
 
-			string fileName2 = fileName;
+			string localFileName = fileName;
 			if (fileName.StartsWith("cloud_"))
 			{
-				fileName2 = GetFileFromCloud(fileName, cacheDir);
+				localFileName = GetFileFromCloud(fileName, cacheDir);
 			}
 			// ClaMLXdoc is replaced with the new language's document.
-			ClaMLXdoc = XDocument.Load(fileName2);
+			ClaMLXdoc = XDocument.Load(localFileName);
 			XElement claMlElement = ClaMLXdoc.Element("ClaML");
 
 			if (claMlElement != null)
@@ -196,7 +196,7 @@ namespace RENLAREL.ClaML
 				// The same file is reloaded as a separate temporary classification so its terms
 				// can be matched to this one by concept ID. Only non-optional modifiers are
 				// processed.
-				var tempOnt = new ClaMLClassification(fileName2, tempOntString, tempOntString, this.MajorVersion, this.MinorVersion, 0, ProcessModifiersEnum.NonOptionalOnly);
+				var tempOnt = new ClaMLClassification(localFileName, tempOntString, tempOntString, this.MajorVersion, this.MinorVersion, 0, ProcessModifiersEnum.NonOptionalOnly);
 				foreach (var tempCon in (tempOnt).TraversableConcepts())
 				{
 					var regularVer = GetConcept(tempCon.ConceptID);

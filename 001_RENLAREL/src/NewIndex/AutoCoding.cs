@@ -408,13 +408,13 @@ namespace RENLAREL.NewIndex
             res.FoundationURI = pccs.GetTheFoundationURIString();
             // Turns the composite Foundation URI string into readable text by replacing each
             // entity URI with its label.
-            var str2 = res.FoundationURI;
+            var matchingText = res.FoundationURI;
             // Longer URIs go first, so one that begins with another is replaced whole.
             foreach (var key in dic.Keys.OrderByDescending(k => k.Length))
             {
-                str2 = str2.Replace(key, dic[key]);
+                matchingText = matchingText.Replace(key, dic[key]);
             }
-            res.MatchingText = str2;
+            res.MatchingText = matchingText;
         }
         /// <summary>
         /// Throws for IndexInfo types other than linearization or virtual entries; returns null

@@ -1273,8 +1273,8 @@ namespace RENLAREL.NewIndex
 
                 if (exportAllIndex)
                 {
-                    string label3 = indexInfo.GetLabel(SharedIndexRepo);
-                    sw.WriteLine(indexInfo.GetFoundationURI(SharedIndexRepo) + "\t" + label3);
+                    string exportedLabel = indexInfo.GetLabel(SharedIndexRepo);
+                    sw.WriteLine(indexInfo.GetFoundationURI(SharedIndexRepo) + "\t" + exportedLabel);
                 }
 
                 if (indexInfo is IndexInfo basicIndexInfo)
